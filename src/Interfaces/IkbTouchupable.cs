@@ -1,0 +1,9 @@
+namespace NordaVio.Applications.Interfaces {
+    // ---------------------------------------------------------
+
+    public interface IkbTouchupable
+    {
+        void TouchUp();
+    }
+
+}

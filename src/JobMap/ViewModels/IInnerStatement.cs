@@ -1,0 +1,9 @@
+using VisualComponents.Create3D;
+namespace NordaVio.Applications.JobMap.ViewModels
+{
+    // ---------------------------------------------------------------------
+    public interface IInnerStatement
+    {
+        IStatement InnerStatement { get; }
+    }
+}

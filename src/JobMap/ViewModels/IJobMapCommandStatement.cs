@@ -1,0 +1,9 @@
+using NordaVio.Applications.Interfaces;
+
+namespace NordaVio.Applications.JobMap.ViewModels {
+
+    // ======================================================================
+    public interface IJobMapCommandStatement{
+        IkbJobMapCommand JobMapCommand { get; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace NordaVio.Applications.ViewModels
+{
+    // ==========================================================
+    public enum ProgramVariableType
+    {
+        undefined = 0, 
+        boolean, 
+        integer, 
+        real, 
+    }
+}
