@@ -241,7 +241,7 @@ namespace NordaVio.Applications
             get
             {
                 IApplication vcApp = IoC.Get<IApplication>();
-                if (vcApp.LicenseConfiguration.MainProduct.Features.FirstOrDefault(pf => pf.Name == "prod_landalia_pro").Name != null )
+                if (vcApp.LicenseConfiguration.MainProduct.Features.FirstOrDefault(pf => pf.Name == "prod_landalia_pro")?.Name != null )
                     return new AddStatementAction(m_ls, m_cjmceh, m_JobMaps, "PathCmdAction", "applications_path.btn", "APPATH2", (param) => PathExecute(), C_TB_APP, 150,true);
                 else
                     return null;

@@ -70,7 +70,7 @@ namespace NordaVio.Applications.Helpers
 		{
 			return String.Compare(sProgName, KUKAProgName(sProgName), true, CultureInfo.InvariantCulture) == 0;
 		}
-		public static string KUKAProgName(string sProgName)
+		public static string KUKAProgName(this string sProgName)
 		{
 			sProgName = sProgName.Trim();
 			if (string.IsNullOrEmpty(sProgName))
@@ -213,7 +213,7 @@ namespace NordaVio.Applications.Helpers
 			return Position3(M.GetArray());
 		}
 
-		public static string AxesPos4(rAxisPos axes)
+		public static string AxesPos4(this rAxisPos axes)
 		{
 			string data;
 			data = "{A1 " + Double4(axes.A1) + ",A2 " + Double4(axes.A2) + ",A3 " + Double4(axes.A3) + ",A4 " + Double4(axes.A4) + ",A5 " + Double4(axes.A5) + ",A6 " + Double4(axes.A6) + ",E1 "
@@ -245,7 +245,7 @@ namespace NordaVio.Applications.Helpers
 			return sTxt;
 		}
 
-		public static bool UnixType(string sTxt)
+		public static bool UnixType(this string sTxt)
 		{
 			return sTxt.Contains("\n") && !sTxt.Contains("\r");
 		}

@@ -106,6 +106,9 @@ namespace NordaVio.Applications.JobMap
 
                     case "TimerCmd":
                     return addJMxmlCommand<ITimerStatement>(jobMap, xmlNode, out outJobMapCommand);
+
+                    case "StopwatchCmd":
+                    return addJMxmlCommand<StopwatchStatement>(jobMap, xmlNode, out outJobMapCommand);
               default:
                     outJobMapCommand = null;
                     return false;

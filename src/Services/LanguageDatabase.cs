@@ -92,7 +92,7 @@ namespace NordaVio.Applications.Services
         /// <returns></returns>
         public static string GetLANDALIASimLanguage()
         {
-            ILocalizationService ls = Caliburn.Micro.IoC.Get<ILocalizationService>();
+            ILocalizationService ls = global::Caliburn.Micro.IoC.Get<ILocalizationService>();
             if (ls != null) { return ls.CurrentLanguage; }
 
             // Get empty

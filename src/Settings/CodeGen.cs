@@ -92,8 +92,8 @@ namespace NordaVio.Applications.Settings
                 myFile.ReadIniBool("KRL", "WriteTemplatesLoc", m_defaults.WriteTemplatesLoc),
                 myFile.ReadIniString("General", "TemplatesDir", m_defaults.TemplatesDir),
                 myFile.ReadIniString("General", "HtmTemplatesDir", m_defaults.HtmTemplatesDir),
-                myFile.ReadIniString("Editor", "KRLEditor", m_defaults.KRLEditor),
                 myFile.ReadIniString("General", "HTMLViewer", m_defaults.HTMLViewer),
+                myFile.ReadIniString("Editor", "KRLEditor", m_defaults.KRLEditor),
                 myFile.ReadIniLong("KRL", "MaxLineWidth", m_defaults.MaxLineWidth),
                 myFile.ReadIniBool("General", "CalcCycleTime", m_defaults.CalcCycleTime)
                 );

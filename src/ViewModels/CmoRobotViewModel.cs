@@ -2424,8 +2424,8 @@ namespace NordaVio.Applications.ViewModels
         private System.Xml.XmlElement xmlGetRobotSubElement(System.Xml.XmlDocument odoc, string ElementName)
         {
             // Treats the document's first child as the root element and searches its CellMap
-            // children. When a Robot child is found, it returns the first child of that same
-            // CellMap element whose name matches, or null.
+            // children. When a Robot child is found, it returns the first child of that Robot
+            // element whose name matches, or null.
             System.Xml.XmlElement xmlJobMapElementsElement = (System.Xml.XmlElement)odoc.FirstChild;
             foreach (System.Xml.XmlElement xmlCellMapElement in xmlJobMapElementsElement.ChildNodes)
             {
@@ -2435,7 +2435,7 @@ namespace NordaVio.Applications.ViewModels
                     {
                         if (child.Name == "Robot")
                         {
-                            foreach (System.Xml.XmlElement child2 in xmlCellMapElement.ChildNodes)
+                            foreach (System.Xml.XmlElement child2 in child.ChildNodes)
                             {
                                 if (child2.Name == ElementName) return child2;
                             }

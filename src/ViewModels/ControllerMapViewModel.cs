@@ -296,6 +296,19 @@ namespace NordaVio.Applications.ViewModels
 
         public void XmlLoad(XmlElement fatherElement)
         {
+            var cmap = fatherElement["ControllerMap"];
+            if (cmap == null) return;
+
+            foreach (var robotElement in cmap.ChildNodes.OfType<XmlElement>())
+            {
+                var item = Controllers.FirstOrDefault(c => c.Robot.Component.Name == robotElement.GetAttribute("Name"));
+                if (item == null) continue;
+
+                // xmlGet reads every Robot element under the element it gets: hand it this robot's alone
+                var holder = (XmlElement)cmap.CloneNode(false);
+                holder.AppendChild(robotElement.CloneNode(true));
+                item.Robot.xmlGet(holder);
+            }
         }
 
         public void XmlSave(XmlElement fatherElement, XmlDocument document)

@@ -164,7 +164,7 @@ namespace NordaVio.Applications.ViewModels
       while (comp1 != null)
       {
         comp1 = comp1.RootNode.Parent.Component;
-        if (comp1 == null || comp1.RootNode.Parent == this.m_Robot.JobMaps.KUKASim.World.WorldRoot)
+        if (comp1 == null || comp1.RootNode.Parent == this.m_Robot.JobMaps.LANDALIASim.World.WorldRoot)
           return (KinematicComponentViewModel) null;
         if (coupledComponents.ContainsKey(comp1))
           return coupledComponents[comp1];

@@ -6,7 +6,7 @@ namespace NordaVio.Applications.ViewModels
     // =====================================================================================
     public interface ISafetyZoneComponent:IDisposable {
         
-        Create3D.ISimComponent Component { get; }
+        Create3D::ISimComponent Component { get; }
         void Delete();
         ContextMenu GetContextMenu();
     }

@@ -221,7 +221,7 @@ namespace NordaVio.Applications.ViewModels
         {
             ActionItem.ActionProperties.FirstOrDefault(p => p.Name == "FileUri").Value = e.Source.ToString();
 
-            ActionItem.ActionProperties.Where(p => p.Name == "FileUri").First().Value = e.Source.ToString();
+            Uri = e.Source.ToString();
         }
     }
 }

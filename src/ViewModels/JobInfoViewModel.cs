@@ -57,7 +57,7 @@ namespace NordaVio.Applications.ViewModels
 
             m_DefaultJobInfo = new rJobInfoSettings( @"C:\Temp\",
                                                      m_JobMap.JobMaps.LanguageDatabase.GetStr("TXT_MY_PROJECT"),
-                                                     Strings.LANDALIAProgName(m_JobMap.JobMaps.LanguageDatabase.GetStr("TXT_MY_JOB")),
+                                                     Strings.KUKAProgName(m_JobMap.JobMaps.LanguageDatabase.GetStr("TXT_MY_JOB")),
                                                      m_JobMap.JobMaps.LanguageDatabase.GetStr("TXT_MY_AUTHOR"),
                                                      m_JobMap.JobMaps.LanguageDatabase.GetStr("TXT_MY_COMPANY"),
                                                      m_JobMap.JobMaps.LanguageDatabase.GetStr("TXT_MY_DIVISION"),
@@ -237,7 +237,7 @@ namespace NordaVio.Applications.ViewModels
                     return;
                 }
                 m_UpdatingProperties = true;
-                string str = Strings.LANDALIAProgName(value);
+                string str = Strings.KUKAProgName(value);
                 if (m_JobInfo.JobName.CompareTo(str) != 0)
                 {
                     var oldJobInfo = m_JobInfo;
@@ -484,7 +484,7 @@ namespace NordaVio.Applications.ViewModels
             rJobInfoSettings settings = new rJobInfoSettings(
                 iniFile.ReadIniString("Job", "ProjectsDir", this.m_DefaultJobInfo.ProjectsDir),
                 iniFile.ReadIniString("Job", "ProjectName", this.m_DefaultJobInfo.ProjectName),
-                Strings.LANDALIAProgName(iniFile.ReadIniString("Job", "JobName", this.m_DefaultJobInfo.JobName)),
+                Strings.KUKAProgName(iniFile.ReadIniString("Job", "JobName", this.m_DefaultJobInfo.JobName)),
                 iniFile.ReadIniString("Job", "Author", this.m_DefaultJobInfo.Author),
                 iniFile.ReadIniString("Job", "Company", this.m_DefaultJobInfo.Company),
                 iniFile.ReadIniString("Job", "Division", this.m_DefaultJobInfo.Division),
@@ -616,7 +616,7 @@ namespace NordaVio.Applications.ViewModels
 
         public void Load()
         {
-            LoadFromIni();
+            InitFrom(LoadFromIni());
         }
 
         public void Save()

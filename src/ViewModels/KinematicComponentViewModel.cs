@@ -170,7 +170,7 @@ namespace NordaVio.Applications.ViewModels
 
                 IApplication app = IoC.Get<IApplication>(null);
                 ProductFeature pFeat = app.LicenseConfiguration.MainProduct.Features.FirstOrDefault(pf => pf.Name == "prod_kuka_pro");
-                if (pFeat.Name != null)
+                if (pFeat?.Name != null)
                 {
                     KrcVrcViewModel krcVrc = new KrcVrcViewModel(Controller.Robot);
                     Children.Add(krcVrc);
@@ -648,17 +648,7 @@ namespace NordaVio.Applications.ViewModels
             A2 = f.A;
             B2 = f.B;
             C2 = f.C;
-            if (almostEquals(f.A, 90))
-            {
-                A2 = -90;
-                C2 = f.C - f.A - 90;
-            }
-            else if (almostEquals(f.B, -90))
-            {
-                A2 = -90;
-                C2 = f.C + f.A + 90;
-            }
-            else if (almostEquals(f.A, 90) & almostEquals(f.C, 90))
+            if (almostEquals(f.A, 90) & almostEquals(f.C, 90))
             {
                 A2 = -90;
                 C2 = -90;
@@ -667,6 +657,16 @@ namespace NordaVio.Applications.ViewModels
                     B2 -= 360;
                 for (; B2 <= -180; )
                     B2 += 360;
+            }
+            else if (almostEquals(f.A, 90))
+            {
+                A2 = -90;
+                C2 = f.C - f.A - 90;
+            }
+            else if (almostEquals(f.B, -90))
+            {
+                A2 = -90;
+                C2 = f.C + f.A + 90;
             }
             return new rFrame(f.X, f.Y, f.Z, A2, B2, C2);
         }

@@ -176,7 +176,7 @@ namespace NordaVio.Applications.ViewModels
 						{
 							if (i < num2)
 							{
-								var joint = controller.Joints[i];
+								var joint = i < controller.Joints.Count ? controller.Joints[i] : controller.ExternalJoints[i - controller.Joints.Count];
 								if (joint.Type == JointType.Revolute)
 								{
 									list.Add(MathHelper.ToDegrees(t.JointValues[i]));
@@ -258,8 +258,8 @@ namespace NordaVio.Applications.ViewModels
 			var target = this.m_Krc.KrcRobot.Positions.FirstOrDefault(t => t.Name == this.Name);
 			if (target != null && target.SimObject != null)
 			{
-				this.m_Krc.Robot.JobMaps.KUKASim.SelectionManager.SetSelection(target.SimObject);
-				this.m_Krc.Robot.JobMaps.KUKASim.ActiveWindow.Render();
+				this.m_Krc.Robot.JobMaps.LANDALIASim.SelectionManager.SetSelection(target.SimObject);
+				this.m_Krc.Robot.JobMaps.LANDALIASim.ActiveWindow.Render();
 			}
 		}
 	}

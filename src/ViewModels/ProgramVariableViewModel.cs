@@ -104,7 +104,7 @@ namespace NordaVio.Applications.ViewModels
         public string DisplayName
         {
             get { return this.Name; }
-            set { this.Name = Helpers.Strings.LANDALIAProgName(value.Trim()); }
+            set { this.Name = Helpers.Strings.KUKAProgName(value.Trim()); }
         }
 
         /// <summary>

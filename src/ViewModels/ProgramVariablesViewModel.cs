@@ -547,7 +547,7 @@ namespace NordaVio.Applications.ViewModels
         private bool IsValidVariableName(string name, IRoutine routine = null, IProperty prop = null)
         {
             //not complying with the LANDALIA rules
-            if (!Strings.IsLANDALIAProgName(name))
+            if (!Strings.IsKUKAProgName(name))
             {
                 return false;
             }

@@ -177,7 +177,7 @@ namespace NordaVio.Applications.ViewModels
             set
             {
                 m_SelectedBaseIndex = value;
-                this.JobMaps.KUKASim.SelectionManager.SetSelection(getBaseFrame(m_SelectedBaseIndex), false);
+                this.JobMaps.LANDALIASim.SelectionManager.SetSelection(getBaseFrame(m_SelectedBaseIndex), false);
             }
         }
         /// <summary>

@@ -30,7 +30,7 @@ namespace NordaVio.Applications.ViewModels
 			{
 				this.m_Joint.Value = value;
 				this.NotifyOfPropertyChange(nameof(Value));
-				this.m_Robot.JobMap.JobMaps.KUKASim.ActiveWindow.Render();
+				this.m_Robot.JobMap.JobMaps.LANDALIASim.ActiveWindow.Render();
 			}
 		}
 

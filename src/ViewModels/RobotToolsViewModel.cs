@@ -246,7 +246,7 @@ namespace NordaVio.Applications.ViewModels
             tmpFrames = this.ToList();       // Update alle Roboterframes -> writing AxisTransform to LANDALIA $Tool_DAT
             foreach (var vm in tmpFrames)
             {
-                vm.UpdateLandaliaSimFrameFromVM();
+                vm.UpdateKukaSimFrameFromVM();
             }
 
             LimitToolCount();
@@ -288,7 +288,7 @@ namespace NordaVio.Applications.ViewModels
         /// </summary>
         public bool CalculateToolRefFlange(int ToolNr, out Matrix ToolData)
         {
-            ToolData = Matrix.Identity;
+            ToolData = VisualComponents.Create3D.Matrix.Identity;
             if (m_Robot == null) { return false; }
             if (m_Robot.Controller == null) { return false; }
 
@@ -338,7 +338,7 @@ namespace NordaVio.Applications.ViewModels
         /// </summary>
         public bool CalculateToolRefFlange(Matrix PosRefParentNode, ISimNode parentNode, out Matrix ToolData)
         {
-            ToolData = Matrix.Identity;
+            ToolData = VisualComponents.Create3D.Matrix.Identity;
             if (m_Robot == null) { return false; }
             if (m_Robot.Controller == null) { return false; }
 

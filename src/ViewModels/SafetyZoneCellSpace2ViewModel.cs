@@ -154,7 +154,7 @@ namespace NordaVio.Applications.ViewModels
 				return;
 			}
 
-			if ((m_Component.RootNode.Parent) == JobMap.JobMaps.KUKASim.World.WorldRoot)
+			if ((m_Component.RootNode.Parent) == JobMap.JobMaps.LANDALIASim.World.WorldRoot)
 			{
 				// Deparented (moved into index tree)
 				return;
@@ -389,11 +389,11 @@ namespace NordaVio.Applications.ViewModels
 			// Change material.
 			if (cell_is_convex)
 			{
-				triset.Material = m_JobMap.JobMaps.KUKASim.FindMaterial("transp_orange", false);
+				triset.Material = m_JobMap.JobMaps.LANDALIASim.FindMaterial("transp_orange", false);
 			}
 			else
 			{
-				triset.Material = m_JobMap.JobMaps.KUKASim.FindMaterial("red", false);
+				triset.Material = m_JobMap.JobMaps.LANDALIASim.FindMaterial("red", false);
 			}
 
 			// Update..
@@ -436,7 +436,7 @@ namespace NordaVio.Applications.ViewModels
 			System.Globalization.CultureInfo ci = System.Globalization.CultureInfo.InvariantCulture;
 
 			// Component
-			ISimComponent comp = this.JobMap.JobMaps.KUKASim.World.CreateComponent(this.JobMap.Robot.Name + "_" + C_TOKEN);
+			ISimComponent comp = this.JobMap.JobMaps.LANDALIASim.World.CreateComponent(this.JobMap.Robot.Name + "_" + C_TOKEN);
 
 			string[] coordprop_xs = new string[10];
 			string[] coordprop_ys = new string[10];
@@ -661,7 +661,7 @@ namespace NordaVio.Applications.ViewModels
 		/// </summary>
 		public void Delete()
 		{
-			this.JobMap.JobMaps.KUKASim.World.DeleteComponent(this.m_Component);
+			this.JobMap.JobMaps.LANDALIASim.World.DeleteComponent(this.m_Component);
 		}
 
 		/// <summary>

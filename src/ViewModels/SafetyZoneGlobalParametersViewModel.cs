@@ -70,7 +70,7 @@ namespace NordaVio.Applications.ViewModels
 
             // Eines der anderen Medium (im Kopierdialog), dann verschieben wir das safetyparameter-Objekt
             var gmaps = JobMapsViewModel.GlobalJobMaps;
-            foreach (var jm in gmaps.JobMaps)
+            foreach (var jm in System.Linq.Enumerable.OfType<JobMapViewModel>(gmaps.JobMaps))
             {
                 if (m_Component.RootNode.Parent == jm.Robot.Controller.RootNode)
                 {

@@ -28,8 +28,8 @@ namespace NordaVio.Applications.ViewModels
         {
             m_JobMap = jobmap;
             InitChildren();
-            m_JobMap.JobMaps.KUKASim.World.ComponentRemoving += World_ComponentRemoving;
-            m_JobMap.JobMaps.KUKASim.World.ComponentAdded += World_ComponentAdded;
+            m_JobMap.JobMaps.LANDALIASim.World.ComponentRemoving += World_ComponentRemoving;
+            m_JobMap.JobMaps.LANDALIASim.World.ComponentAdded += World_ComponentAdded;
         }
 
         private void InitChildren()
@@ -44,7 +44,7 @@ namespace NordaVio.Applications.ViewModels
                 item.Dispose();
             }
             Children.Clear();
-            ReadOnlyCollection<ISimComponent> worlds = m_JobMap.JobMaps.KUKASim.World.Components;
+            ReadOnlyCollection<ISimComponent> worlds = m_JobMap.JobMaps.LANDALIASim.World.Components;
 
             foreach (ISimComponent component in worlds)
             {
@@ -662,8 +662,8 @@ namespace NordaVio.Applications.ViewModels
         {
             if (m_JobMap != null)
             {
-                m_JobMap.JobMaps.KUKASim.World.ComponentRemoving -= World_ComponentRemoving;
-                m_JobMap.JobMaps.KUKASim.World.ComponentAdded -= World_ComponentAdded;
+                m_JobMap.JobMaps.LANDALIASim.World.ComponentRemoving -= World_ComponentRemoving;
+                m_JobMap.JobMaps.LANDALIASim.World.ComponentAdded -= World_ComponentAdded;
                 m_JobMap = null;
             }
 

@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using NordaVio.Applications.ViewModels;
 
 namespace NordaVio.Applications.Views
 {
@@ -10,6 +12,12 @@ namespace NordaVio.Applications.Views
         public ImportKrlView()
         {
             InitializeComponent();
+        }
+
+        private void uriEditor_ResourceBrowseCompleted(object sender, RoutedEventArgs e)
+        {
+            ImportKrlViewModel viewModel = DataContext as ImportKrlViewModel;
+            if (viewModel != null) viewModel.uriEditor_ResourceBrowseCompleted(e);
         }
     }
 }

@@ -327,7 +327,7 @@ namespace NordaVio.Applications.JobMap.Helpers
                 {
                     if (hasUsedBases[i])
                     {
-                        RobotBaseViewModel b = m_Jobmap.Robot.Bases[i];
+                        RobotBaseViewModel b = m_Jobmap.Robot.Bases[i - 1];
                         string sHtmBase = htmBase;
                         sHtmBase = sHtmBase.Replace("__NUMBER__", b.Index.ToString( System.Globalization.CultureInfo.InvariantCulture ) );
                         string name = b.Name;
@@ -355,7 +355,7 @@ namespace NordaVio.Applications.JobMap.Helpers
                 {
                     if (hasUsedTools[i])
                     {
-                        RobotFrameViewModel t = m_Jobmap.Robot.Tools[i];
+                        RobotFrameViewModel t = m_Jobmap.Robot.Tools[i - 1];
                         string sHtmTool = sTool;
                         sHtmTool = sHtmTool.Replace("__NUMBER__", t.Index.ToString(System.Globalization.CultureInfo.InvariantCulture)); 
 

@@ -395,7 +395,7 @@ namespace NordaVio.Applications.JobMap.Helpers
                     baseData = m_Jobmap.Robot.Bases[i - 1];
                     if (baseData.IsDirty)
                     {
-                        baseData.UpdateLandaliaSimFrameFromVM();
+                        baseData.UpdateKukaSimFrameFromVM();
                     }
                     s = template;
                     s = s.Replace("__BASEDATA_NO__", baseData.Index.ToString(CultureInfo.InvariantCulture));
@@ -423,7 +423,7 @@ namespace NordaVio.Applications.JobMap.Helpers
                     toolData = m_Jobmap.Robot.Tools[i - 1];
                     if (toolData.IsDirty)
                     {
-                        toolData.UpdateLandaliaSimFrameFromVM();
+                        toolData.UpdateKukaSimFrameFromVM();
                     }
                     s = template;
                     s = s.Replace("__TOOLDATA_NO__", toolData.Index.ToString(CultureInfo.InvariantCulture));

@@ -587,7 +587,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
 
             if (Index >= CIE_Count) return true;
 
-            bool bIsSimulationRunning = Jobmap.JobMaps.KUKASim.Simulation.IsRunning;
+            bool bIsSimulationRunning = Jobmap.JobMaps.LANDALIASim.Simulation.IsRunning;
             bool bCFPDialogOpen = (Application.Current.Windows.OfType<CFPView>().FirstOrDefault() != null);
             bool bEnabled = !bIsSimulationRunning && !bCFPDialogOpen;
 
@@ -782,7 +782,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
 
                 if (Application.Current.Windows.OfType<CFPProgress>().FirstOrDefault() != null)
                     return;
-                if (Jobmap.JobMaps.KUKASim.Simulation.IsRunning)
+                if (Jobmap.JobMaps.LANDALIASim.Simulation.IsRunning)
                     return;
 
                 m_cfp = new CollisionFreePath(this);
@@ -1160,11 +1160,11 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             {
                 MT.SetAllJointValues(startpointAxes.axis);
                 tester.CurrentTarget = MT;
-                Jobmap.JobMaps.KUKASim.Simulation.Update();
+                Jobmap.JobMaps.LANDALIASim.Simulation.Update();
                 var closeststart = collisions.initClosest(false);
                 MT.SetAllJointValues(endpointAxes.axis);
                 tester.CurrentTarget = MT;
-                Jobmap.JobMaps.KUKASim.Simulation.Update();
+                Jobmap.JobMaps.LANDALIASim.Simulation.Update();
                 var closestend = collisions.initClosest(false);
                 Jobmap.Robot.ReleaseMotiontester();
                 foreach (var cds in closeststart)

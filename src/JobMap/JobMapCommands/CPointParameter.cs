@@ -158,7 +158,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             }
         }
 
-        public string GetNewName(string defaultname = "", string[] excludenames = null, string[] includenames = null)
+        public string GetNewName(string defaultname = "", string[] excludenames = null, params string[] includenames)
         {
             try
             {

@@ -560,7 +560,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands {
 
             this.CheckSingularity(this.ms_mtar, m_Temp_AuxPointName + " " + m_Temp_EndPointName);
 
-            double Length = this.Jobmap.JobMaps.KUKASim.Simulation.Elapsed - this.m_SimStartTime;
+            double Length = this.Jobmap.JobMaps.LANDALIASim.Simulation.Elapsed - this.m_SimStartTime;
 
             if (this.ms_mtest != null) {
                 this.ms_mtest.CurrentTarget = this.ms_mtar;
@@ -619,8 +619,8 @@ namespace NordaVio.Applications.JobMap.JobMapCommands {
                         this.m_SimStartTime = 0;
                     }
                     else {
-                        if (this.Jobmap.JobMaps.KUKASim.Simulation.IsRunning) {
-                            this.m_SimStartTime = this.Jobmap.JobMaps.KUKASim.Simulation.Elapsed;
+                        if (this.Jobmap.JobMaps.LANDALIASim.Simulation.IsRunning) {
+                            this.m_SimStartTime = this.Jobmap.JobMaps.LANDALIASim.Simulation.Elapsed;
                         }
                         else {
                             this.m_SimStartTime = 0;
@@ -658,8 +658,8 @@ namespace NordaVio.Applications.JobMap.JobMapCommands {
                     state = eSimulationState.eSIMSTATE_OK;
                     break;
                 case 1:
-                    if (this.Jobmap.JobMaps.KUKASim.Simulation.IsRunning) {
-                        this.getTarget(this.Jobmap.JobMaps.KUKASim.Simulation.Elapsed, ref motiontarget);
+                    if (this.Jobmap.JobMaps.LANDALIASim.Simulation.IsRunning) {
+                        this.getTarget(this.Jobmap.JobMaps.LANDALIASim.Simulation.Elapsed, ref motiontarget);
                         this.m_SimPointIndex = 1;
 
                         if (this.m_circleParameters.rho_interpolation >= (this.m_circleParameters.rho - 0.000001)) {

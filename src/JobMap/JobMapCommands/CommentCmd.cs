@@ -91,7 +91,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
 			get
 			{
 				CParameter par = Parameters[PN_Color];
-				System.Collections.ObjectModel.Collection<string> dom = par.domain;
+				System.Collections.Generic.List<object> dom = par.domain;
 				string[] stRet = new string[dom.Count];
 				int i = 0;
 				foreach(string sCol in dom)

@@ -529,7 +529,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands {
             ms_int.Interpolate(0.0, ref ms_mtar);
             ms_cyctime = ms_int.GetCycleTimeAt(1);
 
-            ms_starttime = Jobmap.JobMaps.KUKASim.Simulation.Elapsed;
+            ms_starttime = Jobmap.JobMaps.LANDALIASim.Simulation.Elapsed;
             ms_int.Interpolate(0.0, ref ms_mtar);
             controller.ScheduleCustomSimulationUpdate(CustomSimulationUpdateType.AfterServoUpdate, ms_starttime + ms_cyctime);
         }
@@ -657,7 +657,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands {
 
             var moduleId = rrsMotionController.ModuleId;
             if (moduleId == 1) {
-                int s = cksHelpers.GetKUKASimConfigNrFromKrcConfigNr(RslPoint.S);
+                int s = cksHelpers.GetLANDALIASimConfigNrFromKrcConfigNr(RslPoint.S);
                 int[] turns = RslPoint.Select(it => robotController.CalculateJointTurn(it)).ToArray();
                 target.SetVCRrsConfiguration(s, turns);
 

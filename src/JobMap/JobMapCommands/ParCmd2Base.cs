@@ -1271,7 +1271,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         /// <param name="TemplateSrc"></param>
         /// <param name="templateDat"></param>
         /// <returns></returns>
-        public virtual bool GenerateCode(out string outSrc, out string outDat, string TemplateSrc, string templateDat, bool updateRv = true)
+        public virtual bool GenerateCode(out string outSrc, out string outDat, string TemplateSrc, string templateDat = "", bool updateRv = true)
         {
             bool bOk = true;
 

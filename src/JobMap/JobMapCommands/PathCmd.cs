@@ -7,7 +7,7 @@ using System.Linq;
 using System.Xml;
 using VisualComponents.Create3D;
 using VisualComponents.UX.Shared;
-using static NordaVio.Applications.Types.rDeclarationInfo;
+using static NordaVio.Applications.JobMap.JobMapCommands.rDeclarationInfo;
 namespace NordaVio.Applications.JobMap.JobMapCommands
 {
     public class PathCmd : ParCmd2Base
@@ -92,6 +92,73 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 pathVersionProperty.IsVisible = false;
                 pathVersionProperty.Value = PN_PathVersionCurrent;
             }
+        }
+
+        /// <summary>
+        /// Creates the path properties of the statement that are missing and listens to the buttons and switches.
+        /// </summary>
+        private void InitializeProperties()
+        {
+            IProperty prop;
+            prop = GetOrCreatePathProperty(typeof(IButtonProperty), PN_SelectCurve, null);
+            prop.PropertyChanged -= prop_SelectCurveButtonPropertyChanged;
+            prop.PropertyChanged += prop_SelectCurveButtonPropertyChanged;
+            prop = GetOrCreatePathProperty(typeof(IButtonProperty), PN_ClearCurve, null);
+            prop.PropertyChanged -= prop_PN_ClearCurve;
+            prop.PropertyChanged += prop_PN_ClearCurve;
+            GetOrCreatePathProperty(typeof(string), PN_CurveMotions, P_CurveMotions_LIN, P_CurveMotions_LIN, P_CurveMotions_LINCIRC);
+
+            GetOrCreatePathProperty(typeof(string), PN_LockAxis, "None", "None", "X", "Y", "Z", "Approach Axis");
+            GetOrCreatePathProperty(typeof(string), PN_Interpolation, "Euclidian", "Euclidian", "Travel", "Travel All");
+            GetOrCreatePathProperty(typeof(string), PN_InterpolationReference, "World", "World", "Base");
+            GetOrCreatePathProperty(typeof(bool), PN_SmoothExternalAxes, false);
+            GetOrCreatePathProperty(typeof(bool), PN_LockAxisCompensation, false);
+            prop = GetOrCreatePathProperty(typeof(IButtonProperty), PN_ApplySmoothing, null);
+            prop.PropertyChanged -= prop_ApplySmoothingChanged;
+            prop.PropertyChanged += prop_ApplySmoothingChanged;
+
+            GetOrCreatePathProperty(typeof(double), PN_NozzleOffset, 0.0);
+            prop = GetOrCreatePathProperty(typeof(IButtonProperty), PN_ApplyNozzleOffset, null);
+            prop.PropertyChanged -= prop_ApplyNozzleOffsetChanged;
+            prop.PropertyChanged += prop_ApplyNozzleOffsetChanged;
+
+            prop = GetOrCreatePathProperty(typeof(bool), PN_ShowLabels, true);
+            prop.PropertyChanged -= prop_ShowLabelsChanged;
+            prop.PropertyChanged += prop_ShowLabelsChanged;
+            prop = GetOrCreatePathProperty(typeof(IButtonProperty), PN_Reverse, null);
+            prop.PropertyChanged -= prop_ReverseChanged;
+            prop.PropertyChanged += prop_ReverseChanged;
+            prop = GetOrCreatePathProperty(typeof(IButtonProperty), PN_ClearReferencePoints, null);
+            prop.PropertyChanged -= prop_PN_ClearReferencePointsChanged;
+            prop.PropertyChanged += prop_PN_ClearReferencePointsChanged;
+        }
+
+        private IProperty GetOrCreatePathProperty(Type type, string name, object defaultValue, params string[] allowedValues)
+        {
+            IProperty prop = Statement.GetProperty(name);
+            if (prop != null)
+            {
+                return prop;
+            }
+            prop = Statement.CreateProperty(type, allowedValues.Length > 0 ? PropertyConstraintType.ValuesOnly : PropertyConstraintType.Unconstrained);
+            prop.Name = name;
+            if (prop is IProperty<string> stringProp && allowedValues.Length > 0)
+            {
+                stringProp.AllowedValues.Clear();
+                foreach (string value in allowedValues)
+                {
+                    var typedVal = new PropertyAllowedValue<string>();
+                    typedVal.Value = value;
+                    typedVal.Name = value;
+                    typedVal.LocalizedName = value;
+                    stringProp.AllowedValues.Add(typedVal);
+                }
+            }
+            if (defaultValue != null)
+            {
+                prop.Value = defaultValue;
+            }
+            return prop;
         }
 
         public override bool Initialize(JobMapViewModel jobmap)
@@ -270,7 +337,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 return;
             }
 
-            if (this.Jobmap.JobMaps.KUKASim.Simulation.IsRunning)
+            if (this.Jobmap.JobMaps.LANDALIASim.Simulation.IsRunning)
             {
                 return;
             }

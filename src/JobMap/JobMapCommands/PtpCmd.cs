@@ -584,7 +584,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         private double getRestAngle()
         {
             double restangle = 0;
-            ReadOnlyCollection<ISimComponent> SimComponents = Jobmap.JobMaps.KUKASim.World.Components;
+            ReadOnlyCollection<ISimComponent> SimComponents = Jobmap.JobMaps.LANDALIASim.World.Components;
             foreach (ISimComponent SimComponent in SimComponents)
             {
                 if (Jobmap.Robot.Component.Equals(SimComponent.RootNode.GetParentNode().Component) && cksTokens.HasProperty(SimComponent, "RAngle"))
@@ -669,7 +669,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             ms_int.AddTarget(ms_mtar);
 
             ms_cyctime = ms_int.GetCycleTimeAt(1);
-            ms_starttime = Jobmap.JobMaps.KUKASim.Simulation.Elapsed;
+            ms_starttime = Jobmap.JobMaps.LANDALIASim.Simulation.Elapsed;
 
             ms_int.Interpolate(0, ref ms_mtar);
             robotController.ScheduleCustomSimulationUpdate(CustomSimulationUpdateType.PostPhysicsUpdate, ms_starttime + ms_cyctime);
@@ -814,7 +814,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             {
                 case 1:
                     {
-                        var configNr = cksHelpers.GetKUKASimConfigNrFromKrcConfigNr(RslPoint.S);
+                        var configNr = cksHelpers.GetLANDALIASimConfigNrFromKrcConfigNr(RslPoint.S);
                         var jointTurns = RslPoint.Select(it => robotController.CalculateJointTurn(it)).ToArray();
                         rrsTarget.SetVCRrsConfiguration(configNr, jointTurns);
                         break;

@@ -258,7 +258,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             ms_mtar.IsContinuous = Approximation == 1;
             ms_int.AddTarget(ms_mtar);
             ms_cyctime = ms_int.GetCycleTimeAt(1);
-            ms_starttime = Jobmap.JobMaps.KUKASim.Simulation.Elapsed;
+            ms_starttime = Jobmap.JobMaps.LANDALIASim.Simulation.Elapsed;
             ms_int.Interpolate(0, ref ms_mtar);
             controller.ScheduleCustomSimulationUpdate(CustomSimulationUpdateType.ConcurrentWithMotion, ms_starttime + ms_cyctime);
         }

@@ -881,7 +881,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                                     break;
 
                                 case "SeperateFile":
-                                    SeperateFile = Helpers.Strings.Bool0(atr.Value);
+                                    SeperateFile = NordaVio.Applications.Helpers.Strings.Bool0(atr.Value);
                                     break;
 
                                 default:
@@ -962,7 +962,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 strProgSrc.Replace("__NAME__", NordaVio.Applications.Helpers.Strings.KUKAProgName(SubName));
 
             strProgSrc =
-                strProgSrc.Replace("__GENDATNUMBER__", Helpers.Strings.Output(randomValue));
+                strProgSrc.Replace("__GENDATNUMBER__", NordaVio.Applications.Helpers.Strings.Output(randomValue, 0));
 
             strProgSrc =
                 strProgSrc.Replace("__VARIABLES__", m_Jobmap.ProgramVariables.GenerateKrl(RoutineVC));
@@ -976,7 +976,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 strProgDat.Replace("__NAME__", NordaVio.Applications.Helpers.Strings.KUKAProgName(SubName));
 
             strProgDat =
-                strProgDat.Replace("__GENDATNUMBER__", Helpers.Strings.Output(randomValue));
+                strProgDat.Replace("__GENDATNUMBER__", NordaVio.Applications.Helpers.Strings.Output(randomValue, 0));
             Dat = strProgDat;
             return true;
         }

@@ -280,9 +280,9 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             ms_ex = executor;
             ms_si = eSimulationInfo.eSIMINFO_NOINFO; 
             ms_st = eSimulationState.eSIMSTATE_START;
-            var currentTime = Jobmap.JobMaps.KUKASim.Simulation.Elapsed;
+            var currentTime = Jobmap.JobMaps.LANDALIASim.Simulation.Elapsed;
             controller.ScheduleCustomSimulationUpdate(CustomSimulationUpdateType.kTimeDriven,
-                currentTime + 0.05 * Math.Min(1, Jobmap.JobMaps.KUKASim.Simulation.SpeedFactor));
+                currentTime + 0.05 * Math.Min(1, Jobmap.JobMaps.LANDALIASim.Simulation.SpeedFactor));
 
 
         }
@@ -356,7 +356,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 // The wait logic does not seem to require an exactly defined time lapse
                 // Therefore, when run in SpeedFactor <1, just do less often.
                 controller2.ScheduleCustomSimulationUpdate(CustomSimulationUpdateType.kTimeDriven,
-                    e.Time + 0.05 * Math.Min(1, Jobmap.JobMaps.KUKASim.Simulation.SpeedFactor));
+                    e.Time + 0.05 * Math.Min(1, Jobmap.JobMaps.LANDALIASim.Simulation.SpeedFactor));
             }
         }
 
@@ -443,7 +443,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 return false;
             string tmp, tmp1, tmp2;
             GenerateCode(out tmp2, out tmp1, m_KukasimEffect.componentName, "", false);
-            ISimComponent comp = Jobmap.JobMaps.KUKASim.World.FindComponent(tmp2);
+            ISimComponent comp = Jobmap.JobMaps.LANDALIASim.World.FindComponent(tmp2);
             if (comp == null)
             {
                 if(m_KukasimEffect.debugValues)
@@ -459,7 +459,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             }
             GenerateCode(out tmp2, out tmp1, m_KukasimEffect.propertyValueTemplate, "", false);
             comp.GetProperty(tmp).Value = tmp2;
-                Jobmap.JobMaps.KUKASim.ActiveWindow.Render();
+                Jobmap.JobMaps.LANDALIASim.ActiveWindow.Render();
             return true;
         }
 
@@ -482,7 +482,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 return false;
             string name, tmp, tmp1, tmp2;
             GenerateCode(out name, out tmp2, m_KukasimEffect.componentName, "", false);
-            ISimComponent comp = Jobmap.JobMaps.KUKASim.World.FindComponent(name);
+            ISimComponent comp = Jobmap.JobMaps.LANDALIASim.World.FindComponent(name);
             if (comp == null)
             {
                 if (m_KukasimEffect.debugValues)

@@ -57,8 +57,6 @@ namespace NordaVio.Applications.Utilities.ActionItems
             }
             
 
-            UpdateCanExecute();
-
             if (m_Simulation == null)
             {
                 m_Simulation = m_jobmaps.LANDALIASim.Simulation;
@@ -68,6 +66,8 @@ namespace NordaVio.Applications.Utilities.ActionItems
                     m_Simulation.SimulationStopped += new EventHandler<EventArgs>(Simulation_SimulationStopped);
                 }
             }
+
+            UpdateCanExecute();
         }
 
         void m_oldcurrentjobmap_PropertyChanged(object sender, PropertyChangedEventArgs e)

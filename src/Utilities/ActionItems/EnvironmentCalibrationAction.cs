@@ -22,6 +22,16 @@ namespace NordaVio.Applications.Utilities.ActionItems
         /// </summary>
         private ILocalizationService m_ls;
 
+        [ImportingConstructor]
+        public EnvironmentCalibrationAction(ILocalizationService ls, CurrentJobMapCanExecuteHelper exechelper)
+            : base("EnvironmentCalibrationAction")
+        {
+            m_ls = ls;
+            exechelper.Add(this, ref canExecute);
+            ls_LanguageChanged(null, null);
+            m_ls.LanguageChanged += ls_LanguageChanged;
+        }
+
         /// <summary>
         /// Handles change in language
         /// </summary>

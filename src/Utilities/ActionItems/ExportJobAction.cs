@@ -20,6 +20,16 @@ namespace NordaVio.Applications.Utilities.ActionItems
     {
         private ILocalizationService m_ls = null;
 
+        [ImportingConstructor]
+        public ExportJobAction(ILocalizationService ls, CurrentJobMapCanExecuteHelper exechelper)
+            : base("ExportJobAction")
+        {
+            m_ls = ls;
+            exechelper.Add(this, ref canExecute);
+            ls_LanguageChanged(null, null);
+            m_ls.LanguageChanged += ls_LanguageChanged;
+        }
+
         private void ls_LanguageChanged(object sender, LanguageChangedEventArgs e)
         {
             ToolTipHeader = m_ls.GetText("LBL_GENERATE_JOB");

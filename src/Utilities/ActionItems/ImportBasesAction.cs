@@ -19,6 +19,16 @@ namespace NordaVio.Applications.Utilities.ActionItems
         /// </summary>
         private ILocalizationService m_ls;
 
+        [ImportingConstructor]
+        public ImportBasesAction(ILocalizationService ls, CurrentJobMapCanExecuteHelper exechelper)
+            : base("ImportBasesAction")
+        {
+            m_ls = ls;
+            exechelper.Add(this, ref canExecute);
+            ls_LanguageChanged(null, null);
+            m_ls.LanguageChanged += ls_LanguageChanged;
+        }
+
         /// <summary>
         /// Handles change in language
         /// </summary>

@@ -11,6 +11,16 @@ namespace NordaVio.Applications.Utilities.ActionItems
     {
         private ILocalizationService m_ls;
 
+        [ImportingConstructor]
+        public ImportGlobalProgramVariablesAction(ILocalizationService ls, CurrentJobMapCanExecuteHelper exechelper)
+            : base("ImportGlobalProgramVariablesAction")
+        {
+            m_ls = ls;
+            exechelper.Add(this, ref canExecute);
+            ls_LanguageChanged(null, null);
+            m_ls.LanguageChanged += ls_LanguageChanged;
+        }
+
        private void ls_LanguageChanged(object sender, VisualComponents.Create3D.LanguageChangedEventArgs e)
         {
             this.ToolTipHeader = m_ls.GetText("LBL_LOAD_VARIABLES");

@@ -16,6 +16,16 @@ namespace NordaVio.Applications.Utilities.ActionItems
     {
         private ILocalizationService m_ls = null;
 
+        [ImportingConstructor]
+        public ImportHomePositionsAction(ILocalizationService ls, CurrentJobMapCanExecuteHelper exechelper)
+            : base("ImportHomePositionsAction")
+        {
+            m_ls = ls;
+            exechelper.Add(this, ref canExecute);
+            ls_LanguageChanged(null, null);
+            m_ls.LanguageChanged += ls_LanguageChanged;
+        }
+
         private void ls_LanguageChanged(object sender, LanguageChangedEventArgs e)
         {
             ToolTipHeader = m_ls.GetText("LBL_LOAD_HOMEPOS");

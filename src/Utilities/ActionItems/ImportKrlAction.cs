@@ -13,6 +13,16 @@ namespace NordaVio.Applications.Utilities.ActionItems
         public const string C_LBL_IMPORTKRL_DESCRIPTION = "LBL_IMPORTKRL_DESCRIPTION";
         private ILocalizationService m_ls;
 
+        [ImportingConstructor]
+        public ImportKrlAction(ILocalizationService ls, CurrentJobMapCanExecuteHelper exechelper)
+            : base("ImportKrlAction")
+        {
+            m_ls = ls;
+            exechelper.Add(this, ref canExecute);
+            ls_LanguageChanged(null, null);
+            m_ls.LanguageChanged += ls_LanguageChanged;
+        }
+
         private void ls_LanguageChanged(object sender, VisualComponents.Create3D.LanguageChangedEventArgs e)
         {
             this.ToolTipHeader = m_ls.GetText(C_LBL_IMPORTKRL_TITLE);

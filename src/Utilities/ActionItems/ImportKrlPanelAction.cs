@@ -113,6 +113,7 @@ namespace NordaVio.Applications.Utilities.ActionItems
             };
             _application = IoC.Get<VisualComponents.Create3D.IApplication>();
             _eventAggregator = IoC.Get<IEventAggregator>();
+            _eventAggregator.Subscribe(this);
             _console = IoC.Get<VisualComponents.Create3D.IConsoleViewModel>();
             _applicationStatusService = IoC.Get<IApplicationStatusService>();
             _localizationService = IoC.Get<ILocalizationService>();

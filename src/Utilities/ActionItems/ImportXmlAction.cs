@@ -14,6 +14,16 @@ namespace NordaVio.Applications.Utilities.ActionItems
     {
         private ILocalizationService m_ls = null;
 
+        [ImportingConstructor]
+        public ImportXmlAction(ILocalizationService ls, CurrentJobMapCanExecuteHelper exechelper)
+            : base("ImportXmlAction")
+        {
+            m_ls = ls;
+            exechelper.Add(this, ref canExecute);
+            ls_LanguageChanged(null, null);
+            m_ls.LanguageChanged += ls_LanguageChanged;
+        }
+
         private void ls_LanguageChanged(object sender, LanguageChangedEventArgs e)
         {
             ToolTipHeader = m_ls.GetText("CAP_LOAD_JOBMAP");

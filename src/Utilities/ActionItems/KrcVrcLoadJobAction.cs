@@ -18,6 +18,21 @@ namespace NordaVio.Applications.Utilities.ActionItems
 
         private KrcWorld _krcWorld;
 
+        [ImportingConstructor]
+        public KrcVrcLoadJobAction(ILocalizationService ls, ISelectionManager selectionManager, CurrentJobMapCanExecuteHelper exechelper)
+            : base("KrcVrcLoadJobAction")
+        {
+            m_ls = ls;
+            m_SelectionManager = selectionManager;
+            _krcWorld = KrcWorld.Instance;
+            exechelper.Add(this, ref canExecute);
+            ls_LanguageChanged(null, null);
+            m_ls.LanguageChanged += ls_LanguageChanged;
+            m_SelectionManager.SelectionChanged += SelectionManager_SelectionChanged;
+            Application.InitializedChanged += OnAppInitializedChanged;
+            _krcWorld.ConnectionChanged += ConnectionChanged;
+        }
+
         private void ls_LanguageChanged(object sender, VisualComponents.Create3D.LanguageChangedEventArgs e)
         {
 

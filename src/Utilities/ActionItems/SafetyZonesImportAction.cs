@@ -15,6 +15,16 @@ namespace NordaVio.Applications.Utilities.ActionItems
 
         private ILocalizationService m_ls = null;
 
+        [ImportingConstructor]
+        public SafetyZonesImportAction(ILocalizationService ls, CurrentJobMapCanExecuteHelper exechelper)
+            : base("SafetyZonesImportAction")
+        {
+            m_ls = ls;
+            exechelper.Add(this, ref canExecute);
+            ls_LanguageChanged(null, null);
+            m_ls.LanguageChanged += ls_LanguageChanged;
+        }
+
         private void ls_LanguageChanged(object sender, LanguageChangedEventArgs e)
         {
             ToolTipHeader = m_ls.GetText("LBL_SAFETYZONE_IMPORT");

@@ -1,0 +1,70 @@
+using NordaVio.Applications.Interfaces;
+using NordaVio.Applications.JobMap;
+using NordaVio.Applications.JobMap.JobMapCommands;
+using VisualComponents.Create3D;
+using Xunit;
+
+namespace NordaVio.Applications.Tests
+{
+    public class JobMapTests
+    {
+        [Fact]
+        public void KeyPrefix_GivesTheCommandKey()
+        {
+            Assert.Equal("WAIT2_", JobMapViewModel.KeyPrefix("WAIT2_#12"));
+            Assert.Equal("USER07", JobMapViewModel.KeyPrefix("USER07"));
+            Assert.Equal("GOTOPT", JobMapViewModel.KeyPrefix("gotopt#3"));
+            Assert.Equal("", JobMapViewModel.KeyPrefix(null));
+        }
+
+        [Fact]
+        public void UniqueRoutineName_CountsUpPastUsedNames()
+        {
+            var program = new Program();
+            program.AddRoutine("Weld");
+            program.AddRoutine("Weld2");
+
+            Assert.Equal("Pick", RoutineWrapperCmd.UniqueRoutineName("Pick", program));
+            Assert.Equal("Weld1", RoutineWrapperCmd.UniqueRoutineName("Weld", program));
+            Assert.Equal("Weld3", RoutineWrapperCmd.UniqueRoutineName("Weld2", program));
+            Assert.Equal("Main1", RoutineWrapperCmd.UniqueRoutineName("Main", program));
+        }
+
+        // routine { then, fold { a, b }, c }: the walk order and the searches stay inside the routine
+        [Fact]
+        public void TreeSearches_FollowTheExecutionOrder()
+        {
+            IkbJobMapCommand routine = new DummyCmd(null);
+            IkbJobMapCommand then = Add(routine, new IfThenDummyCmd(null, new IfStatement(), null));
+            IkbJobMapCommand fold = Add(routine, new DummyCmd(null));
+            IkbJobMapCommand a = Add(fold, new DummyCmd(null));
+            IkbJobMapCommand b = Add(fold, new DummyCmd(null));
+            IkbJobMapCommand c = Add(routine, new DummyCmd(null));
+
+            var info = eSimulationInfo.eSIMINFO_NOWAIT;
+            IkbJobMapCommand next = routine;
+            var order = new System.Collections.Generic.List<IkbJobMapCommand>();
+            while (JobMapViewModel.FindNextCommand(next, out next, ref info))
+                order.Add(next);
+            Assert.Equal(new[] { then, fold, a, b, c }, order);
+
+            info = eSimulationInfo.eSIMINFO_SKIPCHILDREN;
+            Assert.True(JobMapViewModel.FindNextCommand(fold, out next, ref info));
+            Assert.Same(c, next);
+            Assert.Equal((eSimulationInfo)0, info);
+
+            Assert.Same(then, JobMapViewModel.SearchPrevCommandByType(c, typeof(IfThenDummyCmd)));
+            Assert.Same(b, JobMapViewModel.SearchPrevCommandByType(b, typeof(DummyCmd)));
+            Assert.Null(JobMapViewModel.SearchPrevCommandByType(routine, typeof(IfThenDummyCmd)));
+            Assert.Same(then, JobMapViewModel.GetPreviousSibling(fold));
+            Assert.Null(JobMapViewModel.GetNextSibling(c));
+        }
+
+        private static IkbJobMapCommand Add(IkbJobMapCommand parent, IkbJobMapCommand child)
+        {
+            child.Parent = parent;
+            parent.Children.Add(child);
+            return child;
+        }
+    }
+}
