@@ -78,6 +78,13 @@ namespace NordaVio.Applications.JobMap
         /// </summary>
         public void InitializeFromKukasim()
         {
+            // A robot still on the old executor is upgraded; the user is told unless he asked not to be told again
+            if (m_Robot.NeedsUpgrade && m_Robot.UpgradeRobot()
+                && !new IniFile(JobMaps.SettingsGeneral.IniFileName).ReadIniBool("UpgradeRslExecutor", "DoNotShowAgain", false))
+            {
+                ShowUpgradeInfo();
+            }
+
             m_Program = m_Robot.Program;
             if (m_Program != null)
             {
@@ -93,6 +100,11 @@ namespace NordaVio.Applications.JobMap
             }
             m_CurrentCommand = FirstCommand;
             IsInitialised = true;
+        }
+
+        private static void ShowUpgradeInfo()
+        {
+            new RslExecutorUpgradeInfoMessage().Show();
         }
 
         /// <summary>
