@@ -58,6 +58,12 @@ namespace VisualComponents.UX.Shared
             set { SetValue(FilterProperty, value); }
         }
 
+        /// <summary>The chosen file: what a handler of ResourceBrowseCompleted reads from the event's source.</summary>
+        public override string ToString()
+        {
+            return Uri;
+        }
+
         /// <summary>Lets the user choose a file; sets Uri and raises ResourceBrowseCompleted.</summary>
         public void Browse()
         {
