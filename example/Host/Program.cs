@@ -1,6 +1,6 @@
 // The start: a console program that does the host's part and no more. It composes the plug-in with MEF over the
-// host stand-in's services, puts a robot into the world, asks for the parts the host asks for, prints what it got,
-// and runs the action item named on its command line.
+// host stand-in's services, asks for the parts the host asks for, prints what it got, starts (Initialized), then
+// puts a robot into the world, as a host loads its layout, and runs the action item named on its command line.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
@@ -31,11 +31,7 @@ namespace Host
             IoC.GetAllInstances = type => container.GetExportedValues<object>(AttributedModelServices.GetContractName(type));
             IoC.BuildUp = instance => container.SatisfyImportsOnce(instance);
 
-            // The layout: one robot in the world.
             var application = (HostApplication)container.GetExportedValue<IApplication>();
-            var robot = RobotFactory.CreateRobot("Robot", simulation: (Simulation)application.Simulation);
-            ((SimWorld)application.World).Add(robot);
-
             var parts = new[] { typeof(IRibbonGroup), typeof(IActionItem), typeof(IDockableScreen), typeof(IStatementActionItem),
                                 typeof(ICommandViewModel), typeof(ISettingViewModel), typeof(IMessages), typeof(IHelp), typeof(ILanguageDatabase) };
             var actions = new List<IActionItem>();
@@ -50,7 +46,10 @@ namespace Host
                         {
                             var value = export.Value;
                             Console.WriteLine("{0}: {1}", part.Name, value == null ? "(none)" : value.GetType().FullName);
-                            if (value is IActionItem) actions.Add((IActionItem)value);
+                            if (value is IActionItem)
+                            {
+                                actions.Add((IActionItem)value);
+                            }
                         }
                         catch (Exception e)
                         {
@@ -65,7 +64,14 @@ namespace Host
             }
             application.Initialized = true;
 
-            if (args.Length == 0) return 0;
+            // The host has started; now it loads the layout: one robot in the world.
+            var robot = RobotFactory.CreateRobot("Robot", simulation: (Simulation)application.Simulation);
+            ((SimWorld)application.World).Add(robot);
+
+            if (args.Length == 0)
+            {
+                return 0;
+            }
             var action = actions.FirstOrDefault(a => a.Id == args[0] || a.GetType().Name == args[0]);
             if (action == null)
             {
@@ -120,7 +126,10 @@ namespace Host
 
         private static Exception Innermost(Exception e)
         {
-            while (e.InnerException != null) e = e.InnerException;
+            while (e.InnerException != null)
+            {
+                e = e.InnerException;
+            }
             return e;
         }
     }

@@ -23,8 +23,8 @@ namespace NordaVio.Applications.Helpers
         private const string C_MAJOR_VERSION_KEY = "MajorVersion";
         private const string C_MINOR_VERSION_KEY = "MinorVersion";
 
-        private static readonly Dictionary<string, List<string>> s_Cache = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
-        private static readonly object s_CacheLock = new object();
+        private static readonly Dictionary<string, List<string>> m_Cache = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+        private static readonly object m_CacheLock = new object();
 
         private readonly string m_FileName;
 
@@ -46,9 +46,9 @@ namespace NordaVio.Applications.Helpers
         /// </summary>
         public void ClearCache()
         {
-            lock (s_CacheLock)
+            lock (m_CacheLock)
             {
-                s_Cache.Remove(m_FileName);
+                m_Cache.Remove(m_FileName);
             }
         }
 
@@ -168,10 +168,10 @@ namespace NordaVio.Applications.Helpers
         /// </summary>
         private List<string> GetLines()
         {
-            lock (s_CacheLock)
+            lock (m_CacheLock)
             {
                 List<string> lines;
-                if (s_Cache.TryGetValue(m_FileName, out lines))
+                if (m_Cache.TryGetValue(m_FileName, out lines))
                 {
                     return lines;
                 }
@@ -180,7 +180,7 @@ namespace NordaVio.Applications.Helpers
                     return new List<string>();
                 }
                 lines = new List<string>(File.ReadAllLines(m_FileName, Encoding.Default));
-                s_Cache[m_FileName] = lines;
+                m_Cache[m_FileName] = lines;
                 return lines;
             }
         }
@@ -232,7 +232,7 @@ namespace NordaVio.Applications.Helpers
         private bool TryGetValue(string section, string key, out string value)
         {
             value = null;
-            lock (s_CacheLock)
+            lock (m_CacheLock)
             {
                 List<string> lines = GetLines();
                 int start = FindSection(lines, section);
@@ -256,7 +256,7 @@ namespace NordaVio.Applications.Helpers
         /// </summary>
         private void SetValue(string section, string key, string value)
         {
-            lock (s_CacheLock)
+            lock (m_CacheLock)
             {
                 List<string> lines = GetLines();
                 string newLine = key + "=" + value;
@@ -302,7 +302,7 @@ namespace NordaVio.Applications.Helpers
                     Directory.CreateDirectory(dir);
                 }
                 File.WriteAllLines(m_FileName, lines, Encoding.Default);
-                s_Cache[m_FileName] = lines;
+                m_Cache[m_FileName] = lines;
             }
         }
 

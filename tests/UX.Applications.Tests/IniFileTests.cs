@@ -31,10 +31,14 @@ namespace NordaVio.Applications.Tests
             Assert.Equal(new[] { "[General]", "SaveAutoBackup=0", @"TemplatesDir=D:\Templates", "", "[KRL]", "MaxLineWidth=120" }, lines);
 
             var again = new IniFile(file);
-            again.ClearCache();
             Assert.False(again.ReadIniBool("general", "saveautobackup", true));
             Assert.Equal(@"D:\Templates", again.ReadIniString("General", "TemplatesDir", ""));
             Assert.Equal(120, again.ReadIniLong("KRL", "MaxLineWidth", 80));
+
+            // A file written by other code (as the job file by the generator) is read again after ClearCache.
+            File.WriteAllLines(file, new[] { "[KRL]", "MaxLineWidth=100" });
+            again.ClearCache();
+            Assert.Equal(100, again.ReadIniLong("KRL", "MaxLineWidth", 80));
         }
 
         [Fact]

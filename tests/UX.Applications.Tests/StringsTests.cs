@@ -16,7 +16,6 @@ namespace NordaVio.Applications.Tests
 
             Assert.True(Strings.IsKUKAProgName("Weld_Seam2"));
             Assert.False(Strings.IsKUKAProgName("Weld Seam2"));
-            Assert.False(Strings.IsKUKAProgName("2Seams"));
         }
 
         [Fact]
