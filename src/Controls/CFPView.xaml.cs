@@ -32,7 +32,10 @@ namespace NordaVio.Applications.Helpers
         private void cmdCreateCollisionDetector_Click(object sender, RoutedEventArgs e)
         {
             CollisionDetectorCreatorCommandBase creator = ((FrameworkElement)sender).DataContext as CollisionDetectorCreatorCommandBase;
-            if (creator == null) return;
+            if (creator == null)
+            {
+                return;
+            }
 
             creator.Create(m_cfpCommand.Jobmap);
 

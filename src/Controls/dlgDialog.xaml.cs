@@ -131,7 +131,10 @@ namespace NordaVio.Applications.Controls
 
         private string Translate(string key)
         {
-            if (string.IsNullOrEmpty(key)) return string.Empty;
+            if (string.IsNullOrEmpty(key))
+            {
+                return string.Empty;
+            }
             return m_LanguageDatabase.GetStr(key);
         }
 

@@ -17,7 +17,10 @@ namespace NordaVio.Applications.Helpers
         {
             node = null;
             feature = null;
-            if (comp == null || comp.RootNode == null) return;
+            if (comp == null || comp.RootNode == null)
+            {
+                return;
+            }
             FindInNode(comp.RootNode, featureName, out node, out feature);
         }
 
@@ -30,7 +33,10 @@ namespace NordaVio.Applications.Helpers
             ISimNode node;
             IFeature feature;
             FindFeatureAndNode(comp, featureName, out node, out feature);
-            if (feature == null) return Matrix.Identity;
+            if (feature == null)
+            {
+                return Matrix.Identity;
+            }
 
             return comp.RootNode.TransformationInWorld.Inverse() * node.TransformationInWorld * feature.TransformationInReference;
         }
@@ -48,7 +54,10 @@ namespace NordaVio.Applications.Helpers
             }
             foreach (ISimNode child in current.Children)
             {
-                if (FindInNode(child, featureName, out node, out feature)) return true;
+                if (FindInNode(child, featureName, out node, out feature))
+                {
+                    return true;
+                }
             }
             node = null;
             feature = null;

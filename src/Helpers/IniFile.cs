@@ -189,9 +189,15 @@ namespace NordaVio.Applications.Helpers
         {
             name = null;
             string s = line.Trim();
-            if (!s.StartsWith("[")) return false;
+            if (!s.StartsWith("["))
+            {
+                return false;
+            }
             int end = s.IndexOf(']');
-            if (end < 0) return false;
+            if (end < 0)
+            {
+                return false;
+            }
             name = s.Substring(1, end - 1).Trim();
             return true;
         }
@@ -200,10 +206,19 @@ namespace NordaVio.Applications.Helpers
         {
             value = null;
             string s = line.Trim();
-            if (s.Length == 0 || s.StartsWith(";")) return false;
+            if (s.Length == 0 || s.StartsWith(";"))
+            {
+                return false;
+            }
             int eq = s.IndexOf('=');
-            if (eq < 0) return false;
-            if (!string.Equals(s.Substring(0, eq).Trim(), key.Trim(), StringComparison.OrdinalIgnoreCase)) return false;
+            if (eq < 0)
+            {
+                return false;
+            }
+            if (!string.Equals(s.Substring(0, eq).Trim(), key.Trim(), StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
 
             value = s.Substring(eq + 1).Trim();
             if (value.Length >= 2 && (value[0] == '"' || value[0] == '\'') && value[value.Length - 1] == value[0])
@@ -236,7 +251,10 @@ namespace NordaVio.Applications.Helpers
             {
                 List<string> lines = GetLines();
                 int start = FindSection(lines, section);
-                if (start < 0) return false;
+                if (start < 0)
+                {
+                    return false;
+                }
 
                 string name;
                 for (int i = start + 1; i < lines.Count && !IsSection(lines[i], out name); i++)

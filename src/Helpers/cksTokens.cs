@@ -13,7 +13,10 @@ namespace NordaVio.Applications.Helpers
 
         public static string GetToken(this ISimComponent comp)
         {
-            if (comp == null) return string.Empty;
+            if (comp == null)
+            {
+                return string.Empty;
+            }
             IProperty prop = comp.GetProperty(PN_TOKEN);
             return (prop?.Value as string) ?? string.Empty;
         }

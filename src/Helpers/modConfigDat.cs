@@ -62,7 +62,10 @@ namespace NordaVio.Applications.Helpers
         {
             frame = new rFrame();
             string value;
-            if (!ReadVar(fileName, varName, out value, out errMsg)) return false;
+            if (!ReadVar(fileName, varName, out value, out errMsg))
+            {
+                return false;
+            }
 
             double[] values;
             if (!TryParseStruct(value, C_FRAME_MEMBERS, out values))
@@ -81,7 +84,10 @@ namespace NordaVio.Applications.Helpers
         {
             string text;
             value = string.Empty;
-            if (!ReadVar(fileName, varName, out text, out errMsg)) return false;
+            if (!ReadVar(fileName, varName, out text, out errMsg))
+            {
+                return false;
+            }
 
             if (text.Length < 2 || text[0] != '"' || text[text.Length - 1] != '"')
             {
@@ -99,7 +105,10 @@ namespace NordaVio.Applications.Helpers
         {
             string text;
             value = string.Empty;
-            if (!ReadVar(fileName, varName, out text, out errMsg)) return false;
+            if (!ReadVar(fileName, varName, out text, out errMsg))
+            {
+                return false;
+            }
 
             if (text.Length < 2 || text[0] != '#')
             {
@@ -114,7 +123,10 @@ namespace NordaVio.Applications.Helpers
         {
             pos = new rAxisPos();
             string value;
-            if (!ReadVar(fileName, varName, out value, out errMsg)) return false;
+            if (!ReadVar(fileName, varName, out value, out errMsg))
+            {
+                return false;
+            }
 
             double[] values;
             if (!TryParseStruct(value, C_AXIS_MEMBERS, out values))
@@ -221,7 +233,10 @@ namespace NordaVio.Applications.Helpers
             {
                 string code = StripComment(line).Trim();
                 int eq = code.IndexOf('=');
-                if (eq <= 0) continue;
+                if (eq <= 0)
+                {
+                    continue;
+                }
 
                 string lhs = Regex.Replace(code.Substring(0, eq).Trim(), @"\s+", " ");
                 lhs = Regex.Replace(lhs, @"^DECL ", "", RegexOptions.IgnoreCase);
@@ -244,8 +259,14 @@ namespace NordaVio.Applications.Helpers
             bool inString = false;
             for (int i = 0; i < line.Length; i++)
             {
-                if (line[i] == '"') inString = !inString;
-                else if (line[i] == ';' && !inString) return line.Substring(0, i);
+                if (line[i] == '"')
+                {
+                    inString = !inString;
+                }
+                else if (line[i] == ';' && !inString)
+                {
+                    return line.Substring(0, i);
+                }
             }
             return line;
         }
@@ -258,11 +279,17 @@ namespace NordaVio.Applications.Helpers
         {
             var result = new List<KeyValuePair<string, string>>();
             string text = (structText ?? string.Empty).Trim();
-            if (!text.StartsWith("{") || !text.EndsWith("}")) return result;
+            if (!text.StartsWith("{") || !text.EndsWith("}"))
+            {
+                return result;
+            }
             text = text.Substring(1, text.Length - 2);
 
             Match typePrefix = Regex.Match(text, @"^\s*[A-Za-z_$][A-Za-z0-9_$]*\s*:");
-            if (typePrefix.Success) text = text.Substring(typePrefix.Length);
+            if (typePrefix.Success)
+            {
+                text = text.Substring(typePrefix.Length);
+            }
 
             var parts = new List<string>();
             int depth = 0, start = 0;
@@ -270,10 +297,22 @@ namespace NordaVio.Applications.Helpers
             for (int i = 0; i < text.Length; i++)
             {
                 char c = text[i];
-                if (c == '"') inString = !inString;
-                else if (inString) continue;
-                else if (c == '{') depth++;
-                else if (c == '}') depth--;
+                if (c == '"')
+                {
+                    inString = !inString;
+                }
+                else if (inString)
+                {
+                    continue;
+                }
+                else if (c == '{')
+                {
+                    depth++;
+                }
+                else if (c == '}')
+                {
+                    depth--;
+                }
                 else if (c == ',' && depth == 0)
                 {
                     parts.Add(text.Substring(start, i - start));
@@ -285,9 +324,15 @@ namespace NordaVio.Applications.Helpers
             foreach (string part in parts)
             {
                 string p = part.Trim();
-                if (p.Length == 0) continue;
+                if (p.Length == 0)
+                {
+                    continue;
+                }
                 int end = p.IndexOfAny(new[] { ' ', '\t', '{', '"' });
-                if (end <= 0) continue;
+                if (end <= 0)
+                {
+                    continue;
+                }
                 result.Add(new KeyValuePair<string, string>(p.Substring(0, end), p.Substring(end).Trim()));
             }
             return result;
@@ -301,7 +346,10 @@ namespace NordaVio.Applications.Helpers
         {
             values = new double[members.Length];
             List<KeyValuePair<string, string>> items = SplitStruct(structText);
-            if (items.Count == 0) return false;
+            if (items.Count == 0)
+            {
+                return false;
+            }
 
             bool ok = true;
             for (int i = 0; i < members.Length; i++)

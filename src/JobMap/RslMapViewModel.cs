@@ -171,7 +171,9 @@ namespace NordaVio.Applications.JobMap
         public bool ClearJobMap()
         {
             if (m_Program == null)
+            {
                 return false;
+            }
 
             foreach (RslRoutineWrapper routine in m_Routines.ToList())
             {
@@ -200,15 +202,21 @@ namespace NordaVio.Applications.JobMap
         private void Program_RoutineRemoving(object sender, RoutineRemovingEventArgs e)
         {
             if (!m_Routines.Contains(e.Routine))
+            {
                 return;
+            }
 
             RslRoutineWrapper wrapper = m_Routines[e.Routine];
             m_Routines.Remove(e.Routine);
             wrapper.Dispose();
             if (ReferenceEquals(m_CurrentRoutine, e.Routine))
+            {
                 CurrentRoutine = null;
+            }
             if (m_CurrentCommand != null && ReferenceEquals(m_CurrentCommand.Routine, e.Routine))
+            {
                 CurrentCommand = null;
+            }
         }
 
         public void Dispose()

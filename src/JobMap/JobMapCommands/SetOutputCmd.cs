@@ -44,7 +44,9 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         public override bool Initialize(JobMapViewModel jobmap)
         {
             if (m_initialized)
+            {
                 return true;
+            }
 
             base.Initialize(jobmap, C_NODKEY, C_IMGKEY, C_NODTXT, C_BTNFILE, C_XMLKEY);
             return true;
