@@ -63,9 +63,6 @@ namespace VisualComponents.Create3D
         /// <summary>Where the layout was loaded from / saved to (null for a new layout).</summary>
         public Uri LayoutUri { get; set; }
 
-        /// <summary>Set by SetLayoutModified; cleared when the host saves.</summary>
-        public bool IsLayoutModified { get; set; }
-
         /// <summary>The material library FindMaterial looks in.</summary>
         public IList<HostMaterial> Materials { get; private set; }
 
@@ -93,19 +90,9 @@ namespace VisualComponents.Create3D
             return Materials.FirstOrDefault(m => m.Name == name);
         }
 
+        /// <summary>The host marks the layout as unsaved; the stand-in saves no layout.</summary>
         public void SetLayoutModified()
         {
-            IsLayoutModified = true;
-        }
-
-        /// <summary>What the host does before it closes the layout: raises LayoutClosing.</summary>
-        public void CloseLayout()
-        {
-            EventHandler<LayoutClosingEventArgs> handler = LayoutClosing;
-            if (handler != null)
-            {
-                handler(this, new LayoutClosingEventArgs());
-            }
         }
     }
 
@@ -306,12 +293,9 @@ namespace VisualComponents.Create3D
 
         public ICamera Camera { get { return m_Camera; } }
 
-        /// <summary>How many times the view was asked to redraw.</summary>
-        public int RenderCount { get; private set; }
-
+        /// <summary>The host redraws the view; the stand-in draws no 3D scene.</summary>
         public void Render()
         {
-            RenderCount++;
         }
 
         /// <summary>

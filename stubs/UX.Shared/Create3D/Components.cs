@@ -359,21 +359,6 @@ namespace VisualComponents.Create3D
             }
         }
 
-        /// <summary>Raises BehaviorRemoving, then removes the behaviour.</summary>
-        public void RemoveBehavior(IBehavior behavior)
-        {
-            if (!m_Behaviors.Contains(behavior))
-            {
-                return;
-            }
-            EventHandler<BehaviorRemovingEventArgs> handler = BehaviorRemoving;
-            if (handler != null)
-            {
-                handler(this, new BehaviorRemovingEventArgs(behavior));
-            }
-            m_Behaviors.Remove(behavior);
-        }
-
         /// <summary>Creates a node of this component under parent (the root node when null).</summary>
         public ISimNode CreateNode(string name, ISimNode parent = null)
         {

@@ -1,6 +1,7 @@
 // Stand-in for the host API (VisualComponents.Create3D): the feature tree of a node (frame, block, sphere,
-// geometry, switch and transform features) and the geometry sets a geometry feature holds. Features keep their
-// host-built properties (Length/Width/Height/Radius/Material/Choice) as plain values; nothing is tessellated.
+// geometry, switch and transform features) and the triangle sets a geometry feature's container creates. Features
+// keep their host-built properties (Length/Width/Height/Radius/Material/Choice) as plain values; nothing is
+// tessellated or drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -230,22 +231,16 @@ namespace VisualComponents.Create3D
         public int CreaseAngle { get; set; }
     }
 
+    /// <summary>The geometry of a geometry feature. The host draws its sets; the stand-in keeps none, having no view.</summary>
     public class GeometryContainer : IGeometryContainer
     {
-        private readonly List<object> m_Sets = new List<object>();
-
-        public IList<object> GeometrySets { get { return m_Sets.AsReadOnly(); } }
-
         public object CreateGeometrySet(GeometrySetType type)
         {
-            TriangleSet set = new TriangleSet();
-            m_Sets.Add(set);
-            return set;
+            return new TriangleSet();
         }
 
         public void Clear()
         {
-            m_Sets.Clear();
         }
     }
 
@@ -256,8 +251,6 @@ namespace VisualComponents.Create3D
         private readonly List<int> m_Triangles = new List<int>();
 
         public object Material { get; set; }
-        public IList<Vector3> Points { get { return m_Points.AsReadOnly(); } }
-        public IList<int> Triangles { get { return m_Triangles.AsReadOnly(); } }
 
         public void AddPoints(Vector3[] points)
         {

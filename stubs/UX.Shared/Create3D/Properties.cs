@@ -123,10 +123,9 @@ namespace VisualComponents.Create3D
         private object m_Value;
         private bool m_IsVisible = true;
 
-        protected PropertyBase(Type propertyType, PropertyConstraintType constraints, string name)
+        protected PropertyBase(Type propertyType, string name)
         {
             PropertyType = propertyType;
-            Constraints = constraints;
             m_Name = name;
             AllowedValues = new List<PropertyAllowedValue>();
             IsEditableDuringSimulation = true;
@@ -137,7 +136,6 @@ namespace VisualComponents.Create3D
         public event PropertyChangedEventHandler PropertyChanged;
 
         public Type PropertyType { get; private set; }
-        public PropertyConstraintType Constraints { get; private set; }
 
         public string Name
         {
@@ -229,8 +227,8 @@ namespace VisualComponents.Create3D
     /// <summary>A typed property (string, int, double, bool, Matrix ...).</summary>
     public class Property<T> : PropertyBase, IProperty<T>
     {
-        public Property(PropertyConstraintType constraints, string name)
-            : base(typeof(T), constraints, name)
+        public Property(string name)
+            : base(typeof(T), name)
         {
             if (typeof(T) == typeof(string))
             {
@@ -264,17 +262,14 @@ namespace VisualComponents.Create3D
             set { base.AllowedMaximum = value as IComparable; }
         }
 
-        public string Quantity { get; private set; }
-        public double UnitMagnitude { get; private set; } = 1.0;
-
+        /// <summary>The host's property panel shows the value in a unit of the quantity; the stand-in has no panel.</summary>
         public void SetQuantity(string quantity)
         {
-            Quantity = quantity;
         }
 
+        /// <summary>The magnitude of the unit the host's property panel shows the value in (no panel here).</summary>
         public void SetUnitMagnitude(double magnitude)
         {
-            UnitMagnitude = magnitude;
         }
     }
 
@@ -283,8 +278,8 @@ namespace VisualComponents.Create3D
     {
         private string m_Expression = string.Empty;
 
-        public ExpressionProperty(PropertyConstraintType constraints, string name)
-            : base(typeof(object), constraints, name)
+        public ExpressionProperty(string name)
+            : base(typeof(object), name)
         {
         }
 
@@ -302,17 +297,12 @@ namespace VisualComponents.Create3D
         }
     }
 
-    /// <summary>A button shown in the property panel. Press() is what the host does when the user clicks it.</summary>
+    /// <summary>A button shown in the property panel.</summary>
     public class ButtonProperty : PropertyBase, IButtonProperty
     {
-        public ButtonProperty(PropertyConstraintType constraints, string name)
-            : base(typeof(IButtonProperty), constraints, name)
+        public ButtonProperty(string name)
+            : base(typeof(IButtonProperty), name)
         {
-        }
-
-        public void Press()
-        {
-            OnPropertyChanged("Value");
         }
     }
 
@@ -346,7 +336,10 @@ namespace VisualComponents.Create3D
             return CreateProperty(type, constraints, null);
         }
 
-        /// <summary>Creates a property of the given value type (or IButtonProperty / IExpressionProperty) and adds it.</summary>
+        /// <summary>
+        /// Creates a property of the given value type (or IButtonProperty / IExpressionProperty) and adds it. The
+        /// constraints are how the host's property panel offers the value; the stand-in has no panel.
+        /// </summary>
         public IProperty CreateProperty(Type type, PropertyConstraintType constraints, string name)
         {
             m_Created++;
@@ -357,15 +350,15 @@ namespace VisualComponents.Create3D
             IProperty property;
             if (type == typeof(IButtonProperty))
             {
-                property = new ButtonProperty(constraints, name);
+                property = new ButtonProperty(name);
             }
             else if (type == typeof(IExpressionProperty))
             {
-                property = new ExpressionProperty(constraints, name);
+                property = new ExpressionProperty(name);
             }
             else
             {
-                property = (IProperty)Activator.CreateInstance(typeof(Property<>).MakeGenericType(type), constraints, name);
+                property = (IProperty)Activator.CreateInstance(typeof(Property<>).MakeGenericType(type), name);
             }
             m_Properties.Add(property);
             OnPropertyContainerChanged();
@@ -394,11 +387,6 @@ namespace VisualComponents.Create3D
     public class PropertyCollection : List<IProperty>
     {
         public PropertyCollection()
-        {
-        }
-
-        public PropertyCollection(IEnumerable<IProperty> properties)
-            : base(properties)
         {
         }
     }

@@ -1,13 +1,12 @@
 // Stand-in for the host API (VisualComponents.Create3D): host services the plug-in gets from MEF/IoC and the
 // messages/event data that go with them. LocalizationService (GetText answers the key; setting CurrentLanguage
-// raises LanguageChanged), TeachContext (the active robot), ConsoleViewModel and MessageService (collect what is
-// written), UnitManager (a unit registry), ConnectingLinesService, ApplicationContext; IMessageBoxService is an
-// interface only (a dialog). Plain in-memory classes with MEF exports for the example host's container.
+// raises LanguageChanged), TeachContext (the active robot), ConsoleViewModel and MessageService (write to the
+// process's console), UnitManager (no unit database), ConnectingLinesService (draws nothing), ApplicationContext;
+// IMessageBoxService is an interface only (a dialog). Plain in-memory classes with MEF exports for the example
+// host's container.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
-using System.Linq;
-using System.Text;
 using System.Windows;
 
 namespace VisualComponents.Create3D
@@ -63,13 +62,11 @@ namespace VisualComponents.Create3D
 
     public class ActiveRobotChangeEventArgs : EventArgs
     {
-        public ActiveRobotChangeEventArgs(IRobot previousRobot, IRobot currentRobot)
+        public ActiveRobotChangeEventArgs(IRobot currentRobot)
         {
-            PreviousRobot = previousRobot;
             CurrentRobot = currentRobot;
         }
 
-        public IRobot PreviousRobot { get; private set; }
         public IRobot CurrentRobot { get; private set; }
     }
 
@@ -95,12 +92,11 @@ namespace VisualComponents.Create3D
             {
                 if (m_ActiveRobot != value)
                 {
-                    IRobot previous = m_ActiveRobot;
                     m_ActiveRobot = value;
                     EventHandler<ActiveRobotChangeEventArgs> handler = ActiveRobotChanged;
                     if (handler != null)
                     {
-                        handler(this, new ActiveRobotChangeEventArgs(previous, value));
+                        handler(this, new ActiveRobotChangeEventArgs(value));
                     }
                 }
             }
@@ -118,17 +114,13 @@ namespace VisualComponents.Create3D
         void AppendText(string text);
     }
 
-    /// <summary>The host's output console: collects the lines written to it.</summary>
+    /// <summary>The host's output console: here the process's console.</summary>
     [Export(typeof(IConsoleViewModel))]
     public class ConsoleViewModel : IConsoleViewModel
     {
-        private readonly StringBuilder m_Text = new StringBuilder();
-
-        public string Text { get { return m_Text.ToString(); } }
-
         public void AppendText(string text)
         {
-            m_Text.AppendLine(text);
+            Console.WriteLine(text);
         }
     }
 
@@ -144,17 +136,13 @@ namespace VisualComponents.Create3D
         void AppendMessage(string message, MessageLevel level);
     }
 
-    /// <summary>The host's message panel: collects the messages with their level.</summary>
+    /// <summary>The host's message panel: here the process's console, each message after its level.</summary>
     [Export(typeof(IMessageService))]
     public class MessageService : IMessageService
     {
-        private readonly List<Tuple<string, MessageLevel>> m_Messages = new List<Tuple<string, MessageLevel>>();
-
-        public IList<Tuple<string, MessageLevel>> Messages { get { return m_Messages.AsReadOnly(); } }
-
         public void AppendMessage(string message, MessageLevel level)
         {
-            m_Messages.Add(Tuple.Create(message, level));
+            Console.WriteLine(level + ": " + message);
         }
     }
 
@@ -180,33 +168,13 @@ namespace VisualComponents.Create3D
         IUnit FindUnit(string name);
     }
 
-    /// <summary>A unit (e.g. "mm" of quantity "Distance", magnitude relative to the quantity's base unit).</summary>
-    public class Unit : IUnit, IUnitFamily
-    {
-        public Unit(string name, string quantity, double magnitude)
-        {
-            Name = name;
-            Quantity = quantity;
-            Magnitude = magnitude;
-        }
-
-        public string Name { get; private set; }
-        public string Quantity { get; private set; }
-        public double Magnitude { get; private set; }
-        public IUnitFamily ContainedIn { get { return this; } }
-    }
-
-    /// <summary>A unit registry; FindUnit answers the registered unit of that name or null.</summary>
+    /// <summary>The host's unit database; the stand-in has none, so no name is a known unit.</summary>
     [Export(typeof(IUnitManager))]
     public class UnitManager : IUnitManager
     {
-        private readonly List<Unit> m_Units = new List<Unit>();
-
-        public IList<Unit> Units { get { return m_Units; } }
-
         public IUnit FindUnit(string name)
         {
-            return m_Units.FirstOrDefault(u => u.Name == name);
+            return null;
         }
     }
 
@@ -221,27 +189,16 @@ namespace VisualComponents.Create3D
         void EndUpdate(bool redraw = true);
     }
 
-    /// <summary>Draws the lines between robot positions; updates between BeginUpdate and EndUpdate redraw once.</summary>
+    /// <summary>The host draws the lines between robot positions in its 3D view; the stand-in has no view to draw in.</summary>
     [Export(typeof(IConnectingLinesService))]
     public class ConnectingLinesService : IConnectingLinesService
     {
-        /// <summary>Nesting depth of BeginUpdate.</summary>
-        public int UpdateDepth { get; private set; }
-
-        /// <summary>How many times the lines were redrawn.</summary>
-        public int RedrawCount { get; private set; }
-
         public void BeginUpdate()
         {
-            UpdateDepth++;
         }
 
         public void EndUpdate(bool redraw = true)
         {
-            if (UpdateDepth > 0 && --UpdateDepth == 0 && redraw)
-            {
-                RedrawCount++;
-            }
         }
     }
 
@@ -279,15 +236,11 @@ namespace VisualComponents.Create3D
     {
         public PickResult(SelectionTypes selectionType, ISimNode node, IFeature feature, object selectedObject)
         {
-            SelectionType = selectionType;
             Node = node;
-            Feature = feature;
             SelectedObject = selectedObject;
         }
 
-        public SelectionTypes SelectionType { get; private set; }
         public ISimNode Node { get; private set; }
-        public IFeature Feature { get; private set; }
         public object SelectedObject { get; private set; }
     }
 
@@ -301,11 +254,9 @@ namespace VisualComponents.Create3D
         public PickMessage(PickResult result, bool isPreview)
         {
             Result = result;
-            IsPreview = isPreview;
         }
 
         public PickResult Result { get; private set; }
-        public bool IsPreview { get; private set; }
     }
 
     public enum SimInterfaceFieldType
@@ -317,12 +268,6 @@ namespace VisualComponents.Create3D
 
     public class InterfaceConnectPostEventArgs : EventArgs
     {
-        public InterfaceConnectPostEventArgs(ISimInterface otherInterface)
-        {
-            OtherInterface = otherInterface;
-        }
-
-        public ISimInterface OtherInterface { get; private set; }
     }
 
     public interface ISimInterfaceField : IPropertyContainer

@@ -1,12 +1,12 @@
 // Stand-in for the host API (VisualComponents.Create3D): the world. SimWorld holds the components (their root
-// nodes hang under WorldRoot) and the layout items (collision detectors, property lists ...), and raises
+// nodes hang under WorldRoot) and the layout items (collision detectors, property lists), and raises
 // ComponentAdded / ComponentRemoving. Build a world: var world = new SimWorld(); world.Add(component) or
 // world.CreateComponent(name).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Reflection;
+using VisualComponents.UX.Shared;
 
 namespace VisualComponents.Create3D
 {
@@ -53,8 +53,6 @@ namespace VisualComponents.Create3D
         public SimWorld()
         {
             WorldRoot = new SimNode("World", null);
-            LayoutItemFactories = new Dictionary<Type, Func<string, object>>();
-            LayoutItemFactories[typeof(ICollisionDetector)] = name => new CollisionDetector(name);
         }
 
         public event EventHandler<ComponentAddedEventArgs> ComponentAdded;
@@ -63,10 +61,6 @@ namespace VisualComponents.Create3D
         public ISimNode WorldRoot { get; private set; }
         public ReadOnlyCollection<ISimComponent> Components { get { return m_Components.ToList().AsReadOnly(); } }
         public IEnumerable<object> LayoutItems { get { return m_LayoutItems.Select(i => i.Value).ToList(); } }
-
-        /// <summary>How CreateLayoutItem&lt;T&gt; builds an item of kind T from its name. ICollisionDetector is registered;
-        /// for other kinds a public class of the stand-in implementing T (ctor(string) or ctor()) is used.</summary>
-        public IDictionary<Type, Func<string, object>> LayoutItemFactories { get; private set; }
 
         /// <summary>Adds a component (root node under WorldRoot unless already attached elsewhere) and raises ComponentAdded.</summary>
         public void Add(ISimComponent component)
@@ -135,17 +129,21 @@ namespace VisualComponents.Create3D
             return m_Components.FirstOrDefault(c => c.Name == name);
         }
 
+        /// <summary>Creates a layout item of the kinds the stand-in has: a collision detector or a property list.</summary>
         public T CreateLayoutItem<T>(string name) where T : class
         {
-            Func<string, object> factory;
             object item;
-            if (LayoutItemFactories.TryGetValue(typeof(T), out factory))
+            if (typeof(T) == typeof(ICollisionDetector))
             {
-                item = factory(name);
+                item = new CollisionDetector(name);
+            }
+            else if (typeof(T) == typeof(ILayoutPropertyList))
+            {
+                item = new LayoutPropertyList(name);
             }
             else
             {
-                item = CreateByType(typeof(T), name);
+                throw new NotSupportedException("The stand-in has no layout item of type " + typeof(T).Name + ".");
             }
             m_LayoutItems.Add(new KeyValuePair<string, object>(name, item));
             return (T)item;
@@ -159,29 +157,6 @@ namespace VisualComponents.Create3D
         public void DeleteLayoutItem(object item)
         {
             m_LayoutItems.RemoveAll(i => object.Equals(i.Value, item));
-        }
-
-        private static object CreateByType(Type kind, string name)
-        {
-            Type[] types;
-            try
-            {
-                types = kind.Assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException e)
-            {
-                types = e.Types.Where(t => t != null).ToArray();
-            }
-            Type impl = types.FirstOrDefault(t => t.IsClass && !t.IsAbstract && t.IsPublic && kind.IsAssignableFrom(t));
-            if (impl == null)
-            {
-                throw new NotSupportedException("The stand-in has no layout item of type " + kind.Name + ".");
-            }
-            if (impl.GetConstructor(new[] { typeof(string) }) != null)
-            {
-                return Activator.CreateInstance(impl, name);
-            }
-            return Activator.CreateInstance(impl);
         }
     }
 }

@@ -47,21 +47,18 @@ namespace VisualComponents.Create3D
         bool IsValid { get; }
     }
 
-    /// <summary>A Cartesian target of the RRS motion controller: a frame (in the target's base) and two flags.</summary>
+    /// <summary>A Cartesian target of the RRS motion controller: a frame (in the target's base).</summary>
     public class CartesianTarget
     {
         public CartesianTarget(Matrix position) : this(position, false, false) { }
 
+        /// <summary>The flags tell the RRS controller to keep the configuration and turns; the stand-in has no RRS controller.</summary>
         public CartesianTarget(Matrix position, bool useConfiguration, bool useTurns)
         {
             Position = new Matrix(position);
-            UseConfiguration = useConfiguration;
-            UseTurns = useTurns;
         }
 
         public Matrix Position { get; }
-        public bool UseConfiguration { get; }
-        public bool UseTurns { get; }
     }
 
     /// <summary>

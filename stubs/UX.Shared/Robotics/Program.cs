@@ -40,7 +40,7 @@ namespace VisualComponents.Create3D
         event EventHandler TransformationChanged;
     }
 
-    /// <summary>A robot program: a main routine and sub routines, plus program-level positions.</summary>
+    /// <summary>A robot program ("Name" property): a main routine and sub routines, plus program-level positions.</summary>
     public class Program : PropertyContainer, IProgram
     {
         private readonly List<IRoutine> m_Routines = new List<IRoutine>();
@@ -48,6 +48,7 @@ namespace VisualComponents.Create3D
 
         public Program()
         {
+            CreateProperty(typeof(string), PropertyConstraintType.None, "Name");
             MainRoutine = new Routine(this, "Main");
             m_Routines.Add(MainRoutine);
         }
@@ -71,14 +72,6 @@ namespace VisualComponents.Create3D
             m_Routines.Add(routine);
             RoutineAdded?.Invoke(this, new RoutineAddedEventArgs(routine));
             return routine;
-        }
-
-        /// <summary>Removes a sub routine (the main routine stays).</summary>
-        public void DeleteRoutine(IRoutine routine)
-        {
-            if (routine == MainRoutine || !m_Routines.Contains(routine)) return;
-            RoutineRemoving?.Invoke(this, new RoutineRemovingEventArgs(routine));
-            m_Routines.Remove(routine);
         }
 
         public IPositionFrame CreatePosition(string name)
@@ -198,7 +191,12 @@ namespace VisualComponents.Create3D
         /// <summary>Configuration of the position (as a motion target's configuration).</summary>
         public int Status { get; set; }
 
-        public bool IsValid => true;
+        /// <summary>
+        /// Whether the position still belongs to its program: a program position until the program deletes it, a
+        /// statement's own position while the statement holds it and is in a routine.
+        /// </summary>
+        public bool IsValid => m_Program != null ? m_Program.Positions.Contains(this)
+            : Owner is IPositionStatement statement && statement.Positions.Contains(this) && statement.Routine != null;
 
         public Matrix TransformationInReference
         {

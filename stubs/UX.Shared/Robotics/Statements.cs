@@ -529,8 +529,8 @@ namespace VisualComponents.Create3D
     }
 
     /// <summary>
-    /// Common part of the set-base and set-tool statements: the frame name, and the frame's position ("Position",
-    /// relative to the node) and node, which the statement gives to the robot when it runs.
+    /// Common part of the set-base and set-tool statements: the robot frame set ("Base" / "Tool", an IRobotFrame),
+    /// the "IsRelative" flag (a bool), and the frame's position ("Position", relative to the node) and node.
     /// </summary>
     public abstract class SetFrameStatementBase : StatementBase
     {
@@ -538,7 +538,8 @@ namespace VisualComponents.Create3D
 
         protected SetFrameStatementBase(string frameProperty)
         {
-            CreateProperty(typeof(string), PropertyConstraintType.None, frameProperty).Value = "";
+            CreateProperty(typeof(IRobotFrame), PropertyConstraintType.None, frameProperty);
+            CreateProperty(typeof(bool), PropertyConstraintType.None, "IsRelative");
             m_Position = CreateProperty(typeof(Matrix), PropertyConstraintType.None, "Position");
         }
 

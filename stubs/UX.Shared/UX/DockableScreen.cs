@@ -1,6 +1,6 @@
 // Stand-in for the host API (VisualComponents.UX.Shared): dockable panes and the docking window manager.
 // DockableScreen is a Caliburn Screen carrying the pane settings; DockAwareWindowManager is a plain in-memory
-// list of panes with their visibility (no docking UI). WPF values (Orientation) are kept in object fields.
+// list of panes (no docking UI: showing a pane registers it). WPF values (Orientation) are kept in object fields.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel.Composition;
@@ -55,12 +55,11 @@ namespace VisualComponents.UX.Shared
         void SetScreenVisibility(IDockableScreen screen, bool isVisible);
     }
 
-    /// <summary>Plain window manager: the panes the host composed and which of them are shown.</summary>
+    /// <summary>Plain window manager: the panes the host composed.</summary>
     [Export(typeof(IDockAwareWindowManager))]
     public class DockAwareWindowManager : IDockAwareWindowManager
     {
         private readonly ObservableCollection<IDockableScreen> m_DockPanels = new ObservableCollection<IDockableScreen>();
-        private readonly HashSet<IDockableScreen> m_Visible = new HashSet<IDockableScreen>();
 
         public IEnumerable<IDockableScreen> DockPanels
         {
@@ -76,22 +75,10 @@ namespace VisualComponents.UX.Shared
             }
         }
 
+        /// <summary>The host shows or hides the pane; the stand-in, with no docking UI, only registers it.</summary>
         public void SetScreenVisibility(IDockableScreen screen, bool isVisible)
         {
             AddDockPanel(screen);
-            if (isVisible)
-            {
-                m_Visible.Add(screen);
-            }
-            else
-            {
-                m_Visible.Remove(screen);
-            }
-        }
-
-        public bool IsScreenVisible(IDockableScreen screen)
-        {
-            return m_Visible.Contains(screen);
         }
     }
 }

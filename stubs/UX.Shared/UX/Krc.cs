@@ -1,6 +1,6 @@
 // Stand-in for the host API (VisualComponents.UX.Krc): the host's link to real/virtual robot controllers.
-// Plain in-memory classes: KrcWorld holds the connected KrcRobots; a KrcRobot keeps its connection state,
-// the files uploaded/loaded to it, the selected program and its position data items. No controller link.
+// Plain in-memory classes: KrcWorld holds the connected KrcRobots; a KrcRobot keeps its connection state, the
+// files uploaded to it and its position data items. No controller link: nothing is loaded or run on a controller.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -111,7 +111,6 @@ namespace VisualComponents.UX.Krc
     {
         private readonly ObservableCollection<KrcDataItem> m_Positions = new ObservableCollection<KrcDataItem>();
         private readonly Dictionary<string, string> m_Files = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private readonly HashSet<string> m_LoadedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private KrcConnectionStatus m_ConnectionStatus;
 
         public KrcRobot(ISimComponent component, string vrcHostName)
@@ -153,7 +152,7 @@ namespace VisualComponents.UX.Krc
             m_Files[Path.Combine(folder, fileName)] = File.ReadAllText(localFile);
         }
 
-        /// <summary>Loads an uploaded file into the controller's program memory.</summary>
+        /// <summary>Loads an uploaded file into the controller's program memory (here: only checks it was uploaded).</summary>
         public void LoadFile(string folder, string fileName)
         {
             string key = Path.Combine(folder, fileName);
@@ -161,28 +160,16 @@ namespace VisualComponents.UX.Krc
             {
                 throw new FileNotFoundException("File not uploaded to the controller", key);
             }
-            m_LoadedFiles.Add(key);
         }
 
-        /// <summary>The files loaded into program memory (folder\fileName).</summary>
-        public IEnumerable<string> LoadedFiles
-        {
-            get { return m_LoadedFiles; }
-        }
-
-        /// <summary>The selected program (null when none).</summary>
-        public string ActiveProgram { get; private set; }
-
-        /// <summary>Selects the program to run.</summary>
+        /// <summary>Selects the program to run on the controller (no controller here).</summary>
         public void SetProgram(string programName)
         {
-            ActiveProgram = programName;
         }
 
-        /// <summary>Deselects the running program.</summary>
+        /// <summary>Deselects the running program on the controller (no controller here).</summary>
         public void DeactivateProgram()
         {
-            ActiveProgram = null;
         }
 
         private void OnPropertyChanged(string propertyName)

@@ -10,7 +10,7 @@ namespace VisualComponents.UX.Shared
     public class UxProperty<T> : Property<T>
     {
         public UxProperty(string name, T value)
-            : base(PropertyConstraintType.None, name)
+            : base(name)
         {
             Value = value;
         }

@@ -72,19 +72,12 @@ namespace VisualComponents.UX.Shared
         void RequestRender();
     }
 
+    /// <summary>The host redraws its 3D views; the stand-in has none.</summary>
     [Export(typeof(IRenderService))]
     public class RenderService : IRenderService
     {
-        /// <summary>Raised for every render request (a 3D view would redraw here).</summary>
-        public event EventHandler RenderRequested;
-
         public void RequestRender()
         {
-            EventHandler handler = RenderRequested;
-            if (handler != null)
-            {
-                handler(this, EventArgs.Empty);
-            }
         }
     }
 
