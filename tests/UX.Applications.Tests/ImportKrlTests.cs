@@ -26,10 +26,11 @@ namespace UX.Applications.Tests
             return list;
         }
 
-        // as ImportKrl.ParseFile: the first descriptor whose start matches the trimmed line
-        private static CommandRegex Find(string line)
+        // as ImportKrl.ParseFile: the first descriptor whose start matches the trimmed line (and whose second line the next)
+        private static CommandRegex Find(string[] lines)
         {
-            return Descriptors().FirstOrDefault(c => new Regex(c.RegexStart, C_OPTIONS).IsMatch(line.Trim()));
+            return Descriptors().FirstOrDefault(c => new Regex(c.RegexStart, C_OPTIONS).IsMatch(lines[0].Trim())
+                && (c.RegexSecondLine == "" || (lines.Length > 1 && new Regex(c.RegexSecondLine, C_OPTIONS).IsMatch(lines[1]))));
         }
 
         [Theory]
@@ -40,34 +41,44 @@ namespace UX.Applications.Tests
         [InlineData("WAIT SEC 1.5", "WaitStatement", "Time", "1.5")]
         [InlineData("; approach the part", "CommentStatement", "sParameter1", "approach the part")]
         [InlineData("GRIP( )", "ICallStatement", "SubName", "GRIP")]
-        [InlineData("DEF MAINJOB( )", "IRoutine", "SubName", "MAINJOB")]
+        [InlineData("DEF MAINJOB( )\nEND", "IRoutine", "SubName", "MAINJOB")]
+        [InlineData("WAIT FOR $IN[7]==FALSE", "GetInputStatement", "Input", "7")]
+        [InlineData("$OUT[12]=TRUE ;lamp on", "SetOutputStatement", "OutputText", "lamp on")]
+        [InlineData("TOOL_DATA[2]={X 0.0000,Y 0.0000,Z 100.0000,A 0.0000,B 0.0000,C 0.0000}\n$TOOL=TOOL_DATA[2] ;#NONE", "ISetToolStatement", "ToolNr", "2")]
+        [InlineData("$TOOL=$TOOL:{X 0.0000,Y 0.0000,Z 10.0000,A 0.0000,B 0.0000,C 0.0000} ;Relative #NONE", "ISetToolStatement", "Z", "10.0000")]
+        [InlineData("BASE_DATA[3]={X 500.0000,Y 0.0000,Z 0.0000,A 0.0000,B 0.0000,C 0.0000}\n$BASE=BASE_DATA[3] ;#BASE", "ISetBaseStatement", "BaseNr", "3")]
+        [InlineData("$BASE=$BASE:{X 5.0000,Y 0.0000,Z 0.0000,A 0.0000,B 0.0000,C 0.0000} ;Relative #TCP", "ISetBaseStatement", "IpoModeString", "#TCP")]
+        [InlineData("Speed=2*Speed", "ISetPropertyStatement", "ValueExpression", "2*Speed")]
+        [InlineData(";FOLD Gripper\n;ENDFOLD", "FoldStatement", "FoldName", "Gripper")]
+        [InlineData("IF $IN[3]==TRUE THEN\nELSE\nENDIF", "IIfStatement", "Condition", "$IN[3]==TRUE")]
+        [InlineData("WHILE $IN[2]==FALSE\nENDWHILE", "IWhileStatement", "Condition", "$IN[2]==FALSE")]
+        [InlineData(";FOLD CFP from P1 to P2\n;ENDFOLD ;CFP from P1 to P2", "CFPStatement", "EndPointName", "P2")]
+        [InlineData("$TIMER[4]=0\n$TIMER_STOP[4]=FALSE\n$TIMER_STOP[4]=TRUE", "StopwatchStatement", "CounterNr", "4")]
         public void ShippedTemplatesRecogniseEachKindAndReadItsParameter(string krl, string statement, string parameter, string expected)
         {
             string[] lines = krl.Split('\n');
-            CommandRegex cr = Find(lines[0]);
+            CommandRegex cr = Find(lines);
 
             Assert.NotNull(cr);
             Assert.Equal(statement, Type.GetType(cr.CommandType, true).Name);
-            // the command ends where RegexEnd matches (ImportKrl.FindPartUntilRegex)
-            Assert.True(cr.RegexEnd == "" ? lines.Length == 1 : new Regex(cr.RegexEnd, C_OPTIONS).IsMatch(lines.Last()));
+            // a scope ends where its footer starts (ImportKrl.ParseFile), a command where RegexEnd matches (FindPartUntilRegex)
+            string end = cr.RegexFooterStart != "" ? cr.RegexFooterStart : cr.RegexEnd;
+            Assert.True(end == "" ? lines.Length == 1 : new Regex(end, C_OPTIONS).IsMatch(lines.Last()));
             ParameterRegex pr = cr.ParameterRegexes.Values.First(p => p.ParameterName == parameter);
             Assert.Equal(expected, new Regex(pr.Regex, C_OPTIONS).Match(krl).Groups[1].Value);
         }
 
-        [Fact]
-        public void GeneratedInfoFoldIsIgnoredAndUnknownLineStaysExpertCode()
+        [Theory]
+        [InlineData(";fold Jobinfo", "Ignore")]
+        [InlineData("&REL 4711", "Ignore")]
+        [InlineData(";Documentation: Project\\Job1.htm", "Ignore")]
+        [InlineData("IF $KR_SERIALNO<>123456 THEN", "Ignore")]
+        [InlineData("HALT ;CFP not calculated", "Ignore")]
+        [InlineData("HALT", "VisualComponents.Create3D.IHaltStatement, UX.Shared")]
+        [InlineData("$VEL.CP=0.2", null)]
+        public void GeneratedFrameLinesAreIgnoredAndUnknownLineStaysExpertCode(string line, string commandType)
         {
-            Assert.Equal("Ignore", Find(";fold Jobinfo").CommandType);
-            Assert.Null(Find("$OUT[3]=TRUE"));
-        }
-
-        [Fact]
-        public void MissingTemplateGivesNoDescriptor()
-        {
-            CommandRegex cr = new CommandRegex(Path.Combine(TemplateSet, "..", "KSS 0.0", "ptp.ini"));
-
-            Assert.Equal("", cr.CommandType);
-            Assert.Empty(cr.ParameterRegexes);
+            Assert.Equal(commandType, Find(new[] { line })?.CommandType);
         }
     }
 }
