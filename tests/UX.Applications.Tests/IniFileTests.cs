@@ -11,7 +11,10 @@ namespace NordaVio.Applications.Tests
 
         public void Dispose()
         {
-            if (Directory.Exists(m_Dir)) Directory.Delete(m_Dir, true);
+            if (Directory.Exists(m_Dir))
+            {
+                Directory.Delete(m_Dir, true);
+            }
         }
 
         [Fact]

@@ -9,7 +9,10 @@ namespace NordaVio.Applications.Tests
         private static void AssertPos(double[] expected, double[] actual)
         {
             Assert.Equal(expected.Length, actual.Length);
-            for (int i = 0; i < expected.Length; i++) Assert.Equal(expected[i], actual[i], 6);
+            for (int i = 0; i < expected.Length; i++)
+            {
+                Assert.Equal(expected[i], actual[i], 6);
+            }
         }
 
         [Fact]

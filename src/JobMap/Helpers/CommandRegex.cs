@@ -84,7 +84,9 @@ namespace NordaVio.Applications.JobMap.Helpers
                 string section = C_SECTION_DATA + i.ToString(CultureInfo.InvariantCulture);
                 string name = ini.ReadIniString(section, "Name", "");
                 if (name == "")
+                {
                     break;
+                }
                 DataRegexes[name] = new DataRegex(ini, section);
             }
 
@@ -94,7 +96,9 @@ namespace NordaVio.Applications.JobMap.Helpers
                 string section = C_SECTION_PARAMETER + i.ToString(CultureInfo.InvariantCulture);
                 ParameterRegex parameter = new ParameterRegex(ini, section);
                 if (parameter.ParameterName == "")
+                {
                     break;
+                }
                 ParameterRegexes.Add(section, parameter);
             }
         }

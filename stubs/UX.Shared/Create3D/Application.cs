@@ -190,14 +190,20 @@ namespace VisualComponents.Create3D
 
         public void Start()
         {
-            if (IsRunning) return;
+            if (IsRunning)
+            {
+                return;
+            }
             IsRunning = true;
             Raise(SimulationStarted);
         }
 
         public void Stop()
         {
-            if (!IsRunning) return;
+            if (!IsRunning)
+            {
+                return;
+            }
             IsRunning = false;
             Raise(SimulationStopped);
         }
@@ -205,7 +211,10 @@ namespace VisualComponents.Create3D
         /// <summary>Advances the clock by seconds of simulated time (only while running).</summary>
         public void Advance(double seconds)
         {
-            if (!IsRunning || seconds <= 0) return;
+            if (!IsRunning || seconds <= 0)
+            {
+                return;
+            }
             Elapsed += seconds;
             Raise(Updated);
         }

@@ -123,12 +123,21 @@ namespace VisualComponents.Create3D
             foreach (ISimNode na in a)
             {
                 Vector3 minA, maxA;
-                if (!WorldBox(na, out minA, out maxA)) continue;
+                if (!WorldBox(na, out minA, out maxA))
+                {
+                    continue;
+                }
                 foreach (ISimNode nb in b)
                 {
-                    if (nb == na) continue;
+                    if (nb == na)
+                    {
+                        continue;
+                    }
                     Vector3 minB, maxB;
-                    if (!WorldBox(nb, out minB, out maxB)) continue;
+                    if (!WorldBox(nb, out minB, out maxB))
+                    {
+                        continue;
+                    }
                     Vector3 centerB = (minB + maxB) / 2;
                     Vector3 pa = Clamp(centerB, minA, maxA);
                     Vector3 pb = Clamp(pa, minB, maxB);
@@ -160,12 +169,21 @@ namespace VisualComponents.Create3D
 
         private static IEnumerable<ISimNode> Expand(NodeListEntry e)
         {
-            if (e.Node == null) yield break;
+            if (e.Node == null)
+            {
+                yield break;
+            }
             yield return e.Node;
-            if (e.Scope == NodeEntryScope.None) yield break;
+            if (e.Scope == NodeEntryScope.None)
+            {
+                yield break;
+            }
             foreach (ISimNode child in e.Node.Children)
             {
-                if (e.Scope == NodeEntryScope.Self && child.Component != e.Node.Component) continue;
+                if (e.Scope == NodeEntryScope.Self && child.Component != e.Node.Component)
+                {
+                    continue;
+                }
                 foreach (ISimNode n in Expand(new NodeListEntry(child, e.Scope, e.Type)))
                 {
                     yield return n;
@@ -178,7 +196,10 @@ namespace VisualComponents.Create3D
             min = new Vector3();
             max = new Vector3();
             BoundBox box = node.BoundBox;
-            if (box == null || box.HalfDiagonal.LengthSquared == 0.0) return false;
+            if (box == null || box.HalfDiagonal.LengthSquared == 0.0)
+            {
+                return false;
+            }
             Matrix m = node.TransformationInWorld;
             bool first = true;
             for (int i = 0; i < 8; i++)

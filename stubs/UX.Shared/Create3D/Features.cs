@@ -147,12 +147,30 @@ namespace VisualComponents.Create3D
 
         private static FeatureBase NewFeature(Type kind)
         {
-            if (kind == typeof(IFrameFeature)) return new FrameFeature();
-            if (kind == typeof(IBlockFeature)) return new BlockFeature();
-            if (kind == typeof(ISphereFeature)) return new SphereFeature();
-            if (kind == typeof(ISwitchFeature)) return new SwitchFeature();
-            if (kind == typeof(ITransformFeature)) return new TransformFeature();
-            if (kind == typeof(IGeometryFeature)) return new GeometryFeature();
+            if (kind == typeof(IFrameFeature))
+            {
+                return new FrameFeature();
+            }
+            if (kind == typeof(IBlockFeature))
+            {
+                return new BlockFeature();
+            }
+            if (kind == typeof(ISphereFeature))
+            {
+                return new SphereFeature();
+            }
+            if (kind == typeof(ISwitchFeature))
+            {
+                return new SwitchFeature();
+            }
+            if (kind == typeof(ITransformFeature))
+            {
+                return new TransformFeature();
+            }
+            if (kind == typeof(IGeometryFeature))
+            {
+                return new GeometryFeature();
+            }
             throw new NotSupportedException("The stand-in does not create features of type " + kind.Name + ".");
         }
 

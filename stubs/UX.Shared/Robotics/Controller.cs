@@ -174,13 +174,17 @@ namespace VisualComponents.Create3D
         public void EndChangeBatch()
         {
             if (m_Batch > 0 && --m_Batch == 0)
+            {
                 TransformationChanged?.Invoke(this, EventArgs.Empty);
+            }
         }
 
         private void OnTransformationChanged()
         {
             if (m_Batch == 0)
+            {
                 TransformationChanged?.Invoke(this, EventArgs.Empty);
+            }
         }
 
         public event EventHandler TransformationChanged;
@@ -264,7 +268,9 @@ namespace VisualComponents.Create3D
         internal void UpdateLinks()
         {
             for (int i = 0; i < m_Links.Count; i++)
+            {
                 m_Links[i].TransformationInReference = SerialChain.LinkTransform(i, m_Joints[i].Value);
+            }
         }
 
         /// <summary>Base frame relative to the robot world node (identity without a base of that name).</summary>
@@ -284,8 +290,14 @@ namespace VisualComponents.Create3D
         public IMotionTarget CreateTarget()
         {
             var target = new MotionTarget(this);
-            if (CurrentBase != null) target.BaseName = CurrentBase.Name;
-            if (CurrentTool != null) target.ToolName = CurrentTool.Name;
+            if (CurrentBase != null)
+            {
+                target.BaseName = CurrentBase.Name;
+            }
+            if (CurrentTool != null)
+            {
+                target.ToolName = CurrentTool.Name;
+            }
             return target;
         }
 
@@ -295,7 +307,9 @@ namespace VisualComponents.Create3D
         public IMotionTester GetMotionTester()
         {
             if (m_Tester == null || !m_Tester.IsValid)
+            {
                 m_Tester = new MotionTester(this);
+            }
             return m_Tester;
         }
 
@@ -322,7 +336,10 @@ namespace VisualComponents.Create3D
 
         private static void DeleteAt(List<IRobotFrame> frames, int index)
         {
-            if (index < 0 || index >= frames.Count) return;
+            if (index < 0 || index >= frames.Count)
+            {
+                return;
+            }
             ((RobotFrame)frames[index]).IsValid = false;
             frames.RemoveAt(index);
         }
@@ -341,7 +358,10 @@ namespace VisualComponents.Create3D
             while (true)
             {
                 var next = m_Scheduled.Where(s => s.Item2 <= time).OrderBy(s => s.Item2).FirstOrDefault();
-                if (next == null) return;
+                if (next == null)
+                {
+                    return;
+                }
                 m_Scheduled.Remove(next);
                 CustomSimulationUpdate?.Invoke(this, new CustomSimulationUpdateEventArgs(next.Item1, next.Item2));
             }

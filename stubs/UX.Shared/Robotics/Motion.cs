@@ -121,7 +121,9 @@ namespace VisualComponents.Create3D
         {
             var m = new Matrix();
             for (int i = 0; i < JointCount; i++)
+            {
                 m = m * LinkTransform(i, i < q.Count ? q[i] : 0.0);
+            }
             return m * FlangeOffset;
         }
 
@@ -129,9 +131,18 @@ namespace VisualComponents.Create3D
         public static int Configuration(IList<double> q)
         {
             int c = 0;
-            if (q.Count > 4 && q[4] < 0) c |= 1;
-            if (q.Count > 2 && q[2] < 0) c |= 2;
-            if (q.Count > 0 && Math.Abs(q[0]) > 90) c |= 4;
+            if (q.Count > 4 && q[4] < 0)
+            {
+                c |= 1;
+            }
+            if (q.Count > 2 && q[2] < 0)
+            {
+                c |= 2;
+            }
+            if (q.Count > 0 && Math.Abs(q[0]) > 90)
+            {
+                c |= 4;
+            }
             return c;
         }
 
@@ -156,7 +167,10 @@ namespace VisualComponents.Create3D
             {
                 Matrix current = Forward(q);
                 double[] e = Error(current, flange);
-                if (e.Sum(v => v * v) < 1e-10) break;
+                if (e.Sum(v => v * v) < 1e-10)
+                {
+                    break;
+                }
 
                 var jac = new double[6, JointCount];
                 for (int j = 0; j < JointCount; j++)
@@ -164,28 +178,42 @@ namespace VisualComponents.Create3D
                     q[j] += h;
                     double[] d = Error(current, Forward(q));
                     q[j] -= h;
-                    for (int r = 0; r < 6; r++) jac[r, j] = d[r] / h;
+                    for (int r = 0; r < 6; r++)
+                    {
+                        jac[r, j] = d[r] / h;
+                    }
                 }
 
                 // dq = J^T (J J^T + lambda^2 I)^-1 e
                 var a = new double[6, 6];
                 for (int r = 0; r < 6; r++)
+                {
                     for (int c = 0; c < 6; c++)
                     {
                         double s = r == c ? lambda * lambda : 0.0;
-                        for (int k = 0; k < JointCount; k++) s += jac[r, k] * jac[c, k];
+                        for (int k = 0; k < JointCount; k++)
+                        {
+                            s += jac[r, k] * jac[c, k];
+                        }
                         a[r, c] = s;
                     }
+                }
                 double[] y = Solve(a, e);
                 double maxStep = 0;
                 var dq = new double[JointCount];
                 for (int k = 0; k < JointCount; k++)
                 {
-                    for (int r = 0; r < 6; r++) dq[k] += jac[r, k] * y[r];
+                    for (int r = 0; r < 6; r++)
+                    {
+                        dq[k] += jac[r, k] * y[r];
+                    }
                     maxStep = Math.Max(maxStep, Math.Abs(dq[k]));
                 }
                 double scale = maxStep > 10.0 ? 10.0 / maxStep : 1.0;
-                for (int k = 0; k < JointCount; k++) q[k] += dq[k] * scale;
+                for (int k = 0; k < JointCount; k++)
+                {
+                    q[k] += dq[k] * scale;
+                }
             }
             double[] err = Error(Forward(q), flange);
             reached = Math.Sqrt(err.Sum(v => v * v)) < 1e-2;
@@ -201,20 +229,32 @@ namespace VisualComponents.Create3D
             for (int c = 0; c < n; c++)
             {
                 int p = c;
-                for (int r = c + 1; r < n; r++) if (Math.Abs(m[r, c]) > Math.Abs(m[p, c])) p = r;
+                for (int r = c + 1; r < n; r++)
+                {
+                    if (Math.Abs(m[r, c]) > Math.Abs(m[p, c]))
+                    {
+                        p = r;
+                    }
+                }
                 for (int k = 0; k < n; k++) { double t = m[c, k]; m[c, k] = m[p, k]; m[p, k] = t; }
                 { double t = x[c]; x[c] = x[p]; x[p] = t; }
                 for (int r = c + 1; r < n; r++)
                 {
                     double f = m[r, c] / m[c, c];
-                    for (int k = c; k < n; k++) m[r, k] -= f * m[c, k];
+                    for (int k = c; k < n; k++)
+                    {
+                        m[r, k] -= f * m[c, k];
+                    }
                     x[r] -= f * x[c];
                 }
             }
             for (int r = n - 1; r >= 0; r--)
             {
                 double s = x[r];
-                for (int k = r + 1; k < n; k++) s -= m[r, k] * x[k];
+                for (int k = r + 1; k < n; k++)
+                {
+                    s -= m[r, k] * x[k];
+                }
                 x[r] = s / m[r, r];
             }
             return x;
@@ -345,7 +385,10 @@ namespace VisualComponents.Create3D
             int i = 0;
             foreach (double v in values)
             {
-                if (i >= m_Joints.Length) break;
+                if (i >= m_Joints.Length)
+                {
+                    break;
+                }
                 m_Joints[i++] = v;
             }
             m_Reached = true;
@@ -389,7 +432,10 @@ namespace VisualComponents.Create3D
         /// <summary>Duration of the segment that ends at target index (0 for the first target).</summary>
         public double GetCycleTimeAt(int index)
         {
-            if (index <= 0 || index >= m_Targets.Count) return 0.0;
+            if (index <= 0 || index >= m_Targets.Count)
+            {
+                return 0.0;
+            }
             MotionTarget from = m_Targets[index - 1], to = m_Targets[index];
             double[] a = from.GetAllJointValues(), b = to.GetAllJointValues();
             if (to.MotionType == MotionType.Joint)
@@ -397,7 +443,9 @@ namespace VisualComponents.Create3D
                 double t = 0.0;
                 double fraction = Math.Max(to.JointSpeed, 1e-3) / 100.0;
                 for (int i = 0; i < Math.Min(a.Length, m_Controller.Joints.Count); i++)
+                {
                     t = Math.Max(t, Math.Abs(b[i] - a[i]) / (m_Controller.Joints[i].MaxSpeed * fraction));
+                }
                 return t;
             }
             Vector3 d = to.FlangeMatrix.GetP() - from.FlangeMatrix.GetP();
@@ -407,7 +455,10 @@ namespace VisualComponents.Create3D
         /// <summary>Puts the joint values at the given time since the first target into target.</summary>
         public void Interpolate(double time, ref IMotionTarget target)
         {
-            if (m_Targets.Count == 0 || target == null) return;
+            if (m_Targets.Count == 0 || target == null)
+            {
+                return;
+            }
             double start = 0.0;
             for (int i = 1; i < m_Targets.Count; i++)
             {

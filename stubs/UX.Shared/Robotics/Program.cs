@@ -155,7 +155,9 @@ namespace VisualComponents.Create3D
             {
                 IProgram program = m_Program ?? Owner?.Routine?.Program;
                 if (program == null)
+                {
                     return Owner == null ? new List<IStatement>() : new List<IStatement> { Owner };
+                }
                 return program.Routines.SelectMany(r => AllStatements(r.Statements))
                     .Where(s => s is IPositionStatement ps && ps.Positions.Contains(this)).ToList();
             }
@@ -167,9 +169,15 @@ namespace VisualComponents.Create3D
             {
                 yield return s;
                 var inner = new List<IStatement>();
-                if (s is IStatementScope scope) inner.AddRange(scope.Statements);
+                if (s is IStatementScope scope)
+                {
+                    inner.AddRange(scope.Statements);
+                }
                 if (s is IIfStatement ifs) { inner.AddRange(ifs.ThenScope.Statements); inner.AddRange(ifs.ElseScope.Statements); }
-                foreach (IStatement i in AllStatements(inner)) yield return i;
+                foreach (IStatement i in AllStatements(inner))
+                {
+                    yield return i;
+                }
             }
         }
 
@@ -217,7 +225,10 @@ namespace VisualComponents.Create3D
             get
             {
                 IRobotFrame baseFrame = (Owner as IPositionStatement)?.Base;
-                if (baseFrame != null) return baseFrame.TransformationInWorld * m_Transformation;
+                if (baseFrame != null)
+                {
+                    return baseFrame.TransformationInWorld * m_Transformation;
+                }
                 IProgram program = m_Program ?? Owner?.Routine?.Program;
                 var controller = (program?.Executor as IRobotExecutor)?.Controller as IRobotController;
                 return controller != null ? controller.RobotWorldNode.TransformationInWorld * m_Transformation : new Matrix(m_Transformation);

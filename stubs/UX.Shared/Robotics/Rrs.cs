@@ -78,7 +78,9 @@ namespace VisualComponents.Create3D
         {
             destination.Clear();
             for (int i = 0; i < source.Count; i++)
+            {
                 destination.Add(new RrsJointTarget(source[i].IsValid, i < values.Count ? values[i] : source[i].AbsoluteValue, source[i].TypeOfJoint));
+            }
         }
     }
 

@@ -121,7 +121,9 @@ namespace VisualComponents.Create3D
             {
                 type = s_BuiltIn.FirstOrDefault(t => typeof(T).IsAssignableFrom(t));
                 if (type == null)
+                {
                     throw new NotSupportedException("No statement class implements " + typeof(T).FullName);
+                }
             }
             var statement = (T)Activator.CreateInstance(type);
             Insert(statement, Items.Count);
@@ -133,7 +135,9 @@ namespace VisualComponents.Create3D
             var sb = (StatementBase)statement;
             sb.ParentScope = m_Owner;
             if (string.IsNullOrEmpty(sb.Name))
+            {
                 sb.Name = UniqueName(sb.DefaultName);
+            }
             Items.Insert(Math.Max(0, Math.Min(index, Items.Count)), statement);
             m_Added(new StatementAddedEventArgs(statement));
         }
@@ -141,7 +145,10 @@ namespace VisualComponents.Create3D
         private string UniqueName(string baseName)
         {
             int n = 1;
-            while (Items.Any(s => s.Name == baseName + n)) n++;
+            while (Items.Any(s => s.Name == baseName + n))
+            {
+                n++;
+            }
             return baseName + n;
         }
 
@@ -167,7 +174,9 @@ namespace VisualComponents.Create3D
         public void Delete(IStatement statement)
         {
             if (!Items.Contains(statement))
+            {
                 return;
+            }
             m_Removing(new StatementRemovingEventArgs(statement));
             Items.Remove(statement);
             ((StatementBase)statement).ParentScope = null;
@@ -233,10 +242,22 @@ namespace VisualComponents.Create3D
                 IStatementScope scope = ParentScope;
                 while (scope != null)
                 {
-                    if (scope is IRoutine routine) return routine;
-                    if (scope is StatementScope ss) scope = ss.Owner?.ParentScope;
-                    else if (scope is IStatement st) scope = st.ParentScope;
-                    else return null;
+                    if (scope is IRoutine routine)
+                    {
+                        return routine;
+                    }
+                    if (scope is StatementScope ss)
+                    {
+                        scope = ss.Owner?.ParentScope;
+                    }
+                    else if (scope is IStatement st)
+                    {
+                        scope = st.ParentScope;
+                    }
+                    else
+                    {
+                        return null;
+                    }
                 }
                 return null;
             }
@@ -302,7 +323,10 @@ namespace VisualComponents.Create3D
         /// <summary>Default: runs the statements of the scope.</summary>
         public override void Execute(IExecutor executor)
         {
-            if (executor == null) return;
+            if (executor == null)
+            {
+                return;
+            }
             executor.JumpToScope(this);
             executor.Continue();
         }
@@ -333,7 +357,10 @@ namespace VisualComponents.Create3D
 
         private static IRobotFrame FindFrame(IEnumerable<IRobotFrame> frames, string name)
         {
-            if (frames == null || string.IsNullOrEmpty(name)) return null;
+            if (frames == null || string.IsNullOrEmpty(name))
+            {
+                return null;
+            }
             return frames.FirstOrDefault(f => f.Name == name);
         }
 
@@ -341,7 +368,10 @@ namespace VisualComponents.Create3D
 
         public void AddPositionFromProgram(IPositionFrame position)
         {
-            if (position is PositionFrame pf) pf.Owner = this;
+            if (position is PositionFrame pf)
+            {
+                pf.Owner = this;
+            }
             m_Positions.Add(position);
         }
 
@@ -354,7 +384,10 @@ namespace VisualComponents.Create3D
         public void ReadIn()
         {
             var controller = RobotController;
-            if (controller == null || m_Positions.Count == 0) return;
+            if (controller == null || m_Positions.Count == 0)
+            {
+                return;
+            }
             using (IMotionTarget target = controller.CreateTarget())
             {
                 target.BaseName = m_Base.Value as string;
@@ -373,7 +406,10 @@ namespace VisualComponents.Create3D
                 int i = 0;
                 foreach (IJoint joint in controller.Joints)
                 {
-                    if (i >= m_Positions[0].JointValues.Count) break;
+                    if (i >= m_Positions[0].JointValues.Count)
+                    {
+                        break;
+                    }
                     joint.Value = m_Positions[0].JointValues[i++];
                 }
             }
@@ -426,7 +462,9 @@ namespace VisualComponents.Create3D
         {
             var routine = CallRoutine;
             if (executor != null && routine != null)
+            {
                 executor.JumpToScope(routine);
+            }
             executor?.Continue();
         }
     }
@@ -487,7 +525,10 @@ namespace VisualComponents.Create3D
 
         public override void Execute(IExecutor executor)
         {
-            if (executor == null) return;
+            if (executor == null)
+            {
+                return;
+            }
             executor.JumpToScope(Convert.ToBoolean(m_Condition.Value) ? ThenScope : ElseScope);
             executor.Continue();
         }
@@ -518,7 +559,10 @@ namespace VisualComponents.Create3D
         /// <summary>While the condition holds, runs the body and then this statement again.</summary>
         public override void Execute(IExecutor executor)
         {
-            if (executor == null) return;
+            if (executor == null)
+            {
+                return;
+            }
             if (Convert.ToBoolean(m_Condition.Value))
             {
                 (executor as RobotExecutor)?.Repeat();
