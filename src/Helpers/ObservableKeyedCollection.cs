@@ -9,6 +9,7 @@ namespace NordaVio.Applications.Helpers
     /// A list whose items can also be found by a key taken from each item (the key selector given to the
     /// constructor), and which tells views of every change like ObservableCollection: CollectionChanged
     /// on add, remove, replace and clear, and PropertyChanged for "Count" and "Item[]".
+    /// A key that is not in the list finds null (the default of the item type).
     /// </summary>
     public class ObservableKeyedCollection<TKey, TItem> : KeyedCollection<TKey, TItem>, INotifyCollectionChanged, INotifyPropertyChanged
     {
@@ -25,6 +26,11 @@ namespace NordaVio.Applications.Helpers
         public event NotifyCollectionChangedEventHandler CollectionChanged;
 
         public event PropertyChangedEventHandler PropertyChanged;
+
+        public new TItem this[TKey key]
+        {
+            get { return Contains(key) ? base[key] : default(TItem); }
+        }
 
         protected override TKey GetKeyForItem(TItem item)
         {

@@ -502,6 +502,7 @@ namespace NordaVio.Applications.JobMap
             if (cmdBase != null && statement is NordaVio.Applications.JobMap.ViewModels.IJobMapCommandStatement)
                 cmdBase.Initialize(this);
             cmd.OnAddInitialize();
+            cmdBase?.UpdateNodTxt();
             return cmd;
         }
 
@@ -687,7 +688,7 @@ namespace NordaVio.Applications.JobMap
         }
 
         /// <summary>
-        /// Adds a routine with a unique name made from the given one.
+        /// Adds a routine with a unique name made from the given one; it becomes the current command.
         /// </summary>
         public IRoutine AddRoutineNode(string name)
         {
@@ -695,6 +696,7 @@ namespace NordaVio.Applications.JobMap
                 return null;
             IRoutine routine = m_Program.AddRoutine(RoutineWrapperCmd.UniqueRoutineName(name, m_Program));
             AddRoutineCommand(routine);
+            CurrentCommand = GetJobmapCommand(routine);
             return routine;
         }
 
@@ -797,12 +799,13 @@ namespace NordaVio.Applications.JobMap
         /// <summary>
         /// Runs the commands from start (from the start of goal's routine when null; start itself only
         /// with includeStart) up to goal, called routines included, into target (created when null).
+        /// A routine's start lies before its first command: from there nothing runs to the routine itself.
         /// </summary>
         public void RunFromStartToGoal(IkbJobMapCommand goal, IkbJobMapCommand start, ref IMotionTarget target, bool includeStart = false)
         {
             if (target == null)
                 target = m_Robot.Controller.CreateTarget();
-            if (goal == null)
+            if (goal == null || (start == null && goal.Parent == null))
                 return;
 
             IkbJobMapCommand from = start;
@@ -1005,6 +1008,7 @@ namespace NordaVio.Applications.JobMap
                 if (cmd == null)
                     continue;
                 loaded.Add(cmd);
+                (cmd as JobMapCommandBase)?.UpdateNodTxt();
 
                 XmlElement children = element[C_XML_COMMANDS];
                 if (children != null)
@@ -1027,6 +1031,7 @@ namespace NordaVio.Applications.JobMap
             XmlElement general = doc.CreateElement(C_XML_GENERAL);
             root.AppendChild(general);
             JobInfo.XmlAddJobInfo(general, doc);
+            JobInfo.XmlAddJobHistory(general, doc);
 
             XmlElement controllerMap = doc.CreateElement(C_XML_CONTROLLERMAP);
             root.AppendChild(controllerMap);

@@ -11,6 +11,7 @@ namespace NordaVio.Applications.JobMap
     [PartCreationPolicy(CreationPolicy.Shared)]
     [Export(typeof(ToolBarsViewModel))]
     [Export(typeof(IkbStatementToolbar))]
+    [Export(typeof(IDockableScreen))]
     public class ToolBarsViewModel : DockableScreen, IDisposable, IList<ToolBarViewModel>, IPartImportsSatisfiedNotification, IkbStatementToolbar
     {
         [ImportingConstructor]

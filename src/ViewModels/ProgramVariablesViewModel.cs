@@ -836,8 +836,8 @@ namespace NordaVio.Applications.ViewModels
             // what to search for in the dat file
 
             string a_rxBLN = @"^[ \t]*(?:DECL )?[ \t]*(?:GLOBAL )?[ \t]*BOOL [ \t]*([\w]*)[ \t]*(?:=[ \t]*([\w]*))?";
-            string a_rxINT = @"^[ \t]*(?:DECL )?[ \t]*(?:GLOBAL )?[ \t]*INT [ \t]*([\w]*)[ \t]*(?=[ \t]*([\d]*))?";
-            string a_rxREAL = @"^[ \t]*(?:DECL )?[ \t]*(?:GLOBAL )?[ \t]*REAL [ \t]*([\w]*)[ \t]*(?=[ \t]*([\d.\-+eE]*))?";
+            string a_rxINT = @"^[ \t]*(?:DECL )?[ \t]*(?:GLOBAL )?[ \t]*INT [ \t]*([\w]*)[ \t]*(?:=[ \t]*([\d]*))?";
+            string a_rxREAL = @"^[ \t]*(?:DECL )?[ \t]*(?:GLOBAL )?[ \t]*REAL [ \t]*([\w]*)[ \t]*(?:=[ \t]*([\d.\-+eE]*))?";
 
             // Each pattern is anchored to the line start, allows optional DECL and GLOBAL words,
             // and captures the name in group 1. Matching ignores case and uses the invariant
@@ -874,11 +874,11 @@ namespace NordaVio.Applications.ViewModels
 
                         //first try bool
                         MatchCollection matches = rxBLN.Matches(newLine);
-                        // With two matches, the value comes from group 2 of the first match; with
-                        // one match, the variable gets the type's default text. CreateVariable
+                        // With a value after "=", the value comes from group 2 of the match; with
+                        // none, the variable gets the type's default text. CreateVariable
                         // refuses names already in use, so reading the same file twice adds
                         // nothing new.
-                        if (matches.Count == 2)
+                        if (matches.Count == 1 && matches[0].Groups[2].Success)
                         {
                             CreateVariable("*GLOBAL*", ProgramVariableType.boolean, matches[0].Groups[1].Value, matches[0].Groups[2].Value);
                             continue;
@@ -892,7 +892,7 @@ namespace NordaVio.Applications.ViewModels
 
                         //then integer
                         matches = rxINT.Matches(newLine);
-                        if (matches.Count == 2)
+                        if (matches.Count == 1 && matches[0].Groups[2].Success)
                         {
                             CreateVariable("*GLOBAL*", ProgramVariableType.integer, matches[0].Groups[1].Value, matches[0].Groups[2].Value);
                             continue;
@@ -908,7 +908,7 @@ namespace NordaVio.Applications.ViewModels
                         matches = rxREAL.Matches(newLine);
                         // Lines that match none of the three types, such as the end fold marker,
                         // are passed over.
-                        if (matches.Count == 2)
+                        if (matches.Count == 1 && matches[0].Groups[2].Success)
                         {
                             CreateVariable("*GLOBAL*", ProgramVariableType.real, matches[0].Groups[1].Value, matches[0].Groups[2].Value);
                             continue;

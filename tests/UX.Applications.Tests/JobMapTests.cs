@@ -60,6 +60,31 @@ namespace NordaVio.Applications.Tests
             Assert.Null(JobMapViewModel.GetNextSibling(c));
         }
 
+        // the executor runs the statement of a command: the command is the executing one until the statement is done
+        [Fact]
+        public void RunningStatementMarksItsCommandExecutingUntilExecuted()
+        {
+            var jm = new JobMapViewModel(null, null);
+            var program = new Program();
+            var executor = new RobotExecutor(null, program);
+            var cmd = program.MainRoutine.AddStatement<UnknownJMCStatement>().UnknownCmd;
+            cmd.Initialize(jm);
+            jm.RegisterCommand(cmd);
+            var executing = new System.Collections.Generic.List<IkbJobMapCommand>();
+            cmd.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == "IsExecuting")
+                {
+                    executing.Add(jm.CurrentExecutingCommand);
+                }
+            };
+
+            executor.Run();
+
+            Assert.Equal(new IkbJobMapCommand[] { cmd, null }, executing);
+            Assert.False(executor.IsRunning);
+        }
+
         private static IkbJobMapCommand Add(IkbJobMapCommand parent, IkbJobMapCommand child)
         {
             child.Parent = parent;

@@ -728,7 +728,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             string sMsg = string.Empty;
             bool bTotalSuccess = true;
             StopAllCalculating = false;
-            foreach (IkbJobMapCommand child in this.Jobmap.Commands)
+            foreach (IkbJobMapCommand child in this.Jobmap.Commands.ToList())
             {
                 CFPCmd jmchild = child as CFPCmd;
                 if (jmchild != null)

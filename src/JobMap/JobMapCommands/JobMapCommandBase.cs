@@ -53,6 +53,8 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         private bool m_IsExecuting;
         private double m_ExecutionStart;
         private double m_ProcessTimeSEC;
+        private IExecutor m_Executor;
+        private ISimulation m_Simulation;
 
         private IStatementScope m_RegisteredScope;
         private readonly HashSet<string> m_ReportedPoints = new HashSet<string>();
@@ -72,6 +74,10 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         protected JobMapCommandBase(IStatement statement)
         {
             m_Statement = statement;
+            if (m_Statement != null)
+            {
+                m_Statement.Executing += Statement_Executing;
+            }
         }
 
         /// <summary>
@@ -619,6 +625,58 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         }
 
         /// <summary>
+        /// The statement runs in the program (not immediately): the command is executing until the executor
+        /// reports the statement executed or the simulation is reset, which resets the command (OnReset).
+        /// </summary>
+        private void Statement_Executing(object sender, StatementExecutingEventArgs e)
+        {
+            if (e.IsImmediate || e.Executor == null)
+            {
+                return;
+            }
+            IsExecuting = true;
+            StopFollowingExecution();
+            m_Executor = e.Executor;
+            m_Executor.StatementExecuted += Executor_StatementExecuted;
+            m_Simulation = Simulation;
+            if (m_Simulation != null)
+            {
+                m_Simulation.SimulationReset += Simulation_SimulationReset;
+            }
+        }
+
+        private void Executor_StatementExecuted(object sender, StatementExecutedEventArgs e)
+        {
+            if (m_Executor == null || !ReferenceEquals(e.Statement, m_Statement))
+            {
+                return;
+            }
+            m_Executor.StatementExecuted -= Executor_StatementExecuted;
+            m_Executor = null;
+            IsExecuting = false;
+        }
+
+        private void Simulation_SimulationReset(object sender, EventArgs e)
+        {
+            StopFollowingExecution();
+            OnReset();
+        }
+
+        private void StopFollowingExecution()
+        {
+            if (m_Executor != null)
+            {
+                m_Executor.StatementExecuted -= Executor_StatementExecuted;
+                m_Executor = null;
+            }
+            if (m_Simulation != null)
+            {
+                m_Simulation.SimulationReset -= Simulation_SimulationReset;
+                m_Simulation = null;
+            }
+        }
+
+        /// <summary>
         /// The simulation is reset
         /// </summary>
         public virtual void OnReset()
@@ -666,11 +724,20 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         {
             get
             {
+                ISimulation simulation = Simulation;
+                return simulation == null ? 0.0 : simulation.Elapsed;
+            }
+        }
+
+        private ISimulation Simulation
+        {
+            get
+            {
                 if (m_Jobmap == null || m_Jobmap.JobMaps == null || m_Jobmap.JobMaps.LANDALIASim == null)
                 {
-                    return 0.0;
+                    return null;
                 }
-                return m_Jobmap.JobMaps.LANDALIASim.Simulation.Elapsed;
+                return m_Jobmap.JobMaps.LANDALIASim.Simulation;
             }
         }
 
@@ -755,6 +822,11 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             {
                 OnDisposing?.Invoke(this, EventArgs.Empty);
                 UnregisterStatementScope();
+                if (m_Statement != null)
+                {
+                    m_Statement.Executing -= Statement_Executing;
+                }
+                StopFollowingExecution();
             }
             m_Jobmap = null;
         }

@@ -159,7 +159,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             }
             else
             {
-                Initialize(0);
+                return false; // not numbered yet: Initialize(nr) follows (UserExecute, the job-map XML loader)
             }
             return true;
 
@@ -197,6 +197,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 }
             Parameters.Clear();
             Initialize(jm, nodKey, imgKey, nodText, btnFile, C_XMLKEY);
+            UpdateNodTxt();
         }
 
         /// <summary>
