@@ -159,7 +159,8 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             }
             else
             {
-                return false; // not numbered yet: Initialize(nr) follows (UserExecute, the job-map XML loader)
+                m_Jobmap = jm; // in the job map, not numbered yet: Initialize(nr) follows (UserExecute, the job-map XML loader)
+                return false;
             }
             return true;
 
