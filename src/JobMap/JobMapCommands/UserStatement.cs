@@ -159,7 +159,8 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             }
             else
             {
-                Initialize(0);
+                m_Jobmap = jm; // in the job map, not numbered yet: Initialize(nr) follows (UserExecute, the job-map XML loader)
+                return false;
             }
             return true;
 
@@ -197,6 +198,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 }
             Parameters.Clear();
             Initialize(jm, nodKey, imgKey, nodText, btnFile, C_XMLKEY);
+            UpdateNodTxt();
         }
 
         /// <summary>
