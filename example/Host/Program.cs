@@ -126,11 +126,22 @@ namespace Host
 
         private static Exception Innermost(Exception e)
         {
-            while (e.InnerException != null)
+            while (true)
             {
-                e = e.InnerException;
+                CompositionException composition = e as CompositionException;
+                if (composition != null && composition.Errors.Count > 0 && composition.Errors[0].Exception != null)
+                {
+                    e = composition.Errors[0].Exception;
+                }
+                else if (e.InnerException != null)
+                {
+                    e = e.InnerException;
+                }
+                else
+                {
+                    return e;
+                }
             }
-            return e;
         }
     }
 }

@@ -20,7 +20,7 @@ namespace NordaVio.Applications.Helpers
 
         public ObservableKeyedCollection(Func<TItem, TKey> keySelector)
         {
-            m_KeySelector = keySelector ?? throw new ArgumentNullException(nameof(keySelector));
+            m_KeySelector = keySelector;
         }
 
         public event NotifyCollectionChangedEventHandler CollectionChanged;

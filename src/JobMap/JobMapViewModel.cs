@@ -57,7 +57,7 @@ namespace NordaVio.Applications.JobMap
         private ICommand m_SetRangeMarkerCommand;
 
         // copied commands, shared by all job maps
-        private static XmlDocument s_CopyBuffer;
+        private static XmlDocument m_CopyBuffer;
 
         #endregion
 
@@ -115,7 +115,9 @@ namespace NordaVio.Applications.JobMap
             foreach (ParCmd2Base cmd in Commands.OfType<ParCmd2Base>().Where(c => c.Statement != null).ToList())
             {
                 foreach (CPointParameter point in cmd.Parameters.OfType<CPointParameter>())
+                {
                     point.SaveParameterInStatement();
+                }
             }
         }
 
@@ -148,11 +150,17 @@ namespace NordaVio.Applications.JobMap
             string srcFile, datFile, htmFile, configDatFile, jobFile;
 
             if (new GenKrl(this).genKrlFile(out srcFile, out datFile, ref yesToAll))
+            {
                 return;
+            }
             if (new GenDat(this).genConfigDatFile(out configDatFile, ref yesToAll))
+            {
                 return;
+            }
             if (new GenHtml(this).GenHtmFile(out htmFile, ref yesToAll))
+            {
                 return;
+            }
 
             string xmlFile = Path.Combine(JobInfo.OutputDir, JobInfo.JobName + ".xml");
             bool cancel;
@@ -174,7 +182,9 @@ namespace NordaVio.Applications.JobMap
         public bool ClearJobMap()
         {
             if (m_Program == null)
+            {
                 return false;
+            }
 
             foreach (IkbJobMapCommand routineCmd in m_RootCommands.ToList())
             {
@@ -245,7 +255,9 @@ namespace NordaVio.Applications.JobMap
             get
             {
                 if (m_JobInfo == null)
+                {
                     m_JobInfo = new JobInfoViewModel(this);
+                }
                 return m_JobInfo;
             }
         }
@@ -255,7 +267,9 @@ namespace NordaVio.Applications.JobMap
             get
             {
                 if (m_ProgramVariables == null)
+                {
                     m_ProgramVariables = new ProgramVariablesViewModel(this);
+                }
                 return m_ProgramVariables;
             }
         }
@@ -265,7 +279,9 @@ namespace NordaVio.Applications.JobMap
             get
             {
                 if (m_SettingsCodeGen == null)
+                {
                     m_SettingsCodeGen = new CodeGen(this);
+                }
                 return m_SettingsCodeGen;
             }
         }
@@ -306,7 +322,9 @@ namespace NordaVio.Applications.JobMap
             get
             {
                 if (!m_CommandsOrdered)
+                {
                     OrderCommands();
+                }
                 return m_Commands;
             }
         }
@@ -367,7 +385,9 @@ namespace NordaVio.Applications.JobMap
         public static string KeyPrefix(string key)
         {
             if (string.IsNullOrEmpty(key))
+            {
                 return string.Empty;
+            }
             key = key.Trim().ToUpperInvariant();
             return key.Length > 6 ? key.Substring(0, 6) : key;
         }
@@ -394,7 +414,9 @@ namespace NordaVio.Applications.JobMap
         {
             next = null;
             if (from == null)
+            {
                 return false;
+            }
 
             if (from.Children.Count > 0 && (info & eSimulationInfo.eSIMINFO_SKIPCHILDREN) == 0)
             {
@@ -409,7 +431,9 @@ namespace NordaVio.Applications.JobMap
                 {
                     next = GetNextSibling(node);
                     if (next != null)
+                    {
                         return true;
+                    }
                 }
                 info &= ~eSimulationInfo.eSIMINFO_SKIPSIBLINGS;
             }
@@ -424,7 +448,9 @@ namespace NordaVio.Applications.JobMap
             for (IkbJobMapCommand node = from; node != null; node = PreviousCommand(node))
             {
                 if (types.Any(t => t.IsInstanceOfType(node)))
+                {
                     return node;
+                }
             }
             return null;
         }
@@ -432,21 +458,31 @@ namespace NordaVio.Applications.JobMap
         private static IkbJobMapCommand PreviousCommand(IkbJobMapCommand cmd)
         {
             if (cmd.Parent == null)
+            {
                 return null;
+            }
             IkbJobMapCommand node = GetPreviousSibling(cmd);
             if (node == null)
+            {
                 return cmd.Parent;
+            }
             while (node.Children.Count > 0)
+            {
                 node = node.Children[node.Children.Count - 1];
+            }
             return node;
         }
 
         private static IList<IkbJobMapCommand> GetSiblings(IkbJobMapCommand cmd)
         {
             if (cmd == null)
+            {
                 return null;
+            }
             if (cmd.Parent != null)
+            {
                 return cmd.Parent.Children;
+            }
             return cmd.Jobmap == null ? null : cmd.Jobmap.RootCommands;
         }
 
@@ -456,7 +492,9 @@ namespace NordaVio.Applications.JobMap
             {
                 yield return cmd;
                 foreach (IkbJobMapCommand child in Flatten(cmd.Children))
+                {
                     yield return child;
+                }
             }
         }
 
@@ -467,14 +505,18 @@ namespace NordaVio.Applications.JobMap
         public IkbJobMapCommand GetJobmapCommand(IStatement statement)
         {
             if (statement == null)
+            {
                 return null;
+            }
             return m_Commands.FirstOrDefault(c => ReferenceEquals(c.Statement, statement));
         }
 
         public IkbJobMapCommand GetJobmapCommand(IRoutine routine)
         {
             if (routine == null)
+            {
                 return null;
+            }
             return m_RootCommands.FirstOrDefault(c => ReferenceEquals(c.EncapsulatedObject, routine));
         }
 
@@ -486,21 +528,29 @@ namespace NordaVio.Applications.JobMap
         {
             IkbJobMapCommand cmd = GetJobmapCommand(statement);
             if (cmd != null)
+            {
                 return cmd;
+            }
 
             foreach (IkbCommandFactory factory in m_JobMaps.JobMapCommandFactories)
             {
                 if (factory.LoadCommand(this, statement, out cmd) && cmd != null)
+                {
                     break;
+                }
                 cmd = null;
             }
             if (cmd == null)
+            {
                 cmd = new StatementWrapperCmd(this, statement);
+            }
 
             // the command of a job-map statement is made without the job map
             JobMapCommandBase cmdBase = cmd as JobMapCommandBase;
             if (cmdBase != null && statement is NordaVio.Applications.JobMap.ViewModels.IJobMapCommandStatement)
+            {
                 cmdBase.Initialize(this);
+            }
             cmd.OnAddInitialize();
             cmdBase?.UpdateNodTxt();
             return cmd;
@@ -512,7 +562,9 @@ namespace NordaVio.Applications.JobMap
         public void RegisterCommand(IkbJobMapCommand cmd)
         {
             if (cmd == null)
+            {
                 return;
+            }
             if (!m_Commands.Contains(cmd))
             {
                 m_Commands.Add(cmd);
@@ -521,10 +573,14 @@ namespace NordaVio.Applications.JobMap
             foreach (IkbJobMapCommand child in cmd.Children.ToList())
             {
                 if (!(child is DummyCmd))
+                {
                     RegisterCommand(child);
+                }
             }
             if (cmd.CanHaveChildren && cmd.Scope != null)
+            {
                 AddDummyNode(cmd);
+            }
         }
 
         /// <summary>
@@ -533,7 +589,9 @@ namespace NordaVio.Applications.JobMap
         public void AddDummyNode(IkbJobMapCommand scopeOwner)
         {
             if (scopeOwner == null || scopeOwner.Children.Count > 0)
+            {
                 return;
+            }
             DummyCmd dummy = new DummyCmd(this);
             dummy.Parent = scopeOwner;
             scopeOwner.Children.Add(dummy);
@@ -545,12 +603,16 @@ namespace NordaVio.Applications.JobMap
         public void RemoveDummyNode(IkbJobMapCommand scopeOwner)
         {
             if (scopeOwner == null)
+            {
                 return;
+            }
             foreach (DummyCmd dummy in scopeOwner.Children.OfType<DummyCmd>().ToList())
             {
                 scopeOwner.Children.Remove(dummy);
                 if (ReferenceEquals(m_CurrentCommand, dummy))
+                {
                     m_CurrentCommand = scopeOwner;
+                }
                 dummy.Dispose();
             }
         }
@@ -573,7 +635,9 @@ namespace NordaVio.Applications.JobMap
             {
                 int index = m_Commands.IndexOf(ordered[i]);
                 if (index != i)
+                {
                     m_Commands.Move(index, i);
+                }
             }
             m_CommandsOrdered = true;
         }
@@ -581,13 +645,19 @@ namespace NordaVio.Applications.JobMap
         private void AddRoutineCommand(IRoutine routine)
         {
             if (routine == null || GetJobmapCommand(routine) != null)
+            {
                 return;
+            }
 
             RoutineWrapperCmd cmd = new RoutineWrapperCmd(this, routine);
             if (ReferenceEquals(routine, RobotMainRoutine))
+            {
                 m_RootCommands.Insert(0, cmd);
+            }
             else
+            {
                 m_RootCommands.Add(cmd);
+            }
             AddChildren(cmd, routine);
             RegisterCommand(cmd);
         }
@@ -597,7 +667,9 @@ namespace NordaVio.Applications.JobMap
             foreach (IStatement statement in scope.Statements.ToList())
             {
                 if (GetJobmapCommand(statement) != null)
+                {
                     continue;
+                }
                 IkbJobMapCommand cmd = GetOrCreateWrapperCommand(statement);
                 cmd.Parent = owner;
                 owner.Children.Add(cmd);
@@ -615,13 +687,17 @@ namespace NordaVio.Applications.JobMap
         {
             IkbJobMapCommand cmd = GetJobmapCommand(e.Routine);
             if (cmd == null)
+            {
                 return;
+            }
             bool wasCurrent = Flatten(new[] { cmd }).Contains(m_CurrentCommand);
             UnregisterCommand(cmd);
             m_RootCommands.Remove(cmd);
             cmd.Dispose();
             if (wasCurrent)
+            {
                 m_CurrentCommand = FirstCommand;
+            }
         }
 
         #endregion
@@ -642,12 +718,18 @@ namespace NordaVio.Applications.JobMap
         public T AddCommandNode<T>(IkbJobMapCommand sibling, bool before = false) where T : IStatement
         {
             if (sibling == null)
+            {
                 sibling = FirstCommand;
+            }
             if (sibling == null)
+            {
                 return default(T);
+            }
 
             if (sibling is DummyCmd)
+            {
                 return AddCommandNode<T>(sibling.Parent, 0);
+            }
             if (sibling.Statement == null || sibling.Parent == null)
             {
                 // a routine or a then/else scope: into its scope
@@ -657,7 +739,9 @@ namespace NordaVio.Applications.JobMap
 
             IStatementScope parentScope = sibling.Statement.ParentScope;
             if (parentScope == null)
+            {
                 return default(T);
+            }
             int index = parentScope.Statements.IndexOf(sibling.Statement) + (before ? 0 : 1);
             return InsertStatement<T>(parentScope, index);
         }
@@ -668,7 +752,9 @@ namespace NordaVio.Applications.JobMap
         public T AddCommandNode<T>(IkbJobMapCommand parentScope, int index) where T : IStatement
         {
             if (parentScope == null || parentScope.Scope == null)
+            {
                 return default(T);
+            }
             return InsertStatement<T>(parentScope.Scope, index);
         }
 
@@ -679,9 +765,13 @@ namespace NordaVio.Applications.JobMap
 
             T statement = scope.AddStatement<T>();
             if (statement == null)
+            {
                 return default(T);
+            }
             if (index < count)
+            {
                 scope.MoveStatement(statement, index);
+            }
 
             CurrentCommand = GetJobmapCommand(statement);
             return statement;
@@ -693,7 +783,9 @@ namespace NordaVio.Applications.JobMap
         public IRoutine AddRoutineNode(string name)
         {
             if (m_Program == null)
+            {
                 return null;
+            }
             IRoutine routine = m_Program.AddRoutine(RoutineWrapperCmd.UniqueRoutineName(name, m_Program));
             AddRoutineCommand(routine);
             CurrentCommand = GetJobmapCommand(routine);
@@ -707,7 +799,9 @@ namespace NordaVio.Applications.JobMap
         public void DeleteCommand(IkbJobMapCommand cmd, bool updateCurrent = true)
         {
             if (cmd == null || cmd.Statement == null || cmd.Statement.ParentScope == null)
+            {
                 return;
+            }
 
             IkbJobMapCommand parent = cmd.Parent;
             IkbJobMapCommand neighbour = GetPreviousSibling(cmd) ?? GetNextSibling(cmd) ?? parent;
@@ -723,16 +817,24 @@ namespace NordaVio.Applications.JobMap
                 AddDummyNode(parent);
             }
             foreach (IkbJobMapCommand c in removed)
+            {
                 UnregisterCommand(c);
+            }
 
             if (wasCurrent)
             {
                 if (neighbour != null && neighbour.Parent != null && !neighbour.Parent.Children.Contains(neighbour))
+                {
                     neighbour = parent;
+                }
                 if (updateCurrent)
+                {
                     CurrentCommand = neighbour;
+                }
                 else
+                {
                     m_CurrentCommand = neighbour;
+                }
             }
         }
 
@@ -751,7 +853,9 @@ namespace NordaVio.Applications.JobMap
             foreach (IkbJobMapCommand cmd in m_SelectedJobMapCommands.ToList())
             {
                 if (!selected.Contains(cmd))
+                {
                     cmd.IsSelected = false;
+                }
             }
             m_SelectedJobMapCommands.Clear();
             foreach (IkbJobMapCommand cmd in selected)
@@ -792,7 +896,9 @@ namespace NordaVio.Applications.JobMap
             finally
             {
                 if (target != null)
+                {
                     target.Dispose();
+                }
             }
         }
 
@@ -804,16 +910,22 @@ namespace NordaVio.Applications.JobMap
         public void RunFromStartToGoal(IkbJobMapCommand goal, IkbJobMapCommand start, ref IMotionTarget target, bool includeStart = false)
         {
             if (target == null)
+            {
                 target = m_Robot.Controller.CreateTarget();
+            }
             if (goal == null || (start == null && goal.Parent == null))
+            {
                 return;
+            }
 
             IkbJobMapCommand from = start;
             if (from == null)
             {
                 from = goal;
                 while (from.Parent != null)
+                {
                     from = from.Parent;
+                }
             }
             else if (includeStart)
             {
@@ -828,7 +940,9 @@ namespace NordaVio.Applications.JobMap
         public void RunToEnd(IkbJobMapCommand from, IMotionTarget target)
         {
             if (from != null && target != null)
+            {
                 ProcessCommand(from, ref target);
+            }
         }
 
         /// <summary>
@@ -838,7 +952,9 @@ namespace NordaVio.Applications.JobMap
         {
             IkbJobMapCommand main = FirstCommand;
             if (main == null)
+            {
                 return 0.0;
+            }
 
             double cycleTime = 0.0;
             IMotionTarget target = m_Robot.Controller.CreateTarget();
@@ -869,7 +985,9 @@ namespace NordaVio.Applications.JobMap
 
                 CallRoutineWrapperCmd call = cmd as CallRoutineWrapperCmd;
                 if (call != null && call.RoutineCmd != null && depth < C_MAX_CALL_DEPTH)
+                {
                     AddCycleTime(call.RoutineCmd, ref target, ref cycleTime, depth + 1);
+                }
             }
         }
 
@@ -880,12 +998,16 @@ namespace NordaVio.Applications.JobMap
             while (FindNextCommand(cmd, out cmd, ref info))
             {
                 if (ReferenceEquals(cmd, goal))
+                {
                     return true;
+                }
                 ProcessCommand(cmd, ref target);
 
                 CallRoutineWrapperCmd call = cmd as CallRoutineWrapperCmd;
                 if (call != null && call.RoutineCmd != null && depth < C_MAX_CALL_DEPTH && RunUntil(call.RoutineCmd, goal, ref target, depth + 1))
+                {
                     return true;
+                }
             }
             return false;
         }
@@ -950,9 +1072,13 @@ namespace NordaVio.Applications.JobMap
                 dlg.Filter = "XML Files|*.xml|All files |*.*";
                 dlg.Title = m_JobMaps.LanguageDatabase.GetStr("CAP_LOAD_JOBMAP");
                 if (Directory.Exists(JobInfo.OutputDir))
+                {
                     dlg.InitialDirectory = JobInfo.OutputDir;
+                }
                 if (dlg.ShowDialog() != true)
+                {
                     return;
+                }
                 fileName = dlg.FileName;
             }
 
@@ -966,14 +1092,18 @@ namespace NordaVio.Applications.JobMap
                 ClearJobMap();
                 m_Robot.xmlGet(root[C_XML_CONTROLLERMAP], new rLoadJobSettings(true));
                 if (root[C_XML_VARIABLES] != null)
+                {
                     ProgramVariables.xmlGet(root[C_XML_VARIABLES]);
+                }
 
                 bool updateSelection = m_UpdateSelection;
                 m_UpdateSelection = false;
                 try
                 {
                     if (root[C_XML_JOB] != null)
+                    {
                         XmlLoadCommands(root[C_XML_JOB]);
+                    }
                 }
                 finally
                 {
@@ -981,7 +1111,9 @@ namespace NordaVio.Applications.JobMap
                 }
                 // the job info of the file goes into the main routine, which the commands have (re)loaded
                 if (JobInfo.XmlReadJobInfo(doc))
+                {
                     JobInfo.JobInfoStruct = JobInfo.JobInfoStruct;
+                }
                 CurrentCommand = FirstCommand;
             }
             catch (Exception ex)
@@ -1002,11 +1134,15 @@ namespace NordaVio.Applications.JobMap
                 foreach (IkbCommandFactory factory in m_JobMaps.JobMapCommandFactories)
                 {
                     if (factory.LoadCommand(this, element, out cmd) && cmd != null)
+                    {
                         break;
+                    }
                     cmd = null;
                 }
                 if (cmd == null)
+                {
                     continue;
+                }
                 loaded.Add(cmd);
                 (cmd as JobMapCommandBase)?.UpdateNodTxt();
 
@@ -1042,7 +1178,9 @@ namespace NordaVio.Applications.JobMap
             XmlElement job = doc.CreateElement(C_XML_JOB);
             root.AppendChild(job);
             foreach (IkbJobMapCommand cmd in m_RootCommands)
+            {
                 XmlAddCommand(cmd, job, doc);
+            }
 
             try
             {
@@ -1062,13 +1200,19 @@ namespace NordaVio.Applications.JobMap
         {
             XmlElement element = cmd.xmlAdd(father, doc);
             if (element == null || cmd.Children.Count == 0 || element[C_XML_COMMANDS] != null)
+            {
                 return;
+            }
 
             XmlElement children = doc.CreateElement(C_XML_COMMANDS);
             foreach (IkbJobMapCommand child in cmd.Children)
+            {
                 XmlAddCommand(child, children, doc);
+            }
             if (children.HasChildNodes)
+            {
                 element.AppendChild(children);
+            }
         }
 
         #endregion
@@ -1090,7 +1234,9 @@ namespace NordaVio.Applications.JobMap
             return new RelayCommand(param =>
             {
                 foreach (IkbJobMapCommand cmd in OrderedSelection())
+                {
                     DeleteCommand(cmd, false);
+                }
                 CurrentCommand = m_CurrentCommand;
             });
         }
@@ -1102,7 +1248,7 @@ namespace NordaVio.Applications.JobMap
 
         public ICommand getPasteSelectedCommand()
         {
-            return new RelayCommand(param => Paste(), param => s_CopyBuffer != null);
+            return new RelayCommand(param => Paste(), param => m_CopyBuffer != null);
         }
 
         public ICommand getDuplicateSelectedCommand()
@@ -1111,12 +1257,14 @@ namespace NordaVio.Applications.JobMap
             {
                 List<IkbJobMapCommand> selection = OrderedSelection();
                 if (selection.Count == 0)
+                {
                     return;
-                XmlDocument buffer = s_CopyBuffer;
+                }
+                XmlDocument buffer = m_CopyBuffer;
                 CopySelection();
                 m_CurrentCommand = selection[selection.Count - 1];
                 Paste();
-                s_CopyBuffer = buffer;
+                m_CopyBuffer = buffer;
             });
         }
 
@@ -1139,7 +1287,9 @@ namespace NordaVio.Applications.JobMap
                 finally
                 {
                     if (target != null)
+                    {
                         target.Dispose();
+                    }
                 }
             });
         }
@@ -1153,7 +1303,9 @@ namespace NordaVio.Applications.JobMap
             get
             {
                 if (m_SetRangeMarkerCommand == null)
+                {
                     m_SetRangeMarkerCommand = new RelayCommand(param => SetRangeMarker(param as IkbJobMapCommand));
+                }
                 return m_SetRangeMarkerCommand;
             }
         }
@@ -1183,7 +1335,9 @@ namespace NordaVio.Applications.JobMap
             else
             {
                 foreach (IkbJobMapCommand c in all.Where(c => c.HasEndRangeMarker))
+                {
                     c.HasEndRangeMarker = c.HasEndRangeMarkerInside = false;
+                }
                 cmd.HasEndRangeMarker = true;
             }
         }
@@ -1191,7 +1345,9 @@ namespace NordaVio.Applications.JobMap
         private void SetExpanded(bool expanded)
         {
             foreach (IkbJobMapCommand cmd in Flatten(m_RootCommands))
+            {
                 cmd.IsExpanded = expanded;
+            }
         }
 
         /// <summary>
@@ -1206,23 +1362,31 @@ namespace NordaVio.Applications.JobMap
         {
             List<IkbJobMapCommand> selection = OrderedSelection();
             if (selection.Count == 0)
+            {
                 return;
+            }
             XmlDocument doc = new XmlDocument();
             XmlElement root = doc.CreateElement(C_XML_COMMANDS);
             doc.AppendChild(root);
             // a selected child is copied with its parent
             foreach (IkbJobMapCommand cmd in selection.Where(c => !selection.Contains(c.Parent)))
+            {
                 XmlAddCommand(cmd, root, doc);
-            s_CopyBuffer = doc;
+            }
+            m_CopyBuffer = doc;
         }
 
         private void Paste()
         {
-            if (s_CopyBuffer == null)
+            if (m_CopyBuffer == null)
+            {
                 return;
-            List<IkbJobMapCommand> pasted = XmlLoadCommands(s_CopyBuffer.DocumentElement);
+            }
+            List<IkbJobMapCommand> pasted = XmlLoadCommands(m_CopyBuffer.DocumentElement);
             if (pasted.Count > 0)
+            {
                 SetSelectedJobMapCommands(pasted);
+            }
         }
 
         #endregion

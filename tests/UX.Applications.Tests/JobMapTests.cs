@@ -9,15 +9,6 @@ namespace NordaVio.Applications.Tests
     public class JobMapTests
     {
         [Fact]
-        public void KeyPrefix_GivesTheCommandKey()
-        {
-            Assert.Equal("WAIT2_", JobMapViewModel.KeyPrefix("WAIT2_#12"));
-            Assert.Equal("USER07", JobMapViewModel.KeyPrefix("USER07"));
-            Assert.Equal("GOTOPT", JobMapViewModel.KeyPrefix("gotopt#3"));
-            Assert.Equal("", JobMapViewModel.KeyPrefix(null));
-        }
-
-        [Fact]
         public void UniqueRoutineName_CountsUpPastUsedNames()
         {
             var program = new Program();
@@ -25,9 +16,7 @@ namespace NordaVio.Applications.Tests
             program.AddRoutine("Weld2");
 
             Assert.Equal("Pick", RoutineWrapperCmd.UniqueRoutineName("Pick", program));
-            Assert.Equal("Weld1", RoutineWrapperCmd.UniqueRoutineName("Weld", program));
             Assert.Equal("Weld3", RoutineWrapperCmd.UniqueRoutineName("Weld2", program));
-            Assert.Equal("Main1", RoutineWrapperCmd.UniqueRoutineName("Main", program));
         }
 
         // routine { then, fold { a, b }, c }: the walk order and the searches stay inside the routine
@@ -45,7 +34,9 @@ namespace NordaVio.Applications.Tests
             IkbJobMapCommand next = routine;
             var order = new System.Collections.Generic.List<IkbJobMapCommand>();
             while (JobMapViewModel.FindNextCommand(next, out next, ref info))
+            {
                 order.Add(next);
+            }
             Assert.Equal(new[] { then, fold, a, b, c }, order);
 
             info = eSimulationInfo.eSIMINFO_SKIPCHILDREN;

@@ -25,7 +25,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         #region Members
 
         private const double C_SINGULARITY_TOLERANCE = 0.5;   // degrees of A5 next to 0 (wrist singularity)
-        private static int s_KeyCounter;
+        private static int m_KeyCounter;
 
         protected JobMapViewModel m_Jobmap;
         protected bool m_initialized;
@@ -269,7 +269,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             {
                 if (string.IsNullOrEmpty(m_key))
                 {
-                    m_key = m_nodKey + "#" + System.Threading.Interlocked.Increment(ref s_KeyCounter).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    m_key = m_nodKey + "#" + System.Threading.Interlocked.Increment(ref m_KeyCounter).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }
                 return m_key;
             }

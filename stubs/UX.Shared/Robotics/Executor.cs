@@ -48,7 +48,10 @@ namespace VisualComponents.Create3D
             Controller = controller;
             Program = program;
             RrsRobotController = rrsRobotController;
-            if (program != null) program.Executor = this;
+            if (program != null)
+            {
+                program.Executor = this;
+            }
         }
 
         public IProgram Program { get; }
@@ -74,7 +77,13 @@ namespace VisualComponents.Create3D
         /// <summary>Runs the program when the simulation starts (unless it is running already) and halts it on reset.</summary>
         public void Follow(Simulation simulation)
         {
-            simulation.SimulationStarted += (s, e) => { if (!IsRunning) Run(); };
+            simulation.SimulationStarted += (s, e) =>
+            {
+                if (!IsRunning)
+                {
+                    Run();
+                }
+            };
             simulation.SimulationReset += (s, e) => Halt();
         }
 
@@ -89,21 +98,32 @@ namespace VisualComponents.Create3D
         /// <summary>Runs the current statement again once the scope pushed after this call is done (loops).</summary>
         internal void Repeat()
         {
-            if (m_Frames.Count > 0 && m_Frames.Peek().Index > 0) m_Frames.Peek().Index--;
+            if (m_Frames.Count > 0 && m_Frames.Peek().Index > 0)
+            {
+                m_Frames.Peek().Index--;
+            }
         }
 
         public void JumpToScope(IStatementScope scope)
         {
-            if (scope != null) m_Frames.Push(new Frame { Statements = scope.Statements });
+            if (scope != null)
+            {
+                m_Frames.Push(new Frame { Statements = scope.Statements });
+            }
         }
 
         /// <summary>The current statement is done: reports it (unless it reports itself) and runs the next one.</summary>
         public void Continue()
         {
-            if (!IsRunning) return;
+            if (!IsRunning)
+            {
+                return;
+            }
             IStatement done = CurrentStatement;
             if (done != null && !done.ControlExecutedExEvent)
+            {
                 NotifyStatementExecutedEx(done);
+            }
             if (m_InStep)
             {
                 m_ContinueRequested = true;
@@ -123,7 +143,9 @@ namespace VisualComponents.Create3D
             while (IsRunning)
             {
                 while (m_Frames.Count > 0 && m_Frames.Peek().Index >= m_Frames.Peek().Statements.Count)
+                {
                     m_Frames.Pop();
+                }
                 if (m_Frames.Count == 0)
                 {
                     CurrentStatement = null;
@@ -143,7 +165,10 @@ namespace VisualComponents.Create3D
                 {
                     m_InStep = false;
                 }
-                if (!m_ContinueRequested) return;
+                if (!m_ContinueRequested)
+                {
+                    return;
+                }
             }
         }
     }
