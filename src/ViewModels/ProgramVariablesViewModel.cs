@@ -836,7 +836,7 @@ namespace NordaVio.Applications.ViewModels
             // what to search for in the dat file
 
             string a_rxBLN = @"^[ \t]*(?:DECL )?[ \t]*(?:GLOBAL )?[ \t]*BOOL [ \t]*([\w]*)[ \t]*(?:=[ \t]*([\w]*))?";
-            string a_rxINT = @"^[ \t]*(?:DECL )?[ \t]*(?:GLOBAL )?[ \t]*INT [ \t]*([\w]*)[ \t]*(?:=[ \t]*([\d]*))?";
+            string a_rxINT = @"^[ \t]*(?:DECL )?[ \t]*(?:GLOBAL )?[ \t]*INT [ \t]*([\w]*)[ \t]*(?:=[ \t]*([\-+]?[\d]*))?";
             string a_rxREAL = @"^[ \t]*(?:DECL )?[ \t]*(?:GLOBAL )?[ \t]*REAL [ \t]*([\w]*)[ \t]*(?:=[ \t]*([\d.\-+eE]*))?";
 
             // Each pattern is anchored to the line start, allows optional DECL and GLOBAL words,
