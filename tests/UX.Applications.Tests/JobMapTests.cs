@@ -76,6 +76,34 @@ namespace NordaVio.Applications.Tests
             Assert.False(executor.IsRunning);
         }
 
+        // a program shown as an RSL map runs to its end; each row is marked while its own statement runs
+        [Fact]
+        public void RslMapRunsToItsEndMarkingEachRowWhileItsStatementRuns()
+        {
+            Caliburn.Micro.IoC.GetInstance = (type, key) => null;
+            var program = new Program();
+            var executor = new RobotExecutor(null, program);
+            program.MainRoutine.AddStatement<IPrintStatement>();
+            program.MainRoutine.AddStatement<IPrintStatement>();
+            var routine = new RslRoutineWrapper(program.MainRoutine, null);
+            var marks = new System.Collections.Generic.List<string>();
+            foreach (RslStatementWrapper row in routine.Children)
+            {
+                row.PropertyChanged += (s, e) =>
+                {
+                    if (e.PropertyName == "IsExecuting")
+                    {
+                        marks.Add(routine.Children.IndexOf(row) + ":" + row.IsExecuting);
+                    }
+                };
+            }
+
+            executor.Run();
+
+            Assert.Equal(new[] { "0:True", "0:False", "1:True", "1:False" }, marks);
+            Assert.False(executor.IsRunning);
+        }
+
         private static IkbJobMapCommand Add(IkbJobMapCommand parent, IkbJobMapCommand child)
         {
             child.Parent = parent;

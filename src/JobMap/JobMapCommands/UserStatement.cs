@@ -198,6 +198,8 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 }
             Parameters.Clear();
             Initialize(jm, nodKey, imgKey, nodText, btnFile, C_XMLKEY);
+            InitializeKukasimEffect();
+            key = null; // made anew from the numbered node key
             UpdateNodTxt();
         }
 

@@ -267,7 +267,6 @@ namespace VisualComponents.Create3D
         event EventHandler<BehaviorAddedEventArgs> BehaviorAdded;
         event EventHandler<BehaviorRemovingEventArgs> BehaviorRemoving;
         IProperty CreateProperty(Type type, PropertyConstraintType constraints, string name);
-        bool HasProperty(string name);
         ISimNode FindNode(string name);
         IFeature FindFeature(string name);
         IBehavior FindBehavior(string name);

@@ -326,11 +326,6 @@ namespace VisualComponents.Create3D
             return m_Properties.FirstOrDefault(p => p.Name == name);
         }
 
-        public bool HasProperty(string name)
-        {
-            return GetProperty(name) != null;
-        }
-
         public IProperty CreateProperty(Type type, PropertyConstraintType constraints)
         {
             return CreateProperty(type, constraints, null);

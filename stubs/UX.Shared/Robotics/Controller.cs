@@ -126,10 +126,15 @@ namespace VisualComponents.Create3D
         }
     }
 
-    /// <summary>A base or tool frame: a transformation relative to a node (bases: robot world node, tools: flange).</summary>
+    /// <summary>
+    /// A base or tool frame: a transformation relative to a node (bases: robot world node, tools: flange). Its name,
+    /// node and interpolation mode are the properties "Name", "Node" and "InterpolationMode" of its property store.
+    /// </summary>
     public class RobotFrame : PropertyContainer, IRobotFrame, INamed
     {
         private readonly IProperty m_Name;
+        private readonly IProperty m_Node;
+        private readonly IProperty m_IpoMode;
         private Matrix m_Transformation = Matrix.Identity;
         private int m_Batch;
 
@@ -137,7 +142,9 @@ namespace VisualComponents.Create3D
         {
             m_Name = CreateProperty(typeof(string), PropertyConstraintType.None, "Name");
             m_Name.Value = name;
-            Node = node;
+            m_Node = CreateProperty(typeof(ISimNode), PropertyConstraintType.None, "Node");
+            m_Node.Value = node;
+            m_IpoMode = CreateProperty(typeof(RobotFrameIpoMode), PropertyConstraintType.None, "InterpolationMode");
         }
 
         public string Name
@@ -146,8 +153,18 @@ namespace VisualComponents.Create3D
             set { m_Name.Value = value; }
         }
 
-        public RobotFrameIpoMode IpoMode { get; set; }
-        public ISimNode Node { get; set; }
+        public RobotFrameIpoMode IpoMode
+        {
+            get { return (RobotFrameIpoMode)m_IpoMode.Value; }
+            set { m_IpoMode.Value = value; }
+        }
+
+        public ISimNode Node
+        {
+            get { return m_Node.Value as ISimNode; }
+            set { m_Node.Value = value; }
+        }
+
         public ISimNode Parent => Node;
         public bool IsValid { get; internal set; } = true;
         public FrameSet PositionFrameSet { get; } = new FrameSet();

@@ -482,17 +482,41 @@ namespace VisualComponents.Create3D
         }
     }
 
-    /// <summary>The controller's motion tester: holds a current target, first made from the robot's joint values.</summary>
+    /// <summary>
+    /// The controller's motion tester: holds a current target, first made from the robot's joint values. Setting
+    /// the current target moves the robot: the target's joint values go onto the controller's joints.
+    /// </summary>
     public class MotionTester : IMotionTester
     {
+        private readonly RobotController m_Controller;
+        private IMotionTarget m_CurrentTarget;
         private bool m_Disposed;
 
         public MotionTester(RobotController controller)
         {
-            CurrentTarget = controller.CreateTarget();
+            m_Controller = controller;
+            m_CurrentTarget = controller.CreateTarget();
         }
 
-        public IMotionTarget CurrentTarget { get; set; }
+        public IMotionTarget CurrentTarget
+        {
+            get { return m_CurrentTarget; }
+            set
+            {
+                m_CurrentTarget = value;
+                if (value == null)
+                {
+                    return;
+                }
+                double[] values = value.GetAllJointValues();
+                IJoint[] joints = m_Controller.Joints.Concat(m_Controller.ExternalJoints).ToArray();
+                for (int i = 0; i < Math.Min(values.Length, joints.Length); i++)
+                {
+                    joints[i].Value = values[i];
+                }
+            }
+        }
+
         public bool HasTestRun { get; set; }
         public bool IsValid => !m_Disposed;
         public void Dispose() { m_Disposed = true; }

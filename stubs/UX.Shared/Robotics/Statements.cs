@@ -214,8 +214,9 @@ namespace VisualComponents.Create3D
 
     /// <summary>
     /// Common part of every statement: a property store holding at least "Name", the parent scope, and execution.
+    /// As the host's statements, it is an IWrapper whose Pointer is the statement itself.
     /// </summary>
-    public abstract class StatementBase : PropertyContainer, IStatement, INamed
+    public abstract class StatementBase : PropertyContainer, IStatement, INamed, IWrapper
     {
         private readonly IProperty m_Name;
 
@@ -234,6 +235,8 @@ namespace VisualComponents.Create3D
         internal virtual string DefaultName => GetType().Name.Replace("Statement", "");
 
         public IStatementScope ParentScope { get; internal set; }
+
+        public object Pointer => this;
 
         public IRoutine Routine
         {
