@@ -327,6 +327,7 @@ namespace NordaVio.Applications.Helpers
                 mEdgesLastIndex = -1;
                 m_waitForProgressEvent = pointSize / 1000;
                 m_waitForProgressCounter = 0;
+                m_waitForProgressEventAccumulation = 0;
                 int level = 0;
                 rCfpPoint point = new rCfpPoint(mSettings.JointData.JointCount);
                 point.CollisionCheck = 0;
@@ -845,7 +846,7 @@ namespace NordaVio.Applications.Helpers
                         return true;
                     }
 
-                    if (i%10 == 0) Application.DoEvents();
+                    if ((i - 1) % 10 == 0) Application.DoEvents();
                 }
                 divider = 2 * divider;
             }
@@ -1707,7 +1708,7 @@ namespace NordaVio.Applications.Helpers
                         return true;
                     
 
-                    if (i % 10 == 0) Application.DoEvents();
+                    if ((i - 1) % 10 == 0) Application.DoEvents();
                 }
                 Application.DoEvents();
                 divider = 2 * divider;
