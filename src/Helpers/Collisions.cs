@@ -92,6 +92,7 @@ namespace NordaVio.Applications.Helpers
             foreach (ICollisionDetector ac in AvailableCollisionDetectors)
                 if (activeCollisiondetectornames.Contains(ac.Name))
                     m_ActiveCollisionDetectors.Add(ac);
+            ResetEnvBoxes();
             setEnvBoxes(ForceEnvironmentOn);
         }
 
