@@ -406,6 +406,7 @@ namespace NordaVio.Applications.Helpers
 		{
 			if (TxtBox.Text.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0)
 			{
+				TxtBox.Text = string.Concat(TxtBox.Text.Split(System.IO.Path.GetInvalidPathChars()));
 				e.Handled = true;
 			}
 			if (TxtBox.Text.Length > LMax) TxtBox.Text = TxtBox.Text.Substring(0, LMax);
