@@ -276,6 +276,7 @@ namespace NordaVio.Applications.Helpers
 				m_JointData.Joints[i].ConstrainedMax = OldJoints.Joints[i].ConstrainedMax;
 				m_JointData.Joints[i].Resolution = OldJoints.Joints[i].Resolution;
 			}
+			NotifyOfPropertyChange(() => JointData);
 		}
 		public void updateCollisionDetectorChoices()
 		{
