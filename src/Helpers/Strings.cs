@@ -291,10 +291,12 @@ namespace NordaVio.Applications.Helpers
 
 			if (sInput.StartsWith(@"{\rtf"))
 			{
-				System.Windows.Forms.RichTextBox rtbComment = new System.Windows.Forms.RichTextBox();
-				if (rtbComment == null) return sOutput;
-				rtbComment.Rtf = sInput;
-				sOutput = rtbComment.Text;
+				using (System.Windows.Forms.RichTextBox rtbComment = new System.Windows.Forms.RichTextBox())
+				{
+					if (rtbComment == null) return sOutput;
+					rtbComment.Rtf = sInput;
+					sOutput = rtbComment.Text;
+				}
 			}
 			else
 			{
@@ -304,6 +306,7 @@ namespace NordaVio.Applications.Helpers
 			{
 				// make sure we only have 1 kind of carriage return
 				sOutput = sOutput.Replace("\r\n", "&&");	// Windows
+				sOutput = sOutput.Replace("\n", "&&");	// Unix
 				// remove trailing &
 				sOutput = sOutput.TrimEnd('&');
 			}

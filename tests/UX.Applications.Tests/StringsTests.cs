@@ -19,6 +19,12 @@ namespace NordaVio.Applications.Tests
         }
 
         [Fact]
+        public void JobComment_LinesAreJoined()
+        {
+            Assert.Equal("first&&second&&third", Strings.CommentRtfToTxt("first\r\nsecond\nthird\n"));
+        }
+
+        [Fact]
         public void UnixTypeAndAxisText()
         {
             Assert.True("a\nb".UnixType());
