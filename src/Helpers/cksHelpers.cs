@@ -310,7 +310,7 @@ namespace NordaVio.Applications.Helpers
 
         public static int GetJointTurn(double jointvalue)
         {
-            return Convert.ToInt32((jointvalue + 180.0) / 360.0);
+            return (int)Math.Floor((jointvalue + 180.0) / 360.0);
         }
 
         /// <summary>
@@ -505,7 +505,7 @@ namespace NordaVio.Applications.Helpers
 
                 for (int index = 0; index < numberOfJointTargets; ++index)
                 {
-                    if (jointList[index].Type == JointType.Rotate)
+                    if (state == InternalExternalJointOperationState.Internal && jointList[index].Type == JointType.Rotate)
                     {
                         if ((exponent & t) == exponent)
                         {
@@ -534,8 +534,8 @@ namespace NordaVio.Applications.Helpers
 
                         }
 
-                        exponent *= 2;
                     }
+                    exponent *= 2;
                 }
                 var newTargets = new List<RrsJointTarget>(numberOfJointTargets);
                 RrsExtensions.CopyFrom(newTargets, jointTargetCollection, jvals);
@@ -1029,29 +1029,29 @@ namespace NordaVio.Applications.Helpers
             double[] jointValues = target.GetAllJointValues();
 
             string msgText = name +
-                             " /tX: " + m_arr[0].ToString(culture) +
-                             "/tY: " + m_arr[1].ToString(culture) +
-                             "/tZ: " + m_arr[2].ToString(culture) +
-                             "/tA: " + m_arr[3].ToString(culture) +
-                             "/tB: " + m_arr[4].ToString(culture) +
-                             "/tC: " + m_arr[5].ToString(culture);
+                             " \tX: " + m_arr[0].ToString(culture) +
+                             "\tY: " + m_arr[1].ToString(culture) +
+                             "\tZ: " + m_arr[2].ToString(culture) +
+                             "\tA: " + m_arr[3].ToString(culture) +
+                             "\tB: " + m_arr[4].ToString(culture) +
+                             "\tC: " + m_arr[5].ToString(culture);
             for (int i = 0; i < jointValues.Length; ++i)
-                msgText += "/tJ" + i.ToString(culture) + ": " + jointValues[i].ToString(culture);
+                msgText += "\tJ" + i.ToString(culture) + ": " + jointValues[i].ToString(culture);
 
-            msgText += "/ttype: " + target.MotionType.ToString();
-            msgText += "/tuJv: " + target.UseJointValues.ToString(culture);
-            msgText += "/tbase: " + target.BaseName + "/tBX: " + m_base[0].ToString(culture) +
-                         "/tBY: " + m_base[1].ToString(culture) +
-                         "/tBZ: " + m_base[2].ToString(culture) +
-                         "/tBA: " + m_base[3].ToString(culture) +
-                         "/tBB: " + m_base[4].ToString(culture) +
-                         "/tBC: " + m_base[5].ToString(culture);
-            msgText += "/ttool: " + target.ToolName + "/tTX: " + m_tool[0].ToString(culture) +
-                         "/tTY: " + m_tool[1].ToString(culture) +
-                         "/tTZ: " + m_tool[2].ToString(culture) +
-                         "/tTA: " + m_tool[3].ToString(culture) +
-                         "/tTB: " + m_tool[4].ToString(culture) +
-                         "/tTC: " + m_tool[5].ToString(culture);
+            msgText += "\ttype: " + target.MotionType.ToString();
+            msgText += "\tuJv: " + target.UseJointValues.ToString(culture);
+            msgText += "\tbase: " + target.BaseName + "\tBX: " + m_base[0].ToString(culture) +
+                         "\tBY: " + m_base[1].ToString(culture) +
+                         "\tBZ: " + m_base[2].ToString(culture) +
+                         "\tBA: " + m_base[3].ToString(culture) +
+                         "\tBB: " + m_base[4].ToString(culture) +
+                         "\tBC: " + m_base[5].ToString(culture);
+            msgText += "\ttool: " + target.ToolName + "\tTX: " + m_tool[0].ToString(culture) +
+                         "\tTY: " + m_tool[1].ToString(culture) +
+                         "\tTZ: " + m_tool[2].ToString(culture) +
+                         "\tTA: " + m_tool[3].ToString(culture) +
+                         "\tTB: " + m_tool[4].ToString(culture) +
+                         "\tTC: " + m_tool[5].ToString(culture);
 
             msg.PrintMsg(msgText);
         }
