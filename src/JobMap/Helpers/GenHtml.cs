@@ -190,12 +190,15 @@ namespace NordaVio.Applications.JobMap.Helpers
 
         private void HtmCopyCellMapImages(string HtmDir)
         {
+            String sysSourceDir = Path.Combine(GenHtml.HtmTemplatesDirSystem, m_Jobmap.Robot.HtmlTemplates, @"Images\");
             String sourceDir = Path.Combine(GenHtml.HtmTemplatesDirUser, m_Jobmap.Robot.HtmlTemplates, @"Images\");
             String targetDir = Path.Combine(HtmDir, @"Images\");
 
             try
             {
                 Microsoft.VisualBasic.Devices.Computer c = new Microsoft.VisualBasic.Devices.Computer();
+                if (Directory.Exists(sysSourceDir))
+                    c.FileSystem.CopyDirectory(sysSourceDir, targetDir, true);
                 c.FileSystem.CopyDirectory(sourceDir, targetDir, true);
             }
             catch (Exception)
