@@ -249,7 +249,7 @@ namespace NordaVio.Applications.JobMap.Helpers
             try
             {
          
-            iGenDatNumber = Environment.TickCount % 2000000;
+            iGenDatNumber = (Environment.TickCount & int.MaxValue) % 2000000;
 
                 var sHTMFileName = Path.Combine(m_Jobmap.JobInfo.ProjectName, m_Jobmap.JobInfo.JobName + ".htm");
 
@@ -707,12 +707,14 @@ namespace NordaVio.Applications.JobMap.Helpers
                     {
                         if (bOutCancel)
                             return; // 'AbortCodegeneration
+                        continue;
                     }
 
                     if (!RequestOverWrite(ref bYesToAll, filenameDat, out bOutCancel))
                     {
                         if (bOutCancel)
                             return; // 'AbortCodegeneration
+                        continue;
                     }
 
                     try
