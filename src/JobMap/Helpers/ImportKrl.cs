@@ -287,6 +287,7 @@ namespace NordaVio.Applications.JobMap.Helpers
                                         {
                                             //alle zeilen übernehmen!
                                             m_SrcFileLineIndex = currentLineIndex;
+                                            cr = null;
                                         }
                                         else
                                         {
