@@ -278,7 +278,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             IProperty prop = sender as IProperty;
             if (prop == null)
                 return;
-            if (!UpdatingParameter && !Value.Equals(prop.Value))
+            if (!UpdatingParameter && !string.Equals(DeclarationInfo.name, prop.Value as string))
             {
                 rDeclarationInfo decinfo;
                 decinfo = new rDeclarationInfo
