@@ -426,7 +426,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                             switch (att.Name)
                             {
                                 case "DoSmoothing":
-                                    m_CFPSettings.DoSmoothing = (att.Value != "-1") && XmlConvert.ToBoolean(att.Value); //"-1" is true
+                                    m_CFPSettings.DoSmoothing = (att.Value == "-1") || XmlConvert.ToBoolean(att.Value); //"-1" is true
                                     break;
                                 case "SmoothingExcludeExternalAxes":
                                     m_CFPSettings.ExcludeExternalAxesSmoothing = XmlConvert.ToBoolean(att.Value);
@@ -774,6 +774,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
 
             var dtStart = DateTime.Now;
             CFPProgress cfpProgressDlg = null;
+            bool bStarted = false;
             try
             {
                 // load data from editor
@@ -787,6 +788,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
 
                 m_cfp = new CollisionFreePath(this);
                 m_cfp.CfpSettings = m_CFPSettings;
+                bStarted = true;
 
                 cfpProgressDlg = new CFPProgress();
                 cfpProgressDlg.cfp = m_cfp;
@@ -843,6 +845,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             {
                 m_ErrorMsg1 = "ERR_UNEXPECTED_ERROR";
                 m_ErrorMsg2 = exCFP.Message + " in " + exCFP.StackTrace;
+                bStarted = true;
                 bSuccess = false;
                 setState(eCFP_State.eCFP_NotCalculated, m_ErrorMsg1, m_ErrorMsg2, (DateTime.Now - (dtStart)).TotalSeconds);
             }
@@ -856,8 +859,11 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 m_cfp = null;
                 enableStopButton(false);
 
-                ErrorMsg1 = m_ErrorMsg1;
-                ErrorMsg2 = m_ErrorMsg2;
+                if (bStarted)
+                {
+                    ErrorMsg1 = m_ErrorMsg1;
+                    ErrorMsg2 = m_ErrorMsg2;
+                }
             }
         }
         //------------------------------------------------------------------------------
