@@ -231,7 +231,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                     }
                     else
                     {
-                        m_Value = 0;
+                        m_Value = 0.0;
                     }
                 }
                 else
