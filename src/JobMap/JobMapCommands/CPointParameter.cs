@@ -342,6 +342,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                     if (rv != null)
                     {
                         rv.incrementReferenceCount();
+                        rv.PropertyChanged += RobotVariable_PropertyChanged;
                     }
                 }
                 else
@@ -362,6 +363,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                     if (rv != null)
                     {
                         rv.incrementReferenceCount();
+                        rv.PropertyChanged += RobotVariable_PropertyChanged;
                     }
                 }
                 else
@@ -878,6 +880,11 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 fDatProperty.PropertyChanged -= this.position_PropertyChanged;
             }
             fDatProperty = stat.GetProperty("Tool");
+            if (fDatProperty != null)
+            {
+                fDatProperty.PropertyChanged -= this.position_PropertyChanged;
+            }
+            fDatProperty = stat.GetProperty("ExternalTCP");
             if (fDatProperty != null)
             {
                 fDatProperty.PropertyChanged -= this.position_PropertyChanged;
