@@ -257,7 +257,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
 			dat = dat.Replace("__SUBNAME__", Strings.KUKAProgName(SubName));
 
 			bool bRes = base.GenerateCode(out Src, out Dat, src, dat, true);
-			return true;
+			return bRes;
 		}
 		protected override void Dispose(bool disposing)
         {
