@@ -695,7 +695,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands {
             VisualComponents.Create3D.IRrsMotionTarget interTar = rrsMotionController.CreateTarget();
             VisualComponents.Create3D.IRrsMotionTarget endTar = rrsMotionController.CreateTarget();
             interTar.RrsMotionType = RrsMotionType.CircularVia;
-            endTar.RrsMotionType = RrsMotionType.CircularVia;
+            endTar.RrsMotionType = RrsMotionType.Circular;
             interTar.RrsTargetType = RrsTargetType.AbsoluteWrtObject;
             endTar.RrsTargetType = RrsTargetType.AbsoluteWrtObject;
 
@@ -815,6 +815,12 @@ namespace NordaVio.Applications.JobMap.JobMapCommands {
 
             (bool successInter, int auxId) = rrsMotionController.AddTarget(interTar);
             (bool success, int endId) = rrsMotionController.AddTarget(endTar);
+            if (!successInter || !success) {
+                IoC.Get<IMessageService>().AppendMessage("Failed to add a robot target", MessageLevel.Warning);
+                Statement.ControlExecutedExEvent = false;
+                executor.Continue();
+                return;
+            }
 
             this.m_rcsAuxTargetIds.Enqueue(auxId);
             this.m_rcsEndTargetIds.Enqueue(endId);

@@ -120,7 +120,7 @@ namespace VisualComponents.Create3D
 
 namespace VisualComponents.Create3D.Rrs
 {
-    public enum RrsMotionType { JointInterpolation, LinearInterpolation, CircularVia }
+    public enum RrsMotionType { JointInterpolation, LinearInterpolation, Circular, CircularVia }
 
     public enum RrsTargetType { AbsoluteWrtObject }
 
