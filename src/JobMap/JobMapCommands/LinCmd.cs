@@ -379,6 +379,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands {
                 // we've opened the BackTrace before calling ConvertToPtp, this means UserAbort could set us to cancelled
                 // even though we're operating normally, so simply log all exceptions here
                 Jobmap.JobMaps.Msg.PrintErrMsg("ERR_UNEXPECTED_ERROR", e.Message + " (" + e.StackTrace + ")");
+                return;
             }
 
             try {
@@ -706,6 +707,8 @@ namespace NordaVio.Applications.JobMap.JobMapCommands {
             var (success, id) = rrsMotionController.AddTarget(target);
             if (!success) {
                 IoC.Get<IMessageService>().AppendMessage("Failed to add a robot target", MessageLevel.Warning);
+                    Statement.ControlExecutedExEvent = false;
+                    executor.Continue();
                     return;
             }
 
