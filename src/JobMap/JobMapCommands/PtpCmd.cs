@@ -368,6 +368,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             if (Index < iiBase)
             {
                 base.CIE_Clicked(Index); //Index in base class
+                return;
             }
             Index -= iiBase; //index for derived class
             switch (Index)
@@ -884,6 +885,8 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 IoC.Get<IMessageService>().AppendMessage(
                     "Failed to add a robot target",
                     MessageLevel.Warning);
+                executor.NotifyStatementExecutedEx(Statement);
+                executor.Continue();
                 return;
             }
 
