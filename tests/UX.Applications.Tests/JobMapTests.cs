@@ -17,6 +17,7 @@ namespace NordaVio.Applications.Tests
 
             Assert.Equal("Pick", RoutineWrapperCmd.UniqueRoutineName("Pick", program));
             Assert.Equal("Weld3", RoutineWrapperCmd.UniqueRoutineName("Weld2", program));
+            Assert.Equal("WELD1", RoutineWrapperCmd.UniqueRoutineName("WELD", program)); // KRL names ignore case
         }
 
         // routine { then, fold { a, b }, c }: the walk order and the searches stay inside the routine

@@ -258,6 +258,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             prop = m_Routine.GetProperty(C_NAME);
             if (prop != null)
             {
+                prop.PropertyChanged -= prop_PropertyChanged;
                 prop.PropertyChanged += prop_PropertyChanged;
             }
 
@@ -429,6 +430,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 cmd.Parent = this;
                 Children.Insert(e.NewIndex, cmd);
                 Jobmap.RemoveDummyNode(this);
+                Jobmap.CompoundOperation = false;
                 return;
             }
 
@@ -839,7 +841,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
 
             foreach (IRoutine rout in program.Routines)
             {
-                if (rout.Name.Equals(routineName))
+                if (rout.Name.Equals(routineName, StringComparison.InvariantCultureIgnoreCase))
                     return true;
             }
 
@@ -953,7 +955,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
 
             templateFileName = Templates.TemplateFullFileName(Jobmap, srcTemplateFileName);
 
-            int randomValue = ((int)DateTime.Now.Ticks) % 2000000;
+            int randomValue = (int)(DateTime.Now.Ticks % 2000000);
 
             strProgSrc =
                 Templates.GetTemplate(Jobmap, srcTemplateFileName);
