@@ -86,6 +86,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             if (Statement == null)
             {
                 ((IProperty)sender).PropertyChanged -= new PropertyChangedEventHandler(prop_PropertyChanged);
+                return;
             }
             UpdateNodTxt();
         }
