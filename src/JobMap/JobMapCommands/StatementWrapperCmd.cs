@@ -106,10 +106,13 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         /// <returns>added xml element</returns>
         public override System.Xml.XmlElement xmlAdd(System.Xml.XmlElement xmlFatherElement, System.Xml.XmlDocument oDoc)
         {
-            this.xmlElementKey = Statement.GetType().FullName;
+            if (Statement != null)
+                this.xmlElementKey = Statement.GetType().FullName;
 
             var xmlStatement = oDoc.CreateElement(xmlElementKey);
             xmlFatherElement.AppendChild(xmlStatement);
+            if (Statement == null)
+                return xmlStatement;
 
             XmlElement xmlProperties = oDoc.CreateElement("Properties");
             xmlStatement.AppendChild(xmlProperties);
