@@ -211,6 +211,12 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             else
             {
                 wr.IsLoop = false;
+
+                double endTime = Jobmap.JobMaps.LANDALIASim.Simulation.Elapsed;
+                ElapsedTime = (int)((endTime - ms_startTime) * 1000);
+
+                CleanUp();
+                executor.Continue();
             }
         }
         private void Cmd_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -296,6 +302,11 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         {
             if(ms_ex == null)
             {
+                IRrsMotionController senderController = sender as IRrsMotionController;
+                if (senderController != null)
+                {
+                    senderController.TargetReached -= TargetReached;
+                }
                 CleanUp();
                 return;
             }
