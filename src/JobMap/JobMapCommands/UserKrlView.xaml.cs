@@ -15,6 +15,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         UserKrlCmd m_ParCmd;
         string m_OldKrlSrc;
         Dictionary<string, string> m_templatesDic;
+        bool m_ChangesFinished;
 
         public UserKrlView()
         {
@@ -65,6 +66,10 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
 
         protected override void OnClosed(EventArgs e)
         {
+            if (!m_ChangesFinished && m_ParCmd != null)
+            {
+                CancelChanges();
+            }
             base.OnClosed(e);
             m_ParCmd = null;
         }
@@ -74,6 +79,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         void SaveChanges()
         {
             // "Änderunge werden definitiv gemacht." Speicherung und UI-refresh für Animationen.
+            m_ChangesFinished = true;
             m_ParCmd.EditingMode = false;
 
             m_ParCmd.MultipleParametersChangeStart();
@@ -90,10 +96,11 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         }
 
 
-        // Wird nur durch cmdCancel_Click aufgerufen.
+        // Wird durch cmdCancel_Click und beim Schließen ohne OK/Abbrechen aufgerufen.
         public void CancelChanges()
         {
             // "Änderungen werden definitiv gelöscht." Löschung und UI-refresh für Animationen.
+            m_ChangesFinished = true;
             m_ParCmd.EditingMode = false;
 
             m_ParCmd.MultipleParametersChangeStart();
