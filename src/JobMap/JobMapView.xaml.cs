@@ -646,7 +646,7 @@ namespace NordaVio.Applications.JobMap
 			foreach (var item in cmds)
 			{
 				bool isCurrentCmd = (item == m_AnchorItem) || ((object)item == actionItem.Header);
-				if (isCurrentCmd)
+				if (isCurrentCmd && !((item == m_AnchorItem) && ((object)item == actionItem.Header)))
 				{
 					foundFirstAnchor = !foundFirstAnchor;  // toggle, beginning/end
 				}
@@ -654,6 +654,11 @@ namespace NordaVio.Applications.JobMap
 				{
 					list.Add(item);
 				}
+			}
+			if (foundFirstAnchor) // only one end of the range is visible
+			{
+				list.Clear();
+				list.Add(actionItem.Header as IkbJobMapCommand);
 			}
 			JobMap.SetSelectedJobMapCommands(list);
 		}
