@@ -195,7 +195,7 @@ namespace NordaVio.Applications.JobMap {
 
         public void RemoveJobMap(IkbJobMap jobMap) {
             m_JobMaps.Remove(jobMap);
-            if (m_JobMaps.Count == 0) CurrentJobMap = null;
+            if (m_JobMaps.Count == 0 || m_CurrentJobMap == jobMap) CurrentJobMap = null;
         }
 
         public IkbJobMap FindJobMap(IRobotExecutor robotexecutor) {
