@@ -152,7 +152,11 @@ namespace NordaVio.Applications.JobMap
       if (oldRoutine != this)
       {
         if (oldRoutine.Children.Contains(e.Statement))
+        {
+          RslStatementWrapper w = oldRoutine.Children[e.Statement];
           oldRoutine.Children.Remove(e.Statement);
+          w.Dispose();
+        }
         this.Children.Insert(e.NewIndex, new RslStatementWrapper(e.Statement));
       }
       else
