@@ -292,6 +292,7 @@ namespace NordaVio.Applications.JobMap
                 if (app == null) return;
                 var simulation = app.Simulation;
                 if (simulation == null) return;
+                simulation.SimulationReset -= simulation_SimulationReset;
                 simulation.SimulationReset += simulation_SimulationReset;
             }
         }
@@ -304,6 +305,12 @@ namespace NordaVio.Applications.JobMap
         /// </summary>
         private void Executor_StatementExecuted(object sender, StatementExecutedEventArgs e)
         {
+            if (Statement == null)
+            {
+                e.Executor.StatementExecuted -= Executor_StatementExecuted;
+                m_statementExecutor = null;
+                return;
+            }
             if ((e.Statement as IWrapper).Pointer.Equals((Statement as IWrapper).Pointer))
             {
                 IsExecuting = false;
@@ -341,14 +348,26 @@ namespace NordaVio.Applications.JobMap
         }
 
         /// <summary>
-        /// Detaches the Name and Executing handlers and sets both fields to null. The null checks
+        /// Detaches the property and Executing handlers and sets both fields to null. The null checks
         /// make a second call do nothing. The disposing flag is not read, so the cleanup is the
         /// same for either argument.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
             if (m_NameProp != null) { (m_NameProp as INotifyPropertyChanged).PropertyChanged -= RslStatementWrapper_PropertyChanged; m_NameProp = null; }
-            if (m_Statement != null) { m_Statement.Executing -= statement_Executing; m_Statement = null; }
+            if (m_Statement != null)
+            {
+                foreach (IProperty property in (m_Statement as IPropertyContainer).Properties)
+                    (property as INotifyPropertyChanged).PropertyChanged -= RslStatementWrapper_PropertyChanged;
+                if (m_Statement is IPositionStatement pStatement)
+                {
+                    foreach (IPositionFrame pFrame in pStatement.Positions)
+                        foreach (IProperty prpItem in (pFrame as IPropertyContainer).Properties)
+                            (prpItem as INotifyPropertyChanged).PropertyChanged -= RslStatementWrapper_PropertyChanged;
+                }
+                m_Statement.Executing -= statement_Executing;
+                m_Statement = null;
+            }
         }
         #endregion
     }
