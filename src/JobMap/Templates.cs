@@ -57,9 +57,10 @@ namespace NordaVio.Applications.JobMap
         }
         public static void SaveTemplate(this JobMapViewModel jm, string FileName, string sTxt)
         {
-            string FullFileName = jm.TemplateFullFileName(FileName);
+            string FullFileName = Path.Combine(GenKrl.TemplatesDirUser, jm.Robot.CodeGenTemplatesVersion, FileName);
             try
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(FullFileName));
                 File.WriteAllText(FullFileName, sTxt);
             }
             catch (Exception)
