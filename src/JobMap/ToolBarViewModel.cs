@@ -119,6 +119,7 @@ namespace NordaVio.Applications.JobMap
             Items.Add(item);
             item.CanExecuteChanged += item_CanExecuteChanged;
             item.PropertyChanged += item_PropertyChanged;
+            UpdateIsVisibleAndUsable();
         }
         internal void RemoveStatementActionItem(IStatementActionItem item)
         {
