@@ -897,11 +897,14 @@ namespace NordaVio.Applications.JobMap.Views
         private void ExpandTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             m_expandTimer.Stop();
-            if (m_openCommand == null)
+            topWindow.Dispatcher.BeginInvoke(new System.Action(() =>
             {
-                return;
-            }
-            m_openCommand.IsExpanded = true;
+                if (m_openCommand == null)
+                {
+                    return;
+                }
+                m_openCommand.IsExpanded = true;
+            }));
         }
 
         /// <summary>
