@@ -128,8 +128,9 @@ namespace NordaVio.Applications.Services
                 // HelpId used as MapNumber within chm (Should not be needed, but it works).
                 System.Windows.Forms.Help.ShowHelp(null, m_ChmFile, HelpNavigator.TopicId, HelpId.ToString());
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                m_Msg.LogMsg(m_ChmFile + ":" + HelpId.ToString() + ":" + ex.Message);
             }
         }
 
