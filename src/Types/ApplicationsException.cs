@@ -8,6 +8,7 @@ namespace NordaVio.Applications.Types
         public string[] Parameters { get; private set; }
 
         public ApplicationsException(string message, params string[] parameters)
+            : base(message)
         {
             this.Message = message;
             this.Parameters = parameters;
