@@ -92,6 +92,11 @@ namespace NordaVio.Applications.Utilities.ActionItems
                 return;
 
             Type type = Type.GetType(statementType);
+            if (type == null)
+            {
+                JobMapsViewModel.GlobalJobMaps.Msg.PrintErrMsg("ERR_UNEXPECTED_ERROR", "Statement type not found in loadstatementaction");
+                return;
+            }
             if (type.Equals(typeof(IRoutine)))
             {
                 return; //should not have this in an IF or WHILE or child statement 
@@ -102,7 +107,7 @@ namespace NordaVio.Applications.Utilities.ActionItems
             MethodInfo mInfoGeneric = classType.GetMethod("AddCommandNode", paramTypes);
             IkbJobMapCommand sibling = root.CurrentCommand;
             if (sibling == null)
-                sibling = root.RootCommands[0].Children[0];
+                sibling = root.RootCommands[0].Children.Count > 0 ? root.RootCommands[0].Children[0] : root.RootCommands[0];
 
             if (sibling.Parent == null) //RootCommands
             {
@@ -139,6 +144,11 @@ namespace NordaVio.Applications.Utilities.ActionItems
                 return;
 
             Type type = Type.GetType(statementType);
+            if (type == null)
+            {
+                JobMapsViewModel.GlobalJobMaps.Msg.PrintErrMsg("ERR_UNEXPECTED_ERROR", "Statement type not found in loadstatementaction");
+                return;
+            }
             if (type.Equals(typeof(IRoutine)))
             {
                 return; //should not have this in a child statement 
