@@ -144,7 +144,7 @@ namespace NordaVio.Applications.ViewModels
                     ParentViewPort.Children.Remove(this);
                     ParentViewPort.Children.Add(this);
 
-                    if (oldParts.Length != _parts.Count)
+                    if (oldParts.Length != _parts.Count && _parts.Count > 0)
                     {
                         startMove(Math.Min(_index, _parts.Count - 1));
                     }
