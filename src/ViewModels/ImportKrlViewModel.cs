@@ -90,7 +90,16 @@ namespace NordaVio.Applications.ViewModels
                         return new string[] { };
                     }
                     var userDir = ImportKrl.ImportTemplatesDirUser;
-                    var dirNames = Directory.GetDirectories(userDir);
+                    string[] dirNames;
+                    try
+                    {
+                        dirNames = Directory.GetDirectories(userDir);
+                    }
+                    catch (Exception ex)
+                    {
+                        log.Warn("Could not read user KRL template directory: " + userDir, ex);
+                        dirNames = new string[] { };
+                    }
                     for (int i = 0; i < dirNames.Length; i++)
                     {
                         dirNames[i] = Path.GetFileName(dirNames[i]);
@@ -124,8 +133,9 @@ namespace NordaVio.Applications.ViewModels
                     }
                     return dirNames;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    log.Error("Could not read KRL template directories", ex);
                     return new string[] { };
                 }
             }
