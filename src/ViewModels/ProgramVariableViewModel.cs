@@ -59,10 +59,10 @@ namespace NordaVio.Applications.ViewModels
             if (this.m_ProgramVariablesViewModel == null)
             {
                 // remove the RoutineName_PropertyChanged
-                var routine = sender as IRoutine;
-                if (routine != null)
+                var nameProperty = sender as IProperty;
+                if (nameProperty != null)
                 {
-                    routine.GetProperty("Name").PropertyChanged -= new PropertyChangedEventHandler(RoutineName_PropertyChanged);
+                    nameProperty.PropertyChanged -= new PropertyChangedEventHandler(RoutineName_PropertyChanged);
                 }
                 return;
             }
@@ -280,6 +280,14 @@ namespace NordaVio.Applications.ViewModels
             {
                 this.NotifyOfPropertyChange("DisplayText");
             }
+
+            if (string.Equals(e.PropertyName, "Name"))
+            {
+                this.NotifyOfPropertyChange("Name");
+                this.NotifyOfPropertyChange("DisplayName");
+                this.NotifyOfPropertyChange("DisplayText");
+                this.m_ProgramVariablesViewModel.ReSort();
+            }
         }
 
         /// <summary>
@@ -340,14 +348,14 @@ namespace NordaVio.Applications.ViewModels
                 IProgram program = m_ProgramVariablesViewModel.JobMap.Program;
 
                 // quick check for program level variables
-                IProperty p = program.Properties.SingleOrDefault(x => x.GetHashCode().Equals(m_Property.GetHashCode()));
+                IProperty p = program.Properties.SingleOrDefault(x => x.Equals(m_Property));
                 if (p != null)
                 {
                     return program;
                 }
 
                 // additional check for MAIN variables
-                p = program.MainRoutine.Properties.SingleOrDefault(x => x.GetHashCode().Equals(m_Property.GetHashCode()));
+                p = program.MainRoutine.Properties.SingleOrDefault(x => x.Equals(m_Property));
                 if (p != null)
                 {
                     return program.MainRoutine;
@@ -356,7 +364,7 @@ namespace NordaVio.Applications.ViewModels
                 // additional check for other ROUTINES
                 foreach (IRoutine r in program.Routines)
                 {
-                    p = r.Properties.SingleOrDefault(x => x.GetHashCode().Equals(m_Property.GetHashCode()));
+                    p = r.Properties.SingleOrDefault(x => x.Equals(m_Property));
                     if (p != null)
                     {
                         return r;
