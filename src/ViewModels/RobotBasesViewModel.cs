@@ -201,6 +201,7 @@ namespace NordaVio.Applications.ViewModels
                         // The view model and the controller base are removed at the same position
                         // each pass, so the two lists stay aligned while the highest entries are
                         // dropped.
+                        this[maxBases].Dispose();
                         RemoveAt(maxBases);
                         m_Robot.Controller.DeleteBaseAt(maxBases);
                     }
@@ -245,11 +246,15 @@ namespace NordaVio.Applications.ViewModels
             // The loop walks a copy, because Remove changes the collection while it is being
             // enumerated.
             List<RobotBaseViewModel> tempBases = this.ToList();
+            bool removedBase = false;
             foreach (RobotBaseViewModel robotBase in tempBases)
             {
-                // View models whose scene frame is no longer valid are disposed and removed.
-                if (!robotBase.RobotFrame.IsValid)
+                // View models whose scene frame is no longer valid are disposed and removed, and so
+                // is every view model after the first of them. Those later bases are added again
+                // below with names and indices that match their new position.
+                if (removedBase || !robotBase.RobotFrame.IsValid)
                 {
+                    removedBase = true;
                     robotBase.Dispose();
                     this.Remove(robotBase);
                 }
