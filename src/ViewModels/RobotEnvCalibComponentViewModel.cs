@@ -374,6 +374,7 @@ namespace NordaVio.Applications.ViewModels
             if (m_Component.IsLocked)
             {
                 m_robot.JobMaps.Msg.PrintMsg("Component " + m_Component.Name + " is Locked.");
+                return;
             }
 
             IFeature calibFeature;
@@ -444,7 +445,8 @@ namespace NordaVio.Applications.ViewModels
             // parsed number. Numbers are one-based: a name parsed as 3 selects index 2. Bases are
             // tried first, so a name valid under both schemes resolves to a base.
             int baseNr = RobotBasesViewModel.GetBaseDataNr(calibdata);
-            if (calibdata.Equals(RobotBasesViewModel.GetBaseDataName(baseNr)))
+            if (calibdata.Equals(RobotBasesViewModel.GetBaseDataName(baseNr))
+                && baseNr >= 1 && baseNr <= ((Collection<RobotBaseViewModel>)selectrobot.Bases).Count)
             {
                 robotframe = ((Collection<RobotBaseViewModel>)selectrobot.Bases)[baseNr - 1].RobotFrame;
                 calibM = robotframe.TransformationInWorld;
@@ -454,7 +456,8 @@ namespace NordaVio.Applications.ViewModels
 
             // Same round-trip check as for bases, using the tool naming scheme.
             int toolNr = RobotToolsViewModel.GetToolDataNr(calibdata);
-            if (calibdata.Equals(RobotToolsViewModel.GetToolDataName(toolNr)))
+            if (calibdata.Equals(RobotToolsViewModel.GetToolDataName(toolNr))
+                && toolNr >= 1 && toolNr <= ((Collection<RobotToolViewModel>)selectrobot.Tools).Count)
             {
                 robotframe = ((Collection<RobotToolViewModel>)selectrobot.Tools)[toolNr - 1].RobotFrame;
                 calibM = robotframe.TransformationInWorld;
