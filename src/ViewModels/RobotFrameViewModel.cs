@@ -53,6 +53,8 @@ namespace NordaVio.Applications.ViewModels
 
         string m_ConfigDatDescription;
 
+        RobotFrameIpoMode m_ConfigDatIpoMode = RobotFrameIpoMode.None;
+
         rFrame m_ConfigDatFrame;
 
         bool m_IsSelected;
@@ -530,14 +532,12 @@ namespace NordaVio.Applications.ViewModels
         {
             get
             {
-                return (m_RobotFrame != null) ? (m_RobotFrame.IpoMode) : RobotFrameIpoMode.None;
+                return m_ConfigDatIpoMode;
             }
 
             set
             {
-                if (m_RobotFrame == null) return;
-
-                m_RobotFrame.IpoMode = value;
+                m_ConfigDatIpoMode = value;
 
                 NotifyOfPropertyChange("ConfigDatIpoMode");
                 NotifyOfPropertyChange("IsConfigDatExternal");
@@ -698,6 +698,13 @@ namespace NordaVio.Applications.ViewModels
                 if (ipomodeProp != null)
                 {
                     ipomodeProp.PropertyChanged -= ipomodeProp_PropertyChanged;
+                }
+
+                IProperty nameProp = m_RobotFrame.GetProperty("Name");
+
+                if (nameProp != null)
+                {
+                    nameProp.PropertyChanged -= nameProp_PropertyChanged;
                 }
             }
 
