@@ -516,7 +516,7 @@ namespace NordaVio.Applications.ViewModels
             }
             else
             {
-                if (variable.VarType != varType)
+                if (!string.Equals(variable.VarType, varType, StringComparison.InvariantCultureIgnoreCase))
                 {
                     m_RobotVM.JobMaps.Msg.PrintErrMsg("ERR_VAR_ALLREADY_EXISTS_DIFFERENT_TYPE", fullName + ": " + variable.VarType + " <> " + varType);
                     variable = null;
@@ -617,8 +617,9 @@ namespace NordaVio.Applications.ViewModels
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    m_RobotVM.JobMaps.Msg.PrintErrMsg("ERR_UNEXPECTED_ERROR", filename + ": " + e.Message);
                 }
             } // LoadVariablesFromFile 
         }
