@@ -39,6 +39,12 @@ namespace NordaVio.Applications.ViewModels
             JobMap.Robot.Controller.RobotWorldNodeChanged += Controller_RobotWorldNodeChanged;
         }
 
+        private void unsubscribeRobotWorldNode()
+        {
+            if (m_JobMap != null && m_JobMap.Robot != null && m_JobMap.Robot.Controller != null)
+                m_JobMap.Robot.Controller.RobotWorldNodeChanged -= Controller_RobotWorldNodeChanged;
+        }
+
 
 
         private void Controller_RobotWorldNodeChanged(object sender, EventArgs e)
@@ -177,11 +183,11 @@ namespace NordaVio.Applications.ViewModels
 
             }
 
-            for (int ik = 2; ik < 9; ik++)
+            for (int ik = 2; ik < 10; ik++)
             {
 
                 ISwitchFeature sw = comp.RootNode.RootFeature.CreateFeature<ISwitchFeature>();
-                sw.GetProperty("Choice").Value = "(" + KeyActive[ik] + ")+(" + KeyActive[ik + 1] + ")";
+                sw.GetProperty("Choice").Value = "(" + KeyActive[ik] + ")+(" + (ik + 1 < 10 ? KeyActive[ik + 1] : "1") + ")";
 
                 ITransformFeature tr = sw.CreateFeature<ITransformFeature>();
                 string KeyDeltaX = KeyX[0] + " - " + KeyX[ik];
@@ -317,6 +323,7 @@ namespace NordaVio.Applications.ViewModels
         public void Delete()
         {
             //Safe cell wird von der Ausbauabfrage nicht erfasst. Deshalb löschen wir direkt
+            unsubscribeRobotWorldNode();
             m_JobMap.JobMaps.LANDALIASim.World.DeleteComponent(m_Component);
         }
 
@@ -353,6 +360,7 @@ namespace NordaVio.Applications.ViewModels
 
         protected virtual void Dispose(bool disposing)
         {
+            unsubscribeRobotWorldNode();
             if (m_Component != null)
                 ((INotifyPropertyChanged)m_Component.GetProperty("Name")).PropertyChanged -= ComponentName_PropertyChanged;
         }
