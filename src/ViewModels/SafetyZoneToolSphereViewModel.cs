@@ -51,7 +51,7 @@ namespace NordaVio.Applications.ViewModels
                 if (m_Component.RootNode.Parent.Component == jobmap.Robot.Component || m_Component.RootNode.Parent == jobmap.Robot.Controller.RobotWorldNode)//sphere attached to another robot
                 {
                     m_JobMap.Robot.SafetyZone.Children.Remove(m_Component);
-                    jobmap.Robot.SafetyZone.Children.Add(new SafetyZoneWorkSpaceViewModel(jobmap, m_Component));
+                    jobmap.Robot.SafetyZone.Children.Add(new SafetyZoneToolSphereViewModel(jobmap, m_Component));
                     Dispose();
                     return;
                 }
