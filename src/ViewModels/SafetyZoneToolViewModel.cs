@@ -56,7 +56,7 @@ namespace NordaVio.Applications.ViewModels
                 if (m_Component.RootNode.Parent.Component == jobmap.Robot.Component || m_Component.RootNode.Parent == jobmap.Robot.Controller.RobotWorldNode)//attached to another robot
                 {
                     m_JobMap.Robot.SafetyZone.Children.Remove(m_Component);
-                    jobmap.Robot.SafetyZone.Children.Add(new SafetyZoneWorkSpaceViewModel(jobmap, m_Component));
+                    jobmap.Robot.SafetyZone.Children.Add(new SafetyZoneToolViewModel(jobmap, m_Component));
                     Dispose();
                     return;
                 }
