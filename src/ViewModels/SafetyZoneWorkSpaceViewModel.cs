@@ -47,7 +47,7 @@ namespace NordaVio.Applications.ViewModels
             {
                 Component = comp;
             }
-            if (comp != null)
+            if (Component != null)
             {
                 JobMap.Robot.Controller.RobotWorldNodeChanged += Controller_RobotWorldNodeChanged;
                 Component.ParentChanged += Component_ParentChanged;
@@ -1036,10 +1036,18 @@ namespace NordaVio.Applications.ViewModels
 
         protected virtual void Dispose(bool disposing)
         {
+            if (m_JobMap != null)
+            {
+                m_JobMap.Robot.Controller.RobotWorldNodeChanged -= Controller_RobotWorldNodeChanged;
+            }
             if (m_Component != null)
             {
                 m_Component.ParentChanged -= Component_ParentChanged;
                 (m_Component.GetProperty("Name") as INotifyPropertyChanged).PropertyChanged -= ComponentName_PropertyChanged;
+                (m_Component.GetProperty(PN_MoveOrigin) as INotifyPropertyChanged).PropertyChanged -= MoveOrigin_PropertyChanged;
+                (m_Component.GetProperty(PN_MoveMax) as INotifyPropertyChanged).PropertyChanged -= MoveMax_PropertyChanged;
+                (m_Component.GetProperty(PN_MoveMin) as INotifyPropertyChanged).PropertyChanged -= MoveMin_PropertyChanged;
+                (m_Component.GetProperty(PN_Reference_system) as INotifyPropertyChanged).PropertyChanged -= ReferenceSystem_PropertyChanged;
             }
         }
     }
