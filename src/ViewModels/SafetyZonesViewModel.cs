@@ -451,13 +451,18 @@ namespace NordaVio.Applications.ViewModels
         {
             try
             {
-                DeleteAll();
-
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.Load(fileName);
 
                 XmlNode safetyParameters = doc.SelectSingleNode("configuration/KUKARoboter.SafeRobot.Parameters/encryptedData/SafetyParameters");
+                if (safetyParameters == null)
+                {
+                    throw new XmlException("SafetyParameters node not found in " + fileName);
+                }
+
+                DeleteAll();
+
                 foreach (XmlElement element in safetyParameters.ChildNodes)
                 {
                     switch (element.Name)
