@@ -40,6 +40,7 @@ namespace NordaVio.Applications.Views
             {
                 // close window
                 this.Close();
+                return;
             }
 
             m_DeletedComponent = e.Component;
