@@ -439,6 +439,8 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             if (!success)
             {
                 Caliburn.Micro.IoC.Get<IMessageService>().AppendMessage("Failed to add a robot target", MessageLevel.Error);
+                Statement.ControlExecutedExEvent = false;
+                executor.Continue();
                 return;
             }
 
