@@ -172,6 +172,7 @@ namespace NordaVio.Applications.ViewModels
                 // tool at that same index, so both lists lose their last entries together.
                 while (Count > newCounter)
                 {
+                    this[newCounter].Dispose();
                     RemoveAt(newCounter);// -> erstÃ¶rt das Robotframe
                     m_Robot.Controller.DeleteToolAt(newCounter);
                 }
@@ -212,6 +213,7 @@ namespace NordaVio.Applications.ViewModels
         {
             while (Count > C_MAX_MAX_TOOLDATA)
             {
+                this[C_MAX_MAX_TOOLDATA].Dispose();
                 RemoveAt(C_MAX_MAX_TOOLDATA);
                 m_Robot.Controller.DeleteToolAt(C_MAX_MAX_TOOLDATA);
             }
@@ -222,10 +224,13 @@ namespace NordaVio.Applications.ViewModels
             // Works on a snapshot because removing items while enumerating the collection itself
             // would throw.
             var tmpFrames = this.ToList();       // Dispose alle nicht mehr existenten Roboterframes auf der VM
+            bool removedTool = false;
             foreach (var vm in tmpFrames)
             {
-                if (!vm.RobotFrame.IsValid)
+                // every entry after the first invalid one goes too and is added again below with its new number
+                if (removedTool || !vm.RobotFrame.IsValid)
                 {
+                    removedTool = true;
                     vm.Dispose();
                     Remove(vm);
                 }
