@@ -267,7 +267,11 @@ namespace NordaVio.Applications.ViewModels
 		/// </summary>
 		private void Controller_RobotWorldNodeChanged(object sender, EventArgs e) => Component.RootNode.AttachTo((sender as IRobotController).RobotWorldNode);
 
-		private void ComponentName_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e) => NotifyOfPropertyChange(nameof(Component));
+		private void ComponentName_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+		{
+			NotifyOfPropertyChange(nameof(Component));
+			NotifyOfPropertyChange(nameof(Name));
+		}
 
 		private void CornerCoordinate_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
 		{

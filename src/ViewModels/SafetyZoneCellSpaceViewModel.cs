@@ -110,6 +110,7 @@ namespace NordaVio.Applications.ViewModels
         private void ComponentName_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             NotifyOfPropertyChange("Component");
+            NotifyOfPropertyChange("Name");
         }
 
         private ISimComponent createComponent()

@@ -118,6 +118,7 @@ namespace NordaVio.Applications.ViewModels
         private void ComponentName_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             NotifyOfPropertyChange(() => Component);
+            NotifyOfPropertyChange(() => Name);
         }
 
         public static bool IsSafetyZoneToolSpehre(ISimComponent comp)

@@ -345,6 +345,7 @@ namespace NordaVio.Applications.ViewModels
         private void ComponentName_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             NotifyOfPropertyChange(nameof(Component));
+            NotifyOfPropertyChange(nameof(Name));
         }
 
         public static bool IsSafetyZoneWorkSpace(ISimComponent comp)
