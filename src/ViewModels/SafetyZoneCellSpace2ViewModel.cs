@@ -704,6 +704,10 @@ namespace NordaVio.Applications.ViewModels
 		}
 		protected virtual void Dispose(bool disposing)
 		{
+			if (m_JobMap != null)
+			{
+				m_JobMap.Robot.Controller.RobotWorldNodeChanged -= Controller_RobotWorldNodeChanged;
+			}
 			if (m_Component != null)
 			{
 				m_Component.ParentChanged -= Component_ParentChanged;
