@@ -267,7 +267,11 @@ namespace NordaVio.Applications.ViewModels
 		/// </summary>
 		private void Controller_RobotWorldNodeChanged(object sender, EventArgs e) => Component.RootNode.AttachTo((sender as IRobotController).RobotWorldNode);
 
-		private void ComponentName_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e) => NotifyOfPropertyChange(nameof(Component));
+		private void ComponentName_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+		{
+			NotifyOfPropertyChange(nameof(Component));
+			NotifyOfPropertyChange(nameof(Name));
+		}
 
 		private void CornerCoordinate_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
 		{
@@ -700,6 +704,10 @@ namespace NordaVio.Applications.ViewModels
 		}
 		protected virtual void Dispose(bool disposing)
 		{
+			if (m_JobMap != null)
+			{
+				m_JobMap.Robot.Controller.RobotWorldNodeChanged -= Controller_RobotWorldNodeChanged;
+			}
 			if (m_Component != null)
 			{
 				m_Component.ParentChanged -= Component_ParentChanged;
