@@ -175,7 +175,7 @@ namespace NordaVio.Applications.Helpers
 
 		public static ISimNode GetParentNode(this ISimNode node)
 		{
-			return ((VisualComponents.Create3D.ISimNode)node).Parent;
+			return node.Parent;
 		}
 
 		public static IRobotFrame GetRobotFrame(this IList<IRobotFrame> robotFrameList, int basetoolNr)
@@ -304,9 +304,9 @@ namespace NordaVio.Applications.Helpers
 						VisualComponents.Create3D.PropertyConstraintType constraints, bool isvisible = true, bool isEditableDuringSimulation = true, bool isEditableWhenConnected = true, bool isEditableWhenDisconnected = true,
 						bool rebuildsComponentWhenChanged = true, bool configuresComponentWhenChanged = false, bool updatesSimulationWhenChanged = false)
 		{
-			IComponentProperty Property = comp.CreateProperty((System.Type)typeof(T), constraints) as IComponentProperty;
+			IComponentProperty Property = comp.CreateProperty(typeof(T), constraints) as IComponentProperty;
 			Property.Name = name;
-			Property.Value = (T)defaultValue;
+			Property.Value = defaultValue;
 			Property.IsVisible = isvisible;
 			Property.ConfiguresComponentWhenChanged = configuresComponentWhenChanged;
 			Property.IsEditableDuringSimulation = isEditableDuringSimulation;
@@ -325,7 +325,7 @@ namespace NordaVio.Applications.Helpers
 			Property.Name = name;
 			Property.AllowedMinimum = minValue as IComparable;
 			Property.AllowedMaximum = maxValue as IComparable;
-			Property.Value = (T)defaultValue;
+			Property.Value = defaultValue;
 			Property.IsVisible = isvisible;
 			Property.ConfiguresComponentWhenChanged = configuresComponentWhenChanged;
 			Property.IsEditableDuringSimulation = isEditableDuringSimulation;
@@ -365,7 +365,7 @@ namespace NordaVio.Applications.Helpers
 				Property.AllowedValues.Add(new PropertyAllowedValue(val, val.ToString(), val.ToString()));
 			}
 
-			Property.Value = (T)defaultValue;
+			Property.Value = defaultValue;
 			Property.IsVisible = isvisible;
 			Property.ConfiguresComponentWhenChanged = configuresComponentWhenChanged;
 			Property.IsEditableDuringSimulation = isEditableDuringSimulation;

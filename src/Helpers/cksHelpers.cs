@@ -1060,7 +1060,7 @@ namespace NordaVio.Applications.Helpers
 
         public static void ShowPropertiesWindow()
         {
-            var manager = IoC.Get<IDockAwareWindowManager>() as IDockAwareWindowManager;
+            var manager = IoC.Get<IDockAwareWindowManager>();
             if (manager is null)
                 return;
 

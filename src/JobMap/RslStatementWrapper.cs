@@ -288,7 +288,7 @@ namespace NordaVio.Applications.JobMap
                 // The application is taken from the Caliburn.Micro IoC container. If there is no
                 // application or simulation, no reset handler is attached and only
                 // StatementExecuted clears the flag.
-                var app = IoC.Get<IApplication>() as IApplication;
+                var app = IoC.Get<IApplication>();
                 if (app == null) return;
                 var simulation = app.Simulation;
                 if (simulation == null) return;

@@ -79,7 +79,7 @@ namespace NordaVio.Applications.Views
 
       dlgChooseNode dlg = new dlgChooseNode();
       dlg.Robot = this.m_RVM.Robot;
-      dlg.SelectedNode = rfmv.RobotFrame.Parent as ISimNode;
+      dlg.SelectedNode = rfmv.RobotFrame.Parent;
       dlg.ShowDialog();
 
       if (dlg.Result == System.Windows.Forms.DialogResult.OK)

@@ -460,7 +460,7 @@ namespace NordaVio.Applications.JobMap.Helpers
                 {
                     if (hasUsedPositions[i])
                     {
-                        RobotHomePositionViewModel hp = m_Jobmap.Robot.HomePositions[i] as RobotHomePositionViewModel;
+                        RobotHomePositionViewModel hp = m_Jobmap.Robot.HomePositions[i];
 
                         string sHtmschema = htm;
                         sHtmschema = sHtmschema.Replace("__NAME__", hp.Name);
@@ -504,7 +504,7 @@ namespace NordaVio.Applications.JobMap.Helpers
 
         private string GetLayoutName()
         {
-            if (this.m_Jobmap.JobMaps.LANDALIASim.LayoutUri == (Uri)null)
+            if (this.m_Jobmap.JobMaps.LANDALIASim.LayoutUri == null)
             {
                 return "xxx";
             }

@@ -219,7 +219,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             if ((stat.GetProperty(name + "_Name") as IProperty<string>) != null)
             {
                 GetParameterFromStatement();
-                ((INotifyPropertyChanged) (stat.GetProperty(name + "_Name"))).PropertyChanged += prop_PropertyChanged;
+                stat.GetProperty(name + "_Name").PropertyChanged += prop_PropertyChanged;
                 return;
             }
 
@@ -230,7 +230,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             prop.TabHeader = Tab;
             prop.Value = decinfo.name;
             prop.Description = Label;
-            ((INotifyPropertyChanged)prop).PropertyChanged += prop_PropertyChanged;
+            prop.PropertyChanged += prop_PropertyChanged;
         }
 
         /////////////////////////////////////////////////////////////////////////////////////////////////////////////////
@@ -309,7 +309,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             if (stat == null) return;
             IProperty prop = stat.GetProperty(name + "_Name");
             if (prop != null)
-                ((INotifyPropertyChanged)prop).PropertyChanged -= prop_PropertyChanged;
+                prop.PropertyChanged -= prop_PropertyChanged;
             AutoCleanUp = true;     // When we dispose we want automatic cleanup always
             
             CleanupRobotVariableReferenceCount();

@@ -1176,7 +1176,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 foreach (var cds in closeststart)
                 {
                     // Set tolerance for cd as half of the smallest distance.
-                    double record = Math.Min((double)cds.Value, (double)closestend[cds.Key]);
+                    double record = Math.Min(cds.Value, closestend[cds.Key]);
                     CFPSettings.CollisionDetectorChoices[cds.Key.Name].Tolerance = record / 2;
                 }
             }

@@ -805,8 +805,8 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             {
                 case eDomainType.eRange:
                     {
-                        prop.AllowedMinimum = (double)((double)domain[0] * m_UnitConversionFactor);
-                        prop.AllowedMaximum = (double)((double)domain[1] * m_UnitConversionFactor);
+                        prop.AllowedMinimum = (double)domain[0] * m_UnitConversionFactor;
+                        prop.AllowedMaximum = (double)domain[1] * m_UnitConversionFactor;
                     }
                     break;
                 case eDomainType.eSet:
@@ -817,7 +817,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                             object domainVal = domain[i];
                             object valA = DomainA[i];
                             var typedVal = new PropertyAllowedValue<double>();
-                            typedVal.Value = (double)((double)domainVal * m_UnitConversionFactor);
+                            typedVal.Value = (double)domainVal * m_UnitConversionFactor;
                             typedVal.Name = valA.ToString();
                             typedVal.LocalizedName = valA.ToString();
                             prop.AllowedValues.Add(typedVal);
@@ -883,7 +883,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             {
                 return false;
             }
-            Value = (double)(prop.Value / m_UnitConversionFactor);
+            Value = prop.Value / m_UnitConversionFactor;
             UpdateParameterVariableInRobot();
             return true;
         }

@@ -47,7 +47,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands {
         public const string PN_CollisionDetectorSet = "CollisionDetectorSet";
 
         #region 
-        public CircCmd(CustomStatementBase statement) : base((IStatement)statement) { }
+        public CircCmd(CustomStatementBase statement) : base(statement) { }
         public CircCmd() { }
 
         public CircCmd(JobMapViewModel jobmap) {
@@ -370,7 +370,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands {
                 IConnectingLinesService connectinglinesservice = IoC.Get<IConnectingLinesService>(null);
                 var results = new List<Vector3>();
 
-                if (this.m_CalculatingLinepositions) { return new ReadOnlyCollection<Vector3>((IList<Vector3>)results); }
+                if (this.m_CalculatingLinepositions) { return new ReadOnlyCollection<Vector3>(results); }
 
                 this.m_CalculatingLinepositions = true;
 

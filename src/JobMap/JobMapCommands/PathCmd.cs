@@ -470,7 +470,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
 
                                         if (new_index2 == i)
                                         {
-                                            this.CreateLin((string)("P" + (i + 1)), conversion * selectedPath[new_index2].RightHandedPosition, motionTarget, pathTeachAction);
+                                            this.CreateLin("P" + (i + 1), conversion * selectedPath[new_index2].RightHandedPosition, motionTarget, pathTeachAction);
                                             this.CreateCircX(new_index2, new_index3, selectedPath, conversion, motionTarget, pathTeachAction, arccenter);
                                         }
 
@@ -487,7 +487,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
 
                             if (!handled)
                             {
-                                this.CreateLin((string)("P" + (i + 1)), conversion * selectedPath_Point_i.RightHandedPosition, motionTarget, pathTeachAction);
+                                this.CreateLin("P" + (i + 1), conversion * selectedPath_Point_i.RightHandedPosition, motionTarget, pathTeachAction);
                             }
                             
                             
@@ -501,7 +501,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                         foreach (PathTeachPoint point in selectedPath)
                         {
                             i1++;
-                            CreateLin((string)("P" + (i1 + 1)), conversion * point.RightHandedPosition, motionTarget, pathTeachAction);
+                            CreateLin("P" + (i1 + 1), conversion * point.RightHandedPosition, motionTarget, pathTeachAction);
                         }
                     }
                     
@@ -820,7 +820,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 string valueasstring = string.Empty;
                 if(prop.PropertyType == typeof(bool))
                 {
-                    valueasstring = (string)XmlConvert.ToString((bool)prop.Value);
+                    valueasstring = XmlConvert.ToString((bool)prop.Value);
                 }
                 else if(prop.PropertyType == typeof(string))
                 {
@@ -828,7 +828,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 }
                 else if(prop.PropertyType == typeof(double))
                 {
-                    valueasstring = (string)XmlConvert.ToString((double)prop.Value);
+                    valueasstring = XmlConvert.ToString((double)prop.Value);
                 }
 
                 if(valueasstring != string.Empty)
@@ -866,15 +866,15 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 {
                     if (prop.PropertyType == typeof(bool))
                     {
-                        prop.Value = (bool)XmlConvert.ToBoolean(thisnode.InnerText);
+                        prop.Value = XmlConvert.ToBoolean(thisnode.InnerText);
                     }
                     else if (prop.PropertyType == typeof(string))
                     {
-                        prop.Value = (string)thisnode.InnerText;
+                        prop.Value = thisnode.InnerText;
                     }
                     else if (prop.PropertyType == typeof(double))
                     {
-                        prop.Value = (double)XmlConvert.ToDouble(thisnode.InnerText);
+                        prop.Value = XmlConvert.ToDouble(thisnode.InnerText);
                     }
                 }
                 

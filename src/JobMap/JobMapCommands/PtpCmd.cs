@@ -852,24 +852,24 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             var rrsFlybyParameters = new List<FlybyParameterData>();
             if (isFlyby)
             {
-                rrsFlybyParameters.Add(new FlybyParameterData(flybyQualifier, 0, (double)ApoDist));
+                rrsFlybyParameters.Add(new FlybyParameterData(flybyQualifier, 0, ApoDist));
             }
             rrsTarget.RrsFlybyData = new RrsFlybyParameters(flybyQualifier, isFlyby, rrsFlybyParameters);
-            rrsTarget.VCFlybyData = new VCFlybyParameters(robotFlybyMethod, isFlyby ? (double)ApoDist : 0.0);
+            rrsTarget.VCFlybyData = new VCFlybyParameters(robotFlybyMethod, isFlyby ? ApoDist : 0.0);
 
             var jointVelocities = new List<double>();
             var jointAccelerations = new List<double>();
             for (int i = 0; i < Jobmap.Robot.Controller.Joints.Count; i++)
             {
-                jointVelocities.Add((double)velperc);
-                jointAccelerations.Add((double)AccPerc);
+                jointVelocities.Add(velperc);
+                jointAccelerations.Add(AccPerc);
             }
             var externalVelocities = new List<double>();
             var externalAccelerations = new List<double>();
             for (int i = 0; i < Jobmap.Robot.Controller.ExternalJoints.Count; i++)
             {
-                externalVelocities.Add((double)velperc);
-                externalAccelerations.Add((double)AccPerc);
+                externalVelocities.Add(velperc);
+                externalAccelerations.Add(AccPerc);
             }
 
             rrsMotionController.SetJointSpeeds(false, jointVelocities);

@@ -123,7 +123,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
 
             // extract the element and import
             System.Xml.XmlNode element = doc.FirstChild;
-            System.Xml.XmlNode n = (System.Xml.XmlNode)oDoc.ImportNode(element, true);
+            System.Xml.XmlNode n = oDoc.ImportNode(element, true);
 
             // Append it
             xmlFatherElement.AppendChild(n);

@@ -277,7 +277,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         /// <remarks>4.1.253 changed the start of sim + finialization, made compatible with Motion</remarks>
         public override void ProcessSimulationNode(IExecutor executor)
         {
-            IRobotController controller = Jobmap.Robot.Controller as IRobotController;
+            IRobotController controller = Jobmap.Robot.Controller;
             controller.CustomSimulationUpdate += this.ProcessSimulationNode_CustomSimulationUpdate;
 
             //  Kick off the RobotController Update routine

@@ -44,7 +44,7 @@ namespace NordaVio.Applications.Utilities.ActionItems
             {
                 return;
             }
-            ControllerViewModel krc = cjm.Robot.ControllerViewModel as ControllerViewModel;
+            ControllerViewModel krc = cjm.Robot.ControllerViewModel;
             if (krc == null)
             {
                 return;
