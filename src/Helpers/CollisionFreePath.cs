@@ -1592,7 +1592,6 @@ namespace NordaVio.Applications.Helpers
             DateTime t0 = DateTime.Now;
             DateTime t2 = DateTime.Now;
 
-            string dummy = m_str_ColCheck;
             t0 = DateTime.Now;
 
             m_Collisions.setupLists(mSettings.ActiveCollisionDetectorNames, true);
@@ -1611,7 +1610,7 @@ namespace NordaVio.Applications.Helpers
                 }
                 else
                 {
-                    Progress?.Invoke(this, dummy + Strings.Double3((DateTime.Now - t0).TotalSeconds) + " s");
+                    Progress?.Invoke(this, m_str_ColCheck + Strings.Double3((DateTime.Now - t0).TotalSeconds) + " s");
                 }
             }
             Application.DoEvents();
@@ -1627,7 +1626,7 @@ namespace NordaVio.Applications.Helpers
                     }
                     else
                     {
-                        Progress?.Invoke(this, dummy + (DateTime.Now - t0).TotalSeconds.ToString());
+                        Progress?.Invoke(this, m_str_ColCheck + (DateTime.Now - t0).TotalSeconds.ToString());
                         Application.DoEvents();
                     }
                 }
@@ -1719,8 +1718,7 @@ namespace NordaVio.Applications.Helpers
         private bool getAxesFromPtpCommand(XmlNode xmlNode, out rAxes outAxes)
         {
 
-            rAxes outAxes2 = new rAxes(mJobmap.Robot.Joints.Count);
-            outAxes = outAxes2;
+            outAxes = new rAxes(mJobmap.Robot.Joints.Count);
             bool isOk = false;
             if (xmlNode == null)
             {

@@ -18,21 +18,13 @@ namespace NordaVio.Applications.Helpers
 	{
 		public static rFrame GetFrame(this Matrix M)
 		{
-			double[] dPos = new double[6];
-
-			dPos = GetArray(M);
-
-			return new rFrame(dPos);
+			return new rFrame(GetArray(M));
 		}
 
 		public static double[] GetArray(this Matrix M)
 		{
-			double[] dPos = new double[6];
-
 			rTMatrix T = new rTMatrix(M.Nx, M.Ny, M.Nz, M.Ox, M.Oy, M.Oz, M.Ax, M.Ay, M.Az, M.Px, M.Py, M.Pz);
-			dPos = T.GetPos();
-
-			return dPos;
+			return T.GetPos();
 		}
 
 		public static bool EqualsAlmost(this Matrix M, Matrix M2)
@@ -99,8 +91,7 @@ namespace NordaVio.Applications.Helpers
 						+ M.Nz * M.Ox * M.Ay - M.Nx * M.Oz * M.Ay;
 			if (dScale == 0.0)
 			{	// Not invertible!!
-				Matrix I2 = new Matrix();
-				return I2;
+				return new Matrix();
 			}
 			dScale = 1.0 / dScale;
 			I.Nx = (M.Oy * M.Az - M.Oz * M.Ay) * dScale; I.Ox = (M.Oz * M.Ax - M.Ox * M.Az) * dScale; I.Ax = (M.Ox * M.Ay - M.Oy * M.Ax) * dScale;
@@ -192,14 +183,12 @@ namespace NordaVio.Applications.Helpers
 
 		public static string GetDepth(this ISimComponent component)
 		{
-			string Depth = "";
 			int iDepth = -1;
 			for (ISimComponent c = component; c != null; c = c.RootNode.GetParentNode().Component)
 			{
 				iDepth++;
 			}
-			Depth = new String('-',iDepth*2);
-			return Depth;
+			return new String('-',iDepth*2);
 		}
 
 		public static bool GetLocked(this ISimComponent component)

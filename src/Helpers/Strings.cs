@@ -215,11 +215,8 @@ namespace NordaVio.Applications.Helpers
 
 		public static string AxesPos4(this rAxisPos axes)
 		{
-			string data;
-			data = "{A1 " + Double4(axes.A1) + ",A2 " + Double4(axes.A2) + ",A3 " + Double4(axes.A3) + ",A4 " + Double4(axes.A4) + ",A5 " + Double4(axes.A5) + ",A6 " + Double4(axes.A6) + ",E1 "
+			return "{A1 " + Double4(axes.A1) + ",A2 " + Double4(axes.A2) + ",A3 " + Double4(axes.A3) + ",A4 " + Double4(axes.A4) + ",A5 " + Double4(axes.A5) + ",A6 " + Double4(axes.A6) + ",E1 "
 					+ Double4(axes.E1) + ",E2 " + Double4(axes.E2) + ",E3 " + Double4(axes.E3) + ",E4 " + Double4(axes.E4) + ",E5 " + Double4(axes.E5) + ",E6 " + Double4(axes.E6) + "}";
-
-			return data;
 		}
 
 		public static string StripString(string sTxt)

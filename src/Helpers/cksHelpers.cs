@@ -741,8 +741,7 @@ namespace NordaVio.Applications.Helpers
             IProperty config = pos.GetProperty("Configuration");
             if (config != null)
             {
-                int krcConfNr = GetKrcConfigNrFromConfigName((string)config.Value);
-                return krcConfNr;
+                return GetKrcConfigNrFromConfigName((string)config.Value);
             }
 
             return 2;    // something wrong

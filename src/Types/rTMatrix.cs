@@ -547,12 +547,9 @@ namespace NordaVio.Applications.Types
 
         public static double DotVector(double[] vector1, double[] vector2)
         {
-            double a = 0;
-
-            a = vector1[0] * vector2[0] + 
+            return vector1[0] * vector2[0] + 
                 vector1[1] * vector2[1] + 
                 vector1[2] * vector2[2];
-            return a;
         }
 
         public static double[] ScalarVector(double value1, double[] vector2)

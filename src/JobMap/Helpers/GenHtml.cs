@@ -238,8 +238,7 @@ namespace NordaVio.Applications.JobMap.Helpers
 
         private string GetHtmCellMap()
         {
-            string sHTML = string.Empty;
-            return sHTML;
+            return string.Empty;
         }
 
         private string getHtmCellMapComponent(string sTemplate, int level, ISimComponent cmcvm)

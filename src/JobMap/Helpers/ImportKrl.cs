@@ -1018,8 +1018,7 @@ namespace NordaVio.Applications.JobMap.Helpers
                         int.TryParse(match[0].Groups[2].Value, ns, ci, out tmpValInt);
                         p.rslPoint.BaseNo= tmpValInt;
 
-                        bool tmpValB = match[0].Groups[3].Value == "#TCP";
-                        p.rslPoint.ExternalTCP = tmpValB;
+                        p.rslPoint.ExternalTCP = match[0].Groups[3].Value == "#TCP";
                     }
                 }
             }
@@ -1160,8 +1159,7 @@ namespace NordaVio.Applications.JobMap.Helpers
                         p.rslPoint.BaseNo = intVal;
                         break;
                     case "ipomode":
-                        bool boolVal = valueText == "#TCP" || valueText == "1";
-                        p.rslPoint.ExternalTCP = boolVal;
+                        p.rslPoint.ExternalTCP = valueText == "#TCP" || valueText == "1";
                         break;
                 }
             }

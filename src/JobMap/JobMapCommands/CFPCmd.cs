@@ -74,7 +74,6 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         public override void OnAddInitialize()
         {
             base.OnAddInitialize();
-            var p = m_Jobmap;
         }
 
         public override bool Initialize(JobMapViewModel jobmap)

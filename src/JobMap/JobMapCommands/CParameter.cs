@@ -76,8 +76,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
 
         private object limitValueExpression(string p)
         {
-            var val = p.Replace("<>", "!=");
-            return val;
+            return p.Replace("<>", "!=");
         }
 
         private object limitValueReal(double p)

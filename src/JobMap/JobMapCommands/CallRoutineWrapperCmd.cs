@@ -256,8 +256,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
 
 			dat = dat.Replace("__SUBNAME__", Strings.KUKAProgName(SubName));
 
-			bool bRes = base.GenerateCode(out Src, out Dat, src, dat, true);
-			return bRes;
+			return base.GenerateCode(out Src, out Dat, src, dat, true);
 		}
 		protected override void Dispose(bool disposing)
         {

@@ -1030,11 +1030,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands {
         #region GenerateCode
 
         public override bool GenerateCode(out string outSrc, out string outDat, string TemplateSrc, string templateDat, bool updateRv = true) {
-            string endpointname = "";
-            bool result;
-            if (this.Parameters.Contains(CircCmd.PN_EndPoint) && endpointname == "") { }
-            result = base.GenerateCode(out outSrc, out outDat, TemplateSrc, templateDat, updateRv);
-            return result;
+            return base.GenerateCode(out outSrc, out outDat, TemplateSrc, templateDat, updateRv);
         }
         #endregion
 

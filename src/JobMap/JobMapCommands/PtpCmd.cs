@@ -264,8 +264,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         {
             get
             {
-                int result = int.Parse((string)GetParameterValueByName(PN_Continuous));
-                return result;
+                return int.Parse((string)GetParameterValueByName(PN_Continuous));
             }
             set
             {

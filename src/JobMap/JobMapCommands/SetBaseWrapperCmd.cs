@@ -268,8 +268,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             {
                 var matrix = ((ISetBaseStatement)Statement).Position;
                 var node = ((ISetBaseStatement)Statement).Node;
-                rFrame pp = m_Jobmap.Robot.Bases.GetBaseDataKRC(matrix, node).GetFrame();
-                p = pp;
+                p = m_Jobmap.Robot.Bases.GetBaseDataKRC(matrix, node).GetFrame();
             }
 
             outSrc = outSrc.Replace("__X__", Strings.Double4(p.X));

@@ -268,8 +268,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             {
                 var matrix = ((ISetToolStatement)Statement).Position;
                 var node = ((ISetToolStatement)Statement).Node;
-                rFrame pp = m_Jobmap.Robot.Tools.GetToolDataKRC(matrix, node).GetFrame();
-                p = pp;
+                p = m_Jobmap.Robot.Tools.GetToolDataKRC(matrix, node).GetFrame();
             }
 
             outSrc = outSrc.Replace("__X__", Strings.Double4(p.X));

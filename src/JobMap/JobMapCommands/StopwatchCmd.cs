@@ -264,8 +264,6 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 wr.IsLoop = false;
             }
 
-            var ex = ms_ex;
-
             if (Jobmap != null)
             {
                 foreach (IkbJobMapCommand cmd in Jobmap.Commands)
