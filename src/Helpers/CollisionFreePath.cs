@@ -461,7 +461,7 @@ namespace NordaVio.Applications.Helpers
                 mPointsLastIndex++;
                 mPoints.Add(Point);
 
-                double maxDist = 5.0;
+                double dist = 5.0;
                 int max_numNeighbours = mSettings.Neighbours;
                 int[] closestPoints = new int[max_numNeighbours + 1];
                 double[] orderWeight = new double[max_numNeighbours + 1];
@@ -473,13 +473,13 @@ namespace NordaVio.Applications.Helpers
 
                 for (int ixn = mPointsLastIndex - 1; ixn >= 0; ixn--)
                 {
-                    maxDist = Distance(Point.axes, mPoints[ixn].axes);
+                    dist = Distance(Point.axes, mPoints[ixn].axes);
 
                     // Find position in closestPoints and reorder 
                     int iPos = max_numNeighbours;
                     for (iPos = max_numNeighbours - 1; iPos >= 0; iPos--)
                     {
-                        if (maxDist >= orderWeight[iPos])
+                        if (dist >= orderWeight[iPos])
                         {
                             break;
                         } //found position
@@ -489,7 +489,7 @@ namespace NordaVio.Applications.Helpers
                             closestPoints[iPos + 1] = closestPoints[iPos];
                             orderWeight[iPos + 1] = orderWeight[iPos];
                             closestPoints[iPos] = ixn;
-                            orderWeight[iPos] = maxDist;
+                            orderWeight[iPos] = dist;
                         }
                     }
                 }
@@ -781,8 +781,8 @@ namespace NordaVio.Applications.Helpers
         private bool IsCollisionEdge(int edgeIndex, int startpointIndex, bool modifyCost = false)
         {
             rCfpEdge e = mEdges[edgeIndex];
-            bool reverse = (e.pointIndex1 == startpointIndex);
-            if (reverse)
+            bool forward = (e.pointIndex1 == startpointIndex);
+            if (forward)
             {
                 // computing forward path
                 if (e.CollisionCheck.HasFlag(eCollisionCheck.ForwardChecked))
@@ -810,7 +810,7 @@ namespace NordaVio.Applications.Helpers
             m_MotionTarget2.SetAllJointValues(p2.axes.axis);
 
             m_MotionInterpolator.ClearTargets();
-            if (reverse)
+            if (forward)
             {
                 m_MotionInterpolator.AddTarget(m_MotionTarget1);
                 m_MotionInterpolator.AddTarget(m_MotionTarget2);
@@ -838,7 +838,7 @@ namespace NordaVio.Applications.Helpers
                     NumberCollisionChecksEdges++;
                     if (DetectCollision(false, out var col1, m_UseTolerance)) // collision
                     {
-                        if (reverse)
+                        if (forward)
                             e.CollisionCheck = e.CollisionCheck | eCollisionCheck.ForwardChecked | eCollisionCheck.ForwardCollision;
                         else
                             e.CollisionCheck = e.CollisionCheck | eCollisionCheck.ReverseChecked | eCollisionCheck.ReverseCollision;
@@ -851,7 +851,7 @@ namespace NordaVio.Applications.Helpers
                 divider = 2 * divider;
             }
 
-            if (reverse)
+            if (forward)
                 e.CollisionCheck = e.CollisionCheck | eCollisionCheck.ForwardChecked;
             else
                 e.CollisionCheck = e.CollisionCheck | eCollisionCheck.ReverseChecked;

@@ -324,11 +324,11 @@ namespace NordaVio.Applications.JobMap {
                     }
                 }
 
-                IConnectingLinesService used = IoC.Get<IConnectingLinesService>();
+                IConnectingLinesService connectingLines = IoC.Get<IConnectingLinesService>();
                 if (value == true) {
-                    used.EndUpdate(false);
+                    connectingLines.EndUpdate(false);
                 } else {
-                    used.BeginUpdate();
+                    connectingLines.BeginUpdate();
                 }
             }
         }

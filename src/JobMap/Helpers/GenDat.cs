@@ -97,11 +97,11 @@ namespace NordaVio.Applications.JobMap.Helpers
                 }
 
                 // overwrite?
-                Boolean u1;
-                if (!GenKrl.RequestOverWrite(ref bYesToAll, fileName, out u1))
+                Boolean cancel;
+                if (!GenKrl.RequestOverWrite(ref bYesToAll, fileName, out cancel))
                 {
 
-                    if (u1)
+                    if (cancel)
                         return C_ACTION_CANCEL;
                     return C_ACTION_CONTINUE;
                 }

@@ -145,10 +145,10 @@ namespace NordaVio.Applications.JobMap.Helpers
                     return C_ACTION_CANCEL;
                 }
             }
-            bool IsReadOnly;
-            if (!GenKrl.RequestOverWrite(ref bYesToAll, HtmFile, out IsReadOnly))
+            bool cancel;
+            if (!GenKrl.RequestOverWrite(ref bYesToAll, HtmFile, out cancel))
             {
-                if (IsReadOnly)
+                if (cancel)
                 {
                     return C_ACTION_CANCEL;
                 }

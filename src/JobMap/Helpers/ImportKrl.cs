@@ -376,8 +376,8 @@ namespace NordaVio.Applications.JobMap.Helpers
             {
                 var targetPropName = (string)tp.Item1.GetParameterValueByName("TargetProperty");
 
-                var zzrRoutine = tp.Item1.Statement.Routine;
-                if(!cksTokens.HasProperty(zzrRoutine, targetPropName) && !cksTokens.HasProperty(zzrRoutine.Program, targetPropName))
+                var routine = tp.Item1.Statement.Routine;
+                if(!cksTokens.HasProperty(routine, targetPropName) && !cksTokens.HasProperty(routine.Program, targetPropName))
                 {
 
                     #region read jobmap items and delete setProperty + jobmap items

@@ -207,14 +207,14 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             {
                 if (type == eParType.eInteger)
                 {
-                    string str4 = ini.ReadIniString(parSection, "Value", "");
-                    if (int.TryParse(str4, NumberStyles.Any, CultureInfo.InvariantCulture, out var num2))
+                    string valueText = ini.ReadIniString(parSection, "Value", "");
+                    if (int.TryParse(valueText, NumberStyles.Any, CultureInfo.InvariantCulture, out var intValue))
                     {
-                        m_Value = num2;
+                        m_Value = intValue;
                     }
-                    else if (double.TryParse(str4, NumberStyles.Any, CultureInfo.InvariantCulture, out double num3))
+                    else if (double.TryParse(valueText, NumberStyles.Any, CultureInfo.InvariantCulture, out double doubleValue))
                     {
-                        m_Value = Convert.ToInt32(num3);
+                        m_Value = Convert.ToInt32(doubleValue);
                     }
                     else
                     {
@@ -223,10 +223,10 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 }
                 else if (type == eParType.eReal)
                 {
-                    string str5 = ini.ReadIniString(parSection, "Value", "");
-                    if (double.TryParse(str5, NumberStyles.Any, CultureInfo.InvariantCulture, out var num4))
+                    string valueText = ini.ReadIniString(parSection, "Value", "");
+                    if (double.TryParse(valueText, NumberStyles.Any, CultureInfo.InvariantCulture, out var realValue))
                     {
-                        m_Value = num4;
+                        m_Value = realValue;
                     }
                     else
                     {
@@ -235,8 +235,8 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 }
                 else
                 {
-                    string str6 = ini.ReadIniString(parSection, "Value", "");
-                    m_Value = str6;
+                    string valueText = ini.ReadIniString(parSection, "Value", "");
+                    m_Value = valueText;
                 }
             }
 
@@ -269,10 +269,10 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 string s1;
                 do
                 {
-                    string entryA = "SetValue" + (index + 1).ToString(CultureInfo.InvariantCulture).Trim();
-                    string s = "SetValueA" + (index + 1).ToString(CultureInfo.InvariantCulture).Trim();
-                    s1 = ini.ReadIniString(parSection, entryA, string.Empty);
-                    string item = ini.ReadIniString(parSection, s, "???");
+                    string valueKey = "SetValue" + (index + 1).ToString(CultureInfo.InvariantCulture).Trim();
+                    string valueAKey = "SetValueA" + (index + 1).ToString(CultureInfo.InvariantCulture).Trim();
+                    s1 = ini.ReadIniString(parSection, valueKey, string.Empty);
+                    string item = ini.ReadIniString(parSection, valueAKey, "???");
                     if (s1 != string.Empty)
                     {
                         LastDomainIndex++;
@@ -300,8 +300,8 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                         string value;
                         do
                         {
-                            string str10 = "SetValue" + ((char)x).ToString(CultureInfo.InvariantCulture).Trim() + (index + 1).ToString(CultureInfo.InvariantCulture).Trim();
-                            value = ini.ReadIniString(parSection, str10, "=");
+                            string columnKey = "SetValue" + ((char)x).ToString(CultureInfo.InvariantCulture).Trim() + (index + 1).ToString(CultureInfo.InvariantCulture).Trim();
+                            value = ini.ReadIniString(parSection, columnKey, "=");
                             if (value != "=")
                             {
                                 if (!DomainCol.ContainsKey((char)x))

@@ -330,15 +330,15 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
             }
             UpdatingParameter = true;
 
-            string uuid, str;
+            string declarationValue, str;
             rNamedRslPoint pt = this.NamedRslPoint;
             if (UseE6PosVar)
             {
                 RobotVariable rv = OwnerCommand.Jobmap.Robot.RobotVariables[DecPrefix + pt.name];
-                OwnerCommand.GenerateCode(out uuid, out str, this.DeclarationMapping);
+                OwnerCommand.GenerateCode(out declarationValue, out str, this.DeclarationMapping);
                 if (rv == null)
                 {
-                    rv = OwnerCommand.Jobmap.Robot.RobotVariables.AddVariable(pt.name, DecPrefix, DecType, eDeclarationChoice.eLocal, uuid, 0);
+                    rv = OwnerCommand.Jobmap.Robot.RobotVariables.AddVariable(pt.name, DecPrefix, DecType, eDeclarationChoice.eLocal, declarationValue, 0);
                     if (rv != null)
                     {
                         rv.incrementReferenceCount();
@@ -349,17 +349,17 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 {
                     if (rv.Choicetype != eDeclarationChoice.eGlobal)
                     {
-                        rv.Value = uuid;
+                        rv.Value = declarationValue;
                     }
                 }
             }
             if (UseFDatVar)
             {
                 RobotVariable rv = OwnerCommand.Jobmap.Robot.RobotVariables[Dec2Prefix + pt.name];
-                OwnerCommand.GenerateCode(out uuid, out str, this.Declaration2Mapping);
+                OwnerCommand.GenerateCode(out declarationValue, out str, this.Declaration2Mapping);
                 if (rv == null)
                 {
-                    rv = OwnerCommand.Jobmap.Robot.RobotVariables.AddVariable(pt.name, Dec2Prefix, Dec2Type, eDeclarationChoice.eLocal, uuid, 0);
+                    rv = OwnerCommand.Jobmap.Robot.RobotVariables.AddVariable(pt.name, Dec2Prefix, Dec2Type, eDeclarationChoice.eLocal, declarationValue, 0);
                     if (rv != null)
                     {
                         rv.incrementReferenceCount();
@@ -370,7 +370,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 {
                     if (rv.Choicetype != eDeclarationChoice.eGlobal)
                     {
-                        rv.Value = uuid;
+                        rv.Value = declarationValue;
                     }
                 }
             }

@@ -723,16 +723,16 @@ namespace NordaVio.Applications.JobMap.JobMapCommands {
         private void SetRcsOrientationInterpolationMode(ref IRrsMotionTarget rrsTarget, IRrsMotionController rrsController) {
             var oriType = (string)GetParameterValueByName(PN_OriType);
 
-            int originConstnessOption;
+            int oriConstnessOption;
             switch (oriType) {
                 case "#VAR":
-                    originConstnessOption = KukaOrientationConstnessOption.Var;
+                    oriConstnessOption = KukaOrientationConstnessOption.Var;
                     break;
                 case "#CONSTANT":
-                    originConstnessOption = KukaOrientationConstnessOption.Const;
+                    oriConstnessOption = KukaOrientationConstnessOption.Const;
                     break;
                 case "#JOINT":
-                    originConstnessOption = KukaOrientationConstnessOption.Joint;
+                    oriConstnessOption = KukaOrientationConstnessOption.Joint;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(oriType));
@@ -740,12 +740,12 @@ namespace NordaVio.Applications.JobMap.JobMapCommands {
 
             var modeId = StandardInterpolationModes.TwoAngle;
             if (rrsController.ModuleId == 1 &&
-                originConstnessOption == KukaOrientationConstnessOption.Joint) {
+                oriConstnessOption == KukaOrientationConstnessOption.Joint) {
                 modeId = StandardInterpolationModes.WristInJoint;
-                originConstnessOption = StandardOrientationConstnessOption.Variant;
+                oriConstnessOption = StandardOrientationConstnessOption.Variant;
             }
 
-            rrsTarget.RrsOrientationInterpolationMode = new RrsOrientationInterpolationMode(modeId, originConstnessOption);
+            rrsTarget.RrsOrientationInterpolationMode = new RrsOrientationInterpolationMode(modeId, oriConstnessOption);
         }
 
         private void TargetReached(object sender, TargetReachedEventArgs e) {

@@ -189,15 +189,15 @@ namespace NordaVio.Applications.JobMap.Views
 
             // A drag is armed only when the press lands on a command that has a job map with a
             // non-empty selection; otherwise the method returns without setting draggedData.
-            IkbJobMapCommand dmethis = data as IkbJobMapCommand;
-            if (dmethis != null)
+            IkbJobMapCommand pressedCommand = data as IkbJobMapCommand;
+            if (pressedCommand != null)
             {
-                if (dmethis.Jobmap == null)
+                if (pressedCommand.Jobmap == null)
                 {
                     return;
                 }
 
-                if (dmethis.Jobmap.SelectedJobMapCommands.Count == 0)
+                if (pressedCommand.Jobmap.SelectedJobMapCommands.Count == 0)
                 {
                     return;
                 }
@@ -205,8 +205,8 @@ namespace NordaVio.Applications.JobMap.Views
                 // The pressed command only supplies the job map; the dragged list is the whole
                 // current selection, copied by ToList so that later selection changes don't alter
                 // it.
-                var jmcs = dmethis.Jobmap.SelectedJobMapCommands.ToList();
-                OrderList(dmethis.Jobmap, ref jmcs);
+                var jmcs = pressedCommand.Jobmap.SelectedJobMapCommands.ToList();
+                OrderList(pressedCommand.Jobmap, ref jmcs);
 
                 // Set the drag data
                 draggedData = jmcs;

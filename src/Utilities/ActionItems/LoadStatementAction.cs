@@ -120,15 +120,15 @@ namespace NordaVio.Applications.Utilities.ActionItems
                 return;
             }
             MethodInfo mInfo = mInfoGeneric.MakeGenericMethod(type);
-            object returnType = mInfo.Invoke(root, new object[] { sibling, before });
+            object addedStatement = mInfo.Invoke(root, new object[] { sibling, before });
 
 
-            if (returnType is IStatement)
+            if (addedStatement is IStatement)
             {
-                IkbJobMapCommand cmd = root.GetJobmapCommand(returnType as IStatement);
+                IkbJobMapCommand cmd = root.GetJobmapCommand(addedStatement as IStatement);
                 if (cmd != null && cmd.CanHaveChildren)
                 {
-                    root.CurrentCommand = root.GetJobmapCommand(returnType as IStatement);
+                    root.CurrentCommand = root.GetJobmapCommand(addedStatement as IStatement);
                 }
             }
 
@@ -180,15 +180,15 @@ namespace NordaVio.Applications.Utilities.ActionItems
             }
 
             MethodInfo mInfo = mInfoGeneric.MakeGenericMethod(type);
-            object returnType = mInfo.Invoke(root, new object[] { parentScope, index });
+            object addedStatement = mInfo.Invoke(root, new object[] { parentScope, index });
 
 
-            if (returnType is IStatement)
+            if (addedStatement is IStatement)
             {
-                IkbJobMapCommand cmd = root.GetJobmapCommand(returnType as IStatement);
+                IkbJobMapCommand cmd = root.GetJobmapCommand(addedStatement as IStatement);
                 if (cmd != null && cmd.CanHaveChildren)
                 {
-                    root.CurrentCommand = root.GetJobmapCommand(returnType as IStatement);
+                    root.CurrentCommand = root.GetJobmapCommand(addedStatement as IStatement);
                 }
             }
 
@@ -218,7 +218,7 @@ namespace NordaVio.Applications.Utilities.ActionItems
                 MethodInfo mInfoGeneric = classType.GetMethod("AddCommandNode", Type.EmptyTypes);
               
                 MethodInfo mInfo = mInfoGeneric.MakeGenericMethod(type);
-                object returnType = mInfo.Invoke(root, null);
+                object addedStatement = mInfo.Invoke(root, null);
             }
             catch (Exception ex)
             {
