@@ -88,7 +88,7 @@ namespace NordaVio.Applications.JobMap
                         msg.LogMsg(languageDb.GetStrEN("ERR_FILE_NOT_FOUND") + " - " + BtnFile);
                     }
                 }
-                else if (!btnFileIni.CheckVersion(2, 2))
+                else if (!btnFileIni.CheckVersion(JobMapCommands.ParCmd2Base.C_BTNMAJORVERSION, JobMapCommands.ParCmd2Base.C_BTNMINORVERSION))
                 {
                     msg.LogMsg(languageDb.GetStrEN("ERR_INVALID_BTN_FILE") + " - " + BtnFile);
                     return;

@@ -26,7 +26,7 @@ namespace NordaVio.Applications.JobMap
     {
         #region constants
 
-        private const int C_MAX_CALL_DEPTH = 20;
+        internal const int C_MAX_CALL_DEPTH = 20;
         private const int C_MAX_SIM_STEPS = 1000;
         private const string C_XML_ROOT = "JobMapElements";
         private const string C_XML_GENERAL = "General";

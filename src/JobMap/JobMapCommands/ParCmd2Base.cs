@@ -29,8 +29,8 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
         private const double vbRad2Deg = 180 / Math.PI;
 
         private const int Accuracy = 4;
-        private const int C_BTNMAJORVERSION = 2;
-        private const int C_BTNMINORVERSION = 2;
+        internal const int C_BTNMAJORVERSION = 2;
+        internal const int C_BTNMINORVERSION = 2;
 
         private const string C_IMGKEY = "None";
         #endregion

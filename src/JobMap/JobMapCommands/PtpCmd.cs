@@ -473,7 +473,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                     var rc = cmd as CallRoutineWrapperCmd;
                     if (rc.RoutineCmd != null)
                     {
-                        if (parentskotzer.Count < 20)
+                        if (parentskotzer.Count < JobMapViewModel.C_MAX_CALL_DEPTH)
                         {
                             parentskotzer.Push(cmd);
                             cmd = rc.RoutineCmd;
