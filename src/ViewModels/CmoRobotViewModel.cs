@@ -73,7 +73,7 @@ namespace NordaVio.Applications.ViewModels
         private RobotVariables m_RobotVariables;
         private ControllerViewModel m_ControllerViewModel;
 
-        #region "Properties (SCD 4.2)"
+        #region "Properties"
 
         /// <summary>
         /// Backing flags for the RRS status. Their setters notify only on a real change, so
@@ -478,20 +478,20 @@ namespace NordaVio.Applications.ViewModels
                 // Rebuild is needed when the counts differ or when any existing allowed value is
                 // no longer a folder. For example, allowed {A, B} with folders {A, C} has equal
                 // counts, but B is missing, so the list is rebuilt.
-                bool first = CodeGenTemplatesChoicesVar.Count != prop.AllowedValues.Count;
-                if (!first)
+                bool needsRebuild = CodeGenTemplatesChoicesVar.Count != prop.AllowedValues.Count;
+                if (!needsRebuild)
                 {
                     foreach (PropertyAllowedValue value in prop.AllowedValues)
                     {
                         if (!CodeGenTemplatesChoicesVar.Contains(value.Name))
                         {
-                            first = true; break;
+                            needsRebuild = true; break;
                         }
                     }
                 }
                 // After a rebuild the previous choice survives if its folder still exists.
                 // Otherwise the default name is used, then the first folder.
-                if (first)
+                if (needsRebuild)
                 {
                     prop.AllowedValues.Clear();
                     foreach (string choice in CodeGenTemplatesChoicesVar)
@@ -606,18 +606,18 @@ namespace NordaVio.Applications.ViewModels
                 string curSelection = (string)prop.Value;
                 // A count difference, or any allowed value missing from the folders, triggers the
                 // rebuild below.
-                bool first = ChoicesList.Count != prop.AllowedValues.Count;
-                if (!first)
+                bool needsRebuild = ChoicesList.Count != prop.AllowedValues.Count;
+                if (!needsRebuild)
                 {
                     foreach (PropertyAllowedValue value in prop.AllowedValues)
                     {
                         if (!ChoicesList.Contains(value.Name))
                         {
-                            first = true; break;
+                            needsRebuild = true; break;
                         }
                     }
                 }
-                if (first)
+                if (needsRebuild)
                 {
                     prop.AllowedValues.Clear();
                     foreach (string choice in ChoicesList)
@@ -2485,7 +2485,7 @@ namespace NordaVio.Applications.ViewModels
             this.FlushReleaseResources();
         }
 
-        #region "MotionTester (SCD-2531)"
+        #region "MotionTester"
 
         /// <summary>
         /// Each read counts as one borrow and must be matched by ReleaseMotiontester. An invalid or

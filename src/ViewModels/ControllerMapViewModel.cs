@@ -204,9 +204,9 @@ namespace NordaVio.Applications.ViewModels
         {
             if (!this.Controllers.Contains(robotComponent)) return; // not relevant, we only care about IRobot instances
 
-            var jobMap = this.Controllers[robotComponent];
-            this.Controllers.Remove(jobMap);
-            jobMap.Dispose();
+            var controller = this.Controllers[robotComponent];
+            this.Controllers.Remove(controller);
+            controller.Dispose();
             robotComponent.BehaviorRemoving -= robotComponent_BehaviorRemoving;
             this.NotifyOfPropertyChange("Controllers");
         }
@@ -214,9 +214,9 @@ namespace NordaVio.Applications.ViewModels
         private void robotComponent_BehaviorRemoving(object sender, BehaviorRemovingEventArgs e)
         {
             ISimComponent component = (ISimComponent)sender;
-            CmoRobotViewModel jobMap = Controllers[component].Robot;
+            CmoRobotViewModel robot = Controllers[component].Robot;
 
-            if(jobMap.Controller == e.Behavior || jobMap.rslExecutor == e.Behavior)
+            if(robot.Controller == e.Behavior || robot.rslExecutor == e.Behavior)
             {
                 RemoveRobot(component);
 

@@ -87,14 +87,14 @@ namespace NordaVio.Applications.ViewModels
             {
                 return;
             }
-            rJobInfoSettings defaultSettings = new rJobInfoSettings( mainRoutine.ProjectsDir,
+            rJobInfoSettings mainRoutineSettings = new rJobInfoSettings( mainRoutine.ProjectsDir,
                                                                      mainRoutine.ProjectName,
                                                                      mainRoutine.JobName,
                                                                      mainRoutine.Author,
                                                                      mainRoutine.Company,
                                                                      mainRoutine.Division,
                                                                      mainRoutine.Comment);
-            JobInfoStruct = defaultSettings;
+            JobInfoStruct = mainRoutineSettings;
         }
 
         private string GuessGoodProjectsDir(string originalDir)

@@ -558,13 +558,13 @@ namespace NordaVio.Applications.ViewModels
             // name is checked against the main routine and every routine. For example, with
             // Counter local to routine Pick, adding counter to routine Place passes, but adding it
             // as a global fails.
-            string p_LowerCaseName = name;
+            string p_Name = name;
 
             // as this is the global scope, we need to be aware of all the names in the scripts
             // all the existing global variables
             foreach (var s in this.JobMap.Program.Properties)
             {
-                if (p_LowerCaseName.Equals(s.Name, StringComparison.InvariantCultureIgnoreCase))
+                if (p_Name.Equals(s.Name, StringComparison.InvariantCultureIgnoreCase))
                 {
                     // found one of the same name, check if this is not the request one
                     if ((prop == null) || (s.GetHashCode() != prop.GetHashCode()))
@@ -590,7 +590,7 @@ namespace NordaVio.Applications.ViewModels
                 // all the existing PARENT variables
                 foreach (var s in p_RoutineParent.Properties)
                 {
-                    if (p_LowerCaseName.Equals(s.Name, StringComparison.InvariantCultureIgnoreCase))
+                    if (p_Name.Equals(s.Name, StringComparison.InvariantCultureIgnoreCase))
                     {
                         // found one of the same name, check if this is not the request one
                         if ((prop == null) || (s.GetHashCode() != prop.GetHashCode()))
@@ -606,7 +606,7 @@ namespace NordaVio.Applications.ViewModels
                 // all the existing MAIN ROUTINE variables
                 foreach (var s in this.JobMap.Program.MainRoutine.Properties)
                 {
-                    if (p_LowerCaseName.Equals(s.Name, StringComparison.InvariantCultureIgnoreCase))
+                    if (p_Name.Equals(s.Name, StringComparison.InvariantCultureIgnoreCase))
                     {
                         // found one of the same name, check if this is not the request one
                         if ((prop == null) || (s.GetHashCode() != prop.GetHashCode()))
@@ -622,7 +622,7 @@ namespace NordaVio.Applications.ViewModels
                 {
                     foreach (var s in r.Properties)
                     {
-                        if (p_LowerCaseName.Equals(s.Name, StringComparison.InvariantCultureIgnoreCase))
+                        if (p_Name.Equals(s.Name, StringComparison.InvariantCultureIgnoreCase))
                         {
                             // found one of the same name, check if this is not the request one
                             if ((prop == null) || (s.GetHashCode() != prop.GetHashCode()))

@@ -435,19 +435,19 @@ namespace NordaVio.Applications.ViewModels {
 				var posStr = (string)m_Robot.Component.GetProperty(posName).Value;
 				string[] posStrings = posStr.Split(new char[] { ';' });
 				if(posStrings.GetUpperBound(0) == 11) {
-					CultureInfo usCultureInfo = CultureInfo.InvariantCulture;
-					axispos.A1 = double.Parse(posStrings[0], usCultureInfo);
-					axispos.A2 = double.Parse(posStrings[1], usCultureInfo);
-					axispos.A3 = double.Parse(posStrings[2], usCultureInfo);
-					axispos.A4 = double.Parse(posStrings[3], usCultureInfo);
-					axispos.A5 = double.Parse(posStrings[4], usCultureInfo);
-					axispos.A6 = double.Parse(posStrings[5], usCultureInfo);
-					axispos.E1 = double.Parse(posStrings[6], usCultureInfo);
-					axispos.E2 = double.Parse(posStrings[7], usCultureInfo);
-					axispos.E3 = double.Parse(posStrings[8], usCultureInfo);
-					axispos.E4 = double.Parse(posStrings[9], usCultureInfo);
-					axispos.E5 = double.Parse(posStrings[10], usCultureInfo);
-					axispos.E6 = double.Parse(posStrings[11], usCultureInfo);
+					CultureInfo invariantCulture = CultureInfo.InvariantCulture;
+					axispos.A1 = double.Parse(posStrings[0], invariantCulture);
+					axispos.A2 = double.Parse(posStrings[1], invariantCulture);
+					axispos.A3 = double.Parse(posStrings[2], invariantCulture);
+					axispos.A4 = double.Parse(posStrings[3], invariantCulture);
+					axispos.A5 = double.Parse(posStrings[4], invariantCulture);
+					axispos.A6 = double.Parse(posStrings[5], invariantCulture);
+					axispos.E1 = double.Parse(posStrings[6], invariantCulture);
+					axispos.E2 = double.Parse(posStrings[7], invariantCulture);
+					axispos.E3 = double.Parse(posStrings[8], invariantCulture);
+					axispos.E4 = double.Parse(posStrings[9], invariantCulture);
+					axispos.E5 = double.Parse(posStrings[10], invariantCulture);
+					axispos.E6 = double.Parse(posStrings[11], invariantCulture);
 				}
 				try {
 					if(m_Robot.Kinematics is IArticulatedKinematics2 && (bool)m_Robot.Kinematics.GetProperty("PalletizingMode").Value
@@ -471,19 +471,19 @@ namespace NordaVio.Applications.ViewModels {
 		}
 		public void addHomePosToComponent() {
 			var actualHP = HomePositionStruct_Kukasim;
-			var usCultureInfo = CultureInfo.InvariantCulture;
-			string posStr = actualHP.position.A1.ToString(usCultureInfo)
-						+ ";" + actualHP.position.A2.ToString(usCultureInfo)
-						+ ";" + actualHP.position.A3.ToString(usCultureInfo)
-						+ ";" + actualHP.position.A4.ToString(usCultureInfo)
-						+ ";" + actualHP.position.A5.ToString(usCultureInfo)
-						+ ";" + actualHP.position.A6.ToString(usCultureInfo)
-						+ ";" + actualHP.position.E1.ToString(usCultureInfo)
-						+ ";" + actualHP.position.E2.ToString(usCultureInfo)
-						+ ";" + actualHP.position.E3.ToString(usCultureInfo)
-						+ ";" + actualHP.position.E4.ToString(usCultureInfo)
-						+ ";" + actualHP.position.E5.ToString(usCultureInfo)
-						+ ";" + actualHP.position.E6.ToString(usCultureInfo);
+			var invariantCulture = CultureInfo.InvariantCulture;
+			string posStr = actualHP.position.A1.ToString(invariantCulture)
+						+ ";" + actualHP.position.A2.ToString(invariantCulture)
+						+ ";" + actualHP.position.A3.ToString(invariantCulture)
+						+ ";" + actualHP.position.A4.ToString(invariantCulture)
+						+ ";" + actualHP.position.A5.ToString(invariantCulture)
+						+ ";" + actualHP.position.A6.ToString(invariantCulture)
+						+ ";" + actualHP.position.E1.ToString(invariantCulture)
+						+ ";" + actualHP.position.E2.ToString(invariantCulture)
+						+ ";" + actualHP.position.E3.ToString(invariantCulture)
+						+ ";" + actualHP.position.E4.ToString(invariantCulture)
+						+ ";" + actualHP.position.E5.ToString(invariantCulture)
+						+ ";" + actualHP.position.E6.ToString(invariantCulture);
 			if(cksTokens.HasProperty(m_Robot.Component, actualHP.Name)) {
 				m_Robot.Component.GetProperty(actualHP.Name).Value = posStr;
 			} else {

@@ -528,9 +528,9 @@ namespace NordaVio.Applications.ViewModels
             // The text is the concatenation of each entry's configuration text in list order, so
             // tool 1 comes first; an empty list yields an empty string.
             string config = "";
-            foreach (RobotFrameViewModel netFrameVourm in this)         
+            foreach (RobotFrameViewModel toolViewModel in this)         
             {
-                config += netFrameVourm.GenerateConfigDat();
+                config += toolViewModel.GenerateConfigDat();
             }
             return config;
         }
@@ -541,9 +541,9 @@ namespace NordaVio.Applications.ViewModels
         /// </summary>
         internal void LoadToolsFromDatFile(string datFileName, bool loadDirectlyToKukasim)
         {
-            foreach (RobotFrameViewModel netFrameVourm in this)
+            foreach (RobotFrameViewModel toolViewModel in this)
             {
-                netFrameVourm.LoadFromDatFile(datFileName, loadDirectlyToKukasim);
+                toolViewModel.LoadFromDatFile(datFileName, loadDirectlyToKukasim);
             }
         }
         internal void LoadToolsFromConfigDat(bool loadDirectlyToKukasim)

@@ -220,17 +220,17 @@ namespace NordaVio.Applications.ViewModels
             extoolEnabled.InnerText = Component.TryGetPropertyVal("ToolEnabled", false) ? "1" : "0";
             exTool.AppendChild(extoolEnabled);
 
-            XmlElement extoolEnabled_X = odoc.CreateElement("TCPVector_X");
-            extoolEnabled_X.InnerText = XmlConvert.ToString(Component.TryGetPropertyVal("TCP_X", 0.0));
-            exTool.AppendChild(extoolEnabled_X);
+            XmlElement extoolTcp_X = odoc.CreateElement("TCPVector_X");
+            extoolTcp_X.InnerText = XmlConvert.ToString(Component.TryGetPropertyVal("TCP_X", 0.0));
+            exTool.AppendChild(extoolTcp_X);
 
-            XmlElement extoolEnabled_Y = odoc.CreateElement("TCPVector_Y");
-            extoolEnabled_Y.InnerText = XmlConvert.ToString(Component.TryGetPropertyVal("TCP_Y", 0.0));
-            exTool.AppendChild(extoolEnabled_Y);
+            XmlElement extoolTcp_Y = odoc.CreateElement("TCPVector_Y");
+            extoolTcp_Y.InnerText = XmlConvert.ToString(Component.TryGetPropertyVal("TCP_Y", 0.0));
+            exTool.AppendChild(extoolTcp_Y);
 
-            XmlElement extoolEnabled_Z = odoc.CreateElement("TCPVector_Z");
-            extoolEnabled_Z.InnerText = XmlConvert.ToString(Component.TryGetPropertyVal("TCP_Z", 0.0));
-            exTool.AppendChild(extoolEnabled_Z);
+            XmlElement extoolTcp_Z = odoc.CreateElement("TCPVector_Z");
+            extoolTcp_Z.InnerText = XmlConvert.ToString(Component.TryGetPropertyVal("TCP_Z", 0.0));
+            exTool.AppendChild(extoolTcp_Z);
 
             for (int i2 = 1; i2 <= 12; i2++)
             {
