@@ -2788,13 +2788,12 @@ namespace NordaVio.Applications.ViewModels
         public static IBehavior FindKinematics(ISimComponent cmpRobot)
         {
             if (cmpRobot == null) return null;
-            IBehavior beh = cmpRobot.Behaviors.FirstOrDefault(t =>
+            return cmpRobot.Behaviors.FirstOrDefault(t =>
                           t.Type == BehaviorType.SerialKinematic
                           || t.Type == BehaviorType.SerialKinematicsWithExternalAxis
                           || t.Type == BehaviorType.StackerCrane
                           || t.Type == BehaviorType.StackerCraneOneAxis
                           || t.Type == BehaviorType.StackerCraneWithRotatingMast);
-            return beh;
         }
 
         /// <summary>

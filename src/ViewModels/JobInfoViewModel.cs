@@ -481,7 +481,7 @@ namespace NordaVio.Applications.ViewModels
         private rJobInfoSettings LoadFromIni()
         {
             IniFile iniFile = new IniFile(m_JobMap.JobMaps.SettingsGeneral.IniFileName);
-            rJobInfoSettings settings = new rJobInfoSettings(
+            return new rJobInfoSettings(
                 iniFile.ReadIniString("Job", "ProjectsDir", this.m_DefaultJobInfo.ProjectsDir),
                 iniFile.ReadIniString("Job", "ProjectName", this.m_DefaultJobInfo.ProjectName),
                 Strings.KUKAProgName(iniFile.ReadIniString("Job", "JobName", this.m_DefaultJobInfo.JobName)),
@@ -490,7 +490,6 @@ namespace NordaVio.Applications.ViewModels
                 iniFile.ReadIniString("Job", "Division", this.m_DefaultJobInfo.Division),
                 iniFile.ReadIniString("Job", "Comment", this.m_DefaultJobInfo.Comment)
                 );
-            return settings;
         }
 
         private void SaveToIni(rJobInfoSettings jobInfo)

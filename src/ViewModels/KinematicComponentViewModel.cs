@@ -185,7 +185,7 @@ namespace NordaVio.Applications.ViewModels
                 Children.Add(Controller.Robot.SafetyZone);
 
             }
-            ((INotifyPropertyChanged)m_Component.GetProperty("Name")).PropertyChanged += PropertyNameChanged;
+            m_Component.GetProperty("Name").PropertyChanged += PropertyNameChanged;
             CheckProperties();
             IEventAggregator eventAggregator = IoC.Get<IEventAggregator>(null);
             eventAggregator.Subscribe(this);
@@ -228,7 +228,7 @@ namespace NordaVio.Applications.ViewModels
                 IProperty prop = m_Component.GetProperty("Name");
                 if (prop != null)
                 {
-                    ((INotifyPropertyChanged)prop).PropertyChanged -= PropertyNameChanged;
+                    prop.PropertyChanged -= PropertyNameChanged;
                 }
                 m_Component = null;
             }

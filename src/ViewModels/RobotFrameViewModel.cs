@@ -248,7 +248,7 @@ namespace NordaVio.Applications.ViewModels
 
         private IProperty<double> InitSingleProp(string propName, double propVal)
         {
-            IProperty prop = m_RobotFrame.GetProperty(propName) as IProperty;
+            IProperty prop = m_RobotFrame.GetProperty(propName);
 
             if (prop == null)
             {
@@ -355,9 +355,7 @@ namespace NordaVio.Applications.ViewModels
         {
             if (!m_updatingProperties && string.Equals("Value", e.PropertyName))
             {
-                rFrame setx = new rFrame(m_PropX.Value, m_PropY.Value, m_PropZ.Value, m_PropA.Value, m_PropB.Value, m_PropC.Value);
-
-                KukasimFrame = setx;
+                KukasimFrame = new rFrame(m_PropX.Value, m_PropY.Value, m_PropZ.Value, m_PropA.Value, m_PropB.Value, m_PropC.Value);
             }
         }
 

@@ -451,8 +451,7 @@ namespace NordaVio.Applications.ViewModels
         {
             // Formats with the invariant culture, so 3 always becomes TOOL_DATA[3] regardless of
             // regional settings.
-            string Ret = "TOOL_DATA[" + toolNumber.ToString(CultureInfo.InvariantCulture) + "]";
-            return Ret;
+            return "TOOL_DATA[" + toolNumber.ToString(CultureInfo.InvariantCulture) + "]";
         }
 
         public static int GetToolDataNr(string ToolName)

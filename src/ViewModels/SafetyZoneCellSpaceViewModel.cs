@@ -75,12 +75,12 @@ namespace NordaVio.Applications.ViewModels
             private set
             {
                 if (m_Component != null)
-                    ((INotifyPropertyChanged)m_Component.GetProperty("Name")).PropertyChanged -= ComponentName_PropertyChanged;
+                    m_Component.GetProperty("Name").PropertyChanged -= ComponentName_PropertyChanged;
 
                 m_Component = value;
 
                 if (m_Component != null)
-                    ((INotifyPropertyChanged)m_Component.GetProperty("Name")).PropertyChanged += ComponentName_PropertyChanged;
+                    m_Component.GetProperty("Name").PropertyChanged += ComponentName_PropertyChanged;
 
                 NotifyOfPropertyChange("Component");
                 NotifyOfPropertyChange("Name");
@@ -363,7 +363,7 @@ namespace NordaVio.Applications.ViewModels
         {
             unsubscribeRobotWorldNode();
             if (m_Component != null)
-                ((INotifyPropertyChanged)m_Component.GetProperty("Name")).PropertyChanged -= ComponentName_PropertyChanged;
+                m_Component.GetProperty("Name").PropertyChanged -= ComponentName_PropertyChanged;
         }
         #endregion
     }

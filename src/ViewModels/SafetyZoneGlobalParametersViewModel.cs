@@ -111,7 +111,7 @@ namespace NordaVio.Applications.ViewModels
                 m_Component = value;
 
                 if (m_Component != null)
-                    ((INotifyPropertyChanged)m_Component.GetProperty("Name")).PropertyChanged += this.ComponentName_PropertyChanged;
+                    m_Component.GetProperty("Name").PropertyChanged += this.ComponentName_PropertyChanged;
 
                 NotifyOfPropertyChange("Component");
                 NotifyOfPropertyChange("Name");
@@ -337,7 +337,7 @@ namespace NordaVio.Applications.ViewModels
         if (m_Component != null)
             {
                 m_Component.ParentChanged -= Component_ParentChanged;
-                ((INotifyPropertyChanged)m_Component.GetProperty("Name")).PropertyChanged -= ComponentName_PropertyChanged;
+                m_Component.GetProperty("Name").PropertyChanged -= ComponentName_PropertyChanged;
 
             }
         }

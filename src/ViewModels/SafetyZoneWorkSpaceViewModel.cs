@@ -111,7 +111,7 @@ namespace NordaVio.Applications.ViewModels
             {
                 m_Component = value;
                 if (m_Component != null)
-                    (m_Component.GetProperty("Name") as INotifyPropertyChanged).PropertyChanged += ComponentName_PropertyChanged;
+                    m_Component.GetProperty("Name").PropertyChanged += ComponentName_PropertyChanged;
                 checkComponent(m_Component);
                 NotifyOfPropertyChange(nameof(Component));
                 NotifyOfPropertyChange(nameof(Name));
@@ -161,24 +161,24 @@ namespace NordaVio.Applications.ViewModels
                 prop = m_Component.CreateProperty(typeof(IButtonProperty), PropertyConstraintType.ReadOnly);
                 prop.Name = PN_MoveOrigin;
             }
-            (prop as INotifyPropertyChanged).PropertyChanged += MoveOrigin_PropertyChanged;
+            prop.PropertyChanged += MoveOrigin_PropertyChanged;
             prop = m_Component.GetProperty(PN_MoveMax);
             if (prop == null)
             {
                 prop = m_Component.CreateProperty(typeof(IButtonProperty), PropertyConstraintType.ReadOnly);
                 prop.Name = PN_MoveMax;
             }
-            (prop as INotifyPropertyChanged).PropertyChanged += MoveMax_PropertyChanged;
+            prop.PropertyChanged += MoveMax_PropertyChanged;
             prop = m_Component.GetProperty(PN_MoveMin);
             if (prop == null)
             {
                 prop = m_Component.CreateProperty(typeof(IButtonProperty), PropertyConstraintType.ReadOnly);
                 prop.Name = PN_MoveMin;
             }
-            (prop as INotifyPropertyChanged).PropertyChanged += MoveMin_PropertyChanged;
+            prop.PropertyChanged += MoveMin_PropertyChanged;
             CheckCreateSpaceChangeScript(m_Component);
             var p = m_Component.GetProperty(PN_Reference_system);
-            (p as INotifyPropertyChanged).PropertyChanged += ReferenceSystem_PropertyChanged;
+            p.PropertyChanged += ReferenceSystem_PropertyChanged;
         }
 
         private void ReferenceSystem_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -1044,11 +1044,11 @@ namespace NordaVio.Applications.ViewModels
             if (m_Component != null)
             {
                 m_Component.ParentChanged -= Component_ParentChanged;
-                (m_Component.GetProperty("Name") as INotifyPropertyChanged).PropertyChanged -= ComponentName_PropertyChanged;
-                (m_Component.GetProperty(PN_MoveOrigin) as INotifyPropertyChanged).PropertyChanged -= MoveOrigin_PropertyChanged;
-                (m_Component.GetProperty(PN_MoveMax) as INotifyPropertyChanged).PropertyChanged -= MoveMax_PropertyChanged;
-                (m_Component.GetProperty(PN_MoveMin) as INotifyPropertyChanged).PropertyChanged -= MoveMin_PropertyChanged;
-                (m_Component.GetProperty(PN_Reference_system) as INotifyPropertyChanged).PropertyChanged -= ReferenceSystem_PropertyChanged;
+                m_Component.GetProperty("Name").PropertyChanged -= ComponentName_PropertyChanged;
+                m_Component.GetProperty(PN_MoveOrigin).PropertyChanged -= MoveOrigin_PropertyChanged;
+                m_Component.GetProperty(PN_MoveMax).PropertyChanged -= MoveMax_PropertyChanged;
+                m_Component.GetProperty(PN_MoveMin).PropertyChanged -= MoveMin_PropertyChanged;
+                m_Component.GetProperty(PN_Reference_system).PropertyChanged -= ReferenceSystem_PropertyChanged;
             }
         }
     }

@@ -604,56 +604,50 @@ namespace NordaVio.Applications.ViewModels
 
         public System.Windows.Input.ICommand getAddCellSpaceCommand()
         {
-            System.Windows.Input.ICommand retICommand = new RelayCommand
+            return new RelayCommand
             (
                 param => this.AddCellSpace()
             );
-            return retICommand;
         }
 
         public System.Windows.Input.ICommand getAddWorkSpaceCommand()
         {
-            System.Windows.Input.ICommand retICommand = new RelayCommand
+            return new RelayCommand
             (
                 param => this.AddWorkSpace()
             );
-            return retICommand;
         }
 
         public System.Windows.Input.ICommand getAddToolCommand()
         {
-            System.Windows.Input.ICommand retICommand = new RelayCommand
+            return new RelayCommand
             (
                 param => this.AddTool()
             );
-            return retICommand;
         }
 
         public System.Windows.Input.ICommand getImportCommand()
         {
-            System.Windows.Input.ICommand retICommand = new RelayCommand
+            return new RelayCommand
             (
                 param => this.XmlImport()
             );
-            return retICommand;
         }
 
         public System.Windows.Input.ICommand getExportCommand()
         {
-            System.Windows.Input.ICommand retICommand = new RelayCommand
+            return new RelayCommand
             (
                 param => this.xmlExport()
             );
-            return retICommand;
         }
 
         public System.Windows.Input.ICommand getDeleteAllCommand()
         {
-            System.Windows.Input.ICommand retICommand = new RelayCommand
+            return new RelayCommand
             (
                 param => this.DeleteAll()
             );
-            return retICommand;
         }
 
         #region IDisposable Member
