@@ -542,210 +542,210 @@ namespace NordaVio.Applications.ViewModels
             xmlElement.SetAttribute("Name", m_Component.TryGetPropertyVal("Name", "Space" + i.ToString(inv)));
             xmlElement.SetAttribute(PN_Number, i.ToString(inv));
 
-            System.Xml.XmlElement xmlElement1 = odoc.CreateElement("Activation");
+            System.Xml.XmlElement activationElement = odoc.CreateElement("Activation");
             string str = m_Component.TryGetPropertyVal("Activation", "always off");
             switch (str)
             {
                 case "always off":
                     {
-                        xmlElement1.InnerText = "255";
+                        activationElement.InnerText = "255";
                         break;
                     }
                 case "always active":
                     {
-                        xmlElement1.InnerText = "0";
+                        activationElement.InnerText = "0";
                         break;
                     }
                 case "by input":
                     {
-                        xmlElement1.InnerText = "50";
+                        activationElement.InnerText = "50";
                         break;
                     }
                 default:
                     {
-                        xmlElement1.InnerText = "255";
+                        activationElement.InnerText = "255";
                         break;
                     }
             }
-            xmlElement.AppendChild(xmlElement1);
+            xmlElement.AppendChild(activationElement);
 
-            System.Xml.XmlElement xmlElement2 = odoc.CreateElement("RobotStops");
-            xmlElement2.InnerText = m_Component.TryGetPropertyVal("Stop_at_boundaries", true) ? "1" : "0";
-            xmlElement.AppendChild(xmlElement2);
+            System.Xml.XmlElement robotStopsElement = odoc.CreateElement("RobotStops");
+            robotStopsElement.InnerText = m_Component.TryGetPropertyVal("Stop_at_boundaries", true) ? "1" : "0";
+            xmlElement.AppendChild(robotStopsElement);
 
-            System.Xml.XmlElement xmlElement3 = odoc.CreateElement("RangeType");
+            System.Xml.XmlElement rangeTypeElement = odoc.CreateElement("RangeType");
             str = m_Component.TryGetPropertyVal("Space_Type", "Cartesian space");
             switch (str)
             {
                 case "Cartesian space":
                     {
-                        xmlElement3.InnerText = "1";
+                        rangeTypeElement.InnerText = "1";
                         break;
                     }
                 case "Axis space":
                     {
-                        xmlElement3.InnerText = "0";
+                        rangeTypeElement.InnerText = "0";
                         break;
                     }
                 default:
                     {
-                        xmlElement3.InnerText = "1";
+                        rangeTypeElement.InnerText = "1";
                         break;
                     }
             }
-            xmlElement.AppendChild(xmlElement3);
+            xmlElement.AppendChild(rangeTypeElement);
 
-            System.Xml.XmlElement xmlElement4 = odoc.CreateElement("IsProtectedSpace");
+            System.Xml.XmlElement isProtectedSpaceElement = odoc.CreateElement("IsProtectedSpace");
             str = m_Component.TryGetPropertyVal("Type", "working space");
             switch (str)
             {
                 case "working space":
                     {
-                        xmlElement4.InnerText = "0";
+                        isProtectedSpaceElement.InnerText = "0";
                         break;
                     }
                 case "protected space":
                     {
-                        xmlElement4.InnerText = "1";
+                        isProtectedSpaceElement.InnerText = "1";
                         break;
                     }
                 default:
                     {
-                        xmlElement4.InnerText = "0";
+                        isProtectedSpaceElement.InnerText = "0";
                         break;
                     }
             }
-            xmlElement.AppendChild(xmlElement4);
+            xmlElement.AppendChild(isProtectedSpaceElement);
 
 
-            System.Xml.XmlElement xmlElement5 = odoc.CreateElement("MonitoringStop");
-            xmlElement5.InnerText = m_Component.TryGetPropertyVal("Stop_if_mastering_test_not_yet_done", true) ? "1" : "0";
-            xmlElement.AppendChild(xmlElement5);
+            System.Xml.XmlElement monitoringStopElement = odoc.CreateElement("MonitoringStop");
+            monitoringStopElement.InnerText = m_Component.TryGetPropertyVal("Stop_if_mastering_test_not_yet_done", true) ? "1" : "0";
+            xmlElement.AppendChild(monitoringStopElement);
 
-            System.Xml.XmlElement xmlElement6 = odoc.CreateElement("CheckCartesianSpeedInProtectedArea");
+            System.Xml.XmlElement checkCartesianSpeedInProtectedAreaElement = odoc.CreateElement("CheckCartesianSpeedInProtectedArea");
             str = m_Component.TryGetPropertyVal("Vmax_valid_if", "not used");
             switch (str)
             {
                 case "not used":
                     {
-                        xmlElement6.InnerText = "0";
+                        checkCartesianSpeedInProtectedAreaElement.InnerText = "0";
                         break;
                     }
                 case "Space not violated":
                     {
-                        xmlElement6.InnerText = "3";
+                        checkCartesianSpeedInProtectedAreaElement.InnerText = "3";
                         break;
                     }
                 case "Space violated":
                     {
-                        xmlElement6.InnerText = "6";
+                        checkCartesianSpeedInProtectedAreaElement.InnerText = "6";
                         break;
                     }
                 default:
                     {
-                        xmlElement6.InnerText = "0";
+                        checkCartesianSpeedInProtectedAreaElement.InnerText = "0";
                         break;
                     }
             }
-            xmlElement.AppendChild(xmlElement6);
+            xmlElement.AppendChild(checkCartesianSpeedInProtectedAreaElement);
 
-            System.Xml.XmlElement xmlElement7 = odoc.CreateElement("CartVel");
-            xmlElement7.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("V_Max", 30000.0));
-            xmlElement.AppendChild(xmlElement7);
+            System.Xml.XmlElement cartVelElement = odoc.CreateElement("CartVel");
+            cartVelElement.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("V_Max", 30000.0));
+            xmlElement.AppendChild(cartVelElement);
 
-            System.Xml.XmlElement xmlElement8 = odoc.CreateElement("ReferenceRobRoot");
+            System.Xml.XmlElement referenceRobRootElement = odoc.CreateElement("ReferenceRobRoot");
             str = m_Component.TryGetPropertyVal(PN_Reference_system, "$WORLD");
             switch (str)
             {
                 case "$WORLD":
                     {
-                        xmlElement8.InnerText = "0";
+                        referenceRobRootElement.InnerText = "0";
                         break;
                     }
                 case "$ROBROOT":
                     {
-                        xmlElement8.InnerText = "1";
+                        referenceRobRootElement.InnerText = "1";
                         break;
                     }
                 default:
                     {
-                        xmlElement8.InnerText = "0";
+                        referenceRobRootElement.InnerText = "0";
                         break;
                     }
             }
-            xmlElement.AppendChild(xmlElement8);
+            xmlElement.AppendChild(referenceRobRootElement);
 
-            System.Xml.XmlElement xmlElement9 = odoc.CreateElement("AxisRange");
-            xmlElement.AppendChild(xmlElement9);
+            System.Xml.XmlElement axisRangeElement = odoc.CreateElement("AxisRange");
+            xmlElement.AppendChild(axisRangeElement);
             for (int j = 1; j <= m_JobMap.Robot.Joints.Count; j++)
             {
-                System.Xml.XmlElement xmlElement10 = odoc.CreateElement("Axis");
-                xmlElement10.SetAttribute(PN_Number, j.ToString(inv));
-                xmlElement9.AppendChild(xmlElement10);
+                System.Xml.XmlElement axisElement = odoc.CreateElement("Axis");
+                axisElement.SetAttribute(PN_Number, j.ToString(inv));
+                axisRangeElement.AppendChild(axisElement);
 
-                System.Xml.XmlElement xmlElement11 = odoc.CreateElement("AxisEnabled");
-                xmlElement11.InnerText = m_Component.TryGetPropertyVal("Axis_" + j.ToString(inv).Trim().PadLeft(2, '0') + "_Enabled", false) ? "1" : "0";
-                xmlElement10.AppendChild(xmlElement11);
+                System.Xml.XmlElement axisEnabledElement = odoc.CreateElement("AxisEnabled");
+                axisEnabledElement.InnerText = m_Component.TryGetPropertyVal("Axis_" + j.ToString(inv).Trim().PadLeft(2, '0') + "_Enabled", false) ? "1" : "0";
+                axisElement.AppendChild(axisEnabledElement);
 
-                System.Xml.XmlElement xmlElement12 = odoc.CreateElement("AxisLowerBound");
-                xmlElement12.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Axis_" + j.ToString(inv).Trim().PadLeft(2, '0') + "_Min", 0.0));
-                xmlElement10.AppendChild(xmlElement12);
+                System.Xml.XmlElement axisLowerBoundElement = odoc.CreateElement("AxisLowerBound");
+                axisLowerBoundElement.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Axis_" + j.ToString(inv).Trim().PadLeft(2, '0') + "_Min", 0.0));
+                axisElement.AppendChild(axisLowerBoundElement);
 
-                System.Xml.XmlElement xmlElement13 = odoc.CreateElement("AxisUpperBound");
-                xmlElement13.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Axis_" + j.ToString(inv).Trim().PadLeft(2, '0') + "_Max", 0.0));
-                xmlElement10.AppendChild(xmlElement13);
+                System.Xml.XmlElement axisUpperBoundElement = odoc.CreateElement("AxisUpperBound");
+                axisUpperBoundElement.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Axis_" + j.ToString(inv).Trim().PadLeft(2, '0') + "_Max", 0.0));
+                axisElement.AppendChild(axisUpperBoundElement);
             }
 
-            System.Xml.XmlElement xmlElement14 = odoc.CreateElement("CartesianRange");
-            xmlElement.AppendChild(xmlElement14);
+            System.Xml.XmlElement cartesianRangeElement = odoc.CreateElement("CartesianRange");
+            xmlElement.AppendChild(cartesianRangeElement);
 
-            System.Xml.XmlElement xmlElement15 = odoc.CreateElement("X");
-            xmlElement15.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Origin_X", 0.0));
-            xmlElement14.AppendChild(xmlElement15);
+            System.Xml.XmlElement xElement = odoc.CreateElement("X");
+            xElement.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Origin_X", 0.0));
+            cartesianRangeElement.AppendChild(xElement);
 
-            System.Xml.XmlElement xmlElement16 = odoc.CreateElement("Y");
-            xmlElement16.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Origin_Y", 0.0));
-            xmlElement14.AppendChild(xmlElement16);
+            System.Xml.XmlElement yElement = odoc.CreateElement("Y");
+            yElement.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Origin_Y", 0.0));
+            cartesianRangeElement.AppendChild(yElement);
 
-            System.Xml.XmlElement xmlElement17 = odoc.CreateElement("Z");
-            xmlElement17.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Origin_Z", 0.0));
-            xmlElement14.AppendChild(xmlElement17);
+            System.Xml.XmlElement zElement = odoc.CreateElement("Z");
+            zElement.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Origin_Z", 0.0));
+            cartesianRangeElement.AppendChild(zElement);
 
-            System.Xml.XmlElement xmlElement18 = odoc.CreateElement("A");
-            xmlElement18.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Origin_A", 0.0));
-            xmlElement14.AppendChild(xmlElement18);
+            System.Xml.XmlElement aElement = odoc.CreateElement("A");
+            aElement.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Origin_A", 0.0));
+            cartesianRangeElement.AppendChild(aElement);
 
-            System.Xml.XmlElement xmlElement19 = odoc.CreateElement("B");
-            xmlElement19.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Origin_B", 0.0));
-            xmlElement14.AppendChild(xmlElement19);
+            System.Xml.XmlElement bElement = odoc.CreateElement("B");
+            bElement.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Origin_B", 0.0));
+            cartesianRangeElement.AppendChild(bElement);
 
-            System.Xml.XmlElement xmlElement20 = odoc.CreateElement("C");
-            xmlElement20.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Origin_C", 0.0));
-            xmlElement14.AppendChild(xmlElement20);
+            System.Xml.XmlElement cElement = odoc.CreateElement("C");
+            cElement.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("Origin_C", 0.0));
+            cartesianRangeElement.AppendChild(cElement);
 
-            System.Xml.XmlElement xmlElement21 = odoc.CreateElement("X1");
-            xmlElement21.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("XMin", 0.0));
-            xmlElement14.AppendChild(xmlElement21);
+            System.Xml.XmlElement x1Element = odoc.CreateElement("X1");
+            x1Element.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("XMin", 0.0));
+            cartesianRangeElement.AppendChild(x1Element);
 
-            System.Xml.XmlElement xmlElement22 = odoc.CreateElement("X2");
-            xmlElement22.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("XMax", 0.0));
-            xmlElement14.AppendChild(xmlElement22);
+            System.Xml.XmlElement x2Element = odoc.CreateElement("X2");
+            x2Element.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("XMax", 0.0));
+            cartesianRangeElement.AppendChild(x2Element);
 
-            System.Xml.XmlElement xmlElement23 = odoc.CreateElement("Y1");
-            xmlElement23.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("YMin", 0.0));
-            xmlElement14.AppendChild(xmlElement23);
+            System.Xml.XmlElement y1Element = odoc.CreateElement("Y1");
+            y1Element.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("YMin", 0.0));
+            cartesianRangeElement.AppendChild(y1Element);
 
-            System.Xml.XmlElement xmlElement24 = odoc.CreateElement("Y2");
-            xmlElement24.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("YMax", 0.0));
-            xmlElement14.AppendChild(xmlElement24);
+            System.Xml.XmlElement y2Element = odoc.CreateElement("Y2");
+            y2Element.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("YMax", 0.0));
+            cartesianRangeElement.AppendChild(y2Element);
 
-            System.Xml.XmlElement xmlElement25 = odoc.CreateElement("Z1");
-            xmlElement25.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("ZMin", 0.0));
-            xmlElement14.AppendChild(xmlElement25);
+            System.Xml.XmlElement z1Element = odoc.CreateElement("Z1");
+            z1Element.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("ZMin", 0.0));
+            cartesianRangeElement.AppendChild(z1Element);
 
-            System.Xml.XmlElement xmlElement26 = odoc.CreateElement("Z2");
-            xmlElement26.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("ZMax", 0.0));
-            xmlElement14.AppendChild(xmlElement26);
+            System.Xml.XmlElement z2Element = odoc.CreateElement("Z2");
+            z2Element.InnerText = XmlConvert.ToString(m_Component.TryGetPropertyVal("ZMax", 0.0));
+            cartesianRangeElement.AppendChild(z2Element);
         }
 
         static public void setComponentName(ISimComponent Component, string name)
@@ -901,30 +901,30 @@ namespace NordaVio.Applications.ViewModels
                         }
                     case "AxisRange":
                         {
-                            foreach (System.Xml.XmlElement xmlElement2 in xmlElement.ChildNodes)
+                            foreach (System.Xml.XmlElement axisElement in xmlElement.ChildNodes)
                             {
-                                if (xmlElement2.Name == "Axis")
+                                if (axisElement.Name == "Axis")
                                 {
-                                    string text2 = xmlElement2.GetAttribute(PN_Number);
-                                    text2 = text2.PadLeft(2, '0');
-                                    foreach (System.Xml.XmlElement xmlElement3 in xmlElement2.ChildNodes)
+                                    string axisNumber = axisElement.GetAttribute(PN_Number);
+                                    axisNumber = axisNumber.PadLeft(2, '0');
+                                    foreach (System.Xml.XmlElement boundElement in axisElement.ChildNodes)
                                     {
-                                        switch (xmlElement3.Name)
+                                        switch (boundElement.Name)
                                         {
                                             case "AxisEnabled":
-                                                prop = m_Component.GetProperty("Axis_" + text2 + "_Enabled");
+                                                prop = m_Component.GetProperty("Axis_" + axisNumber + "_Enabled");
                                                 if (prop != null)
-                                                    prop.Value = xmlElement3.InnerText == "1";
+                                                    prop.Value = boundElement.InnerText == "1";
                                                 break;
                                             case "AxisLowerBound":
-                                                prop = m_Component.GetProperty("Axis_" + text2 + "_Min");
+                                                prop = m_Component.GetProperty("Axis_" + axisNumber + "_Min");
                                                 if (prop != null)
-                                                    prop.Value = System.Xml.XmlConvert.ToDouble(xmlElement3.InnerText);
+                                                    prop.Value = System.Xml.XmlConvert.ToDouble(boundElement.InnerText);
                                                 break;
                                             case "AxisUpperBound":
-                                                prop = m_Component.GetProperty("Axis_" + text2 + "_Max");
+                                                prop = m_Component.GetProperty("Axis_" + axisNumber + "_Max");
                                                 if (prop != null)
-                                                    prop.Value = System.Xml.XmlConvert.ToDouble(xmlElement3.InnerText);
+                                                    prop.Value = System.Xml.XmlConvert.ToDouble(boundElement.InnerText);
                                                 break;
                                         }
                                     }
@@ -934,69 +934,69 @@ namespace NordaVio.Applications.ViewModels
                         }
                     case "CartesianRange":
                         {
-                            foreach (System.Xml.XmlElement xmlElement4 in xmlElement.ChildNodes)
+                            foreach (System.Xml.XmlElement rangeElement in xmlElement.ChildNodes)
                             {
-                                switch (xmlElement4.Name)
+                                switch (rangeElement.Name)
                                 {
                                     case "X":
                                         prop = m_Component.GetProperty("Origin_X");
                                         if (prop != null)
-                                            prop.Value = System.Xml.XmlConvert.ToDouble(xmlElement4.InnerText);
+                                            prop.Value = System.Xml.XmlConvert.ToDouble(rangeElement.InnerText);
                                         break;
                                     case "Y":
                                         prop = m_Component.GetProperty("Origin_Y");
                                         if (prop != null)
-                                            prop.Value = System.Xml.XmlConvert.ToDouble(xmlElement4.InnerText);
+                                            prop.Value = System.Xml.XmlConvert.ToDouble(rangeElement.InnerText);
                                         break;
                                     case "Z":
                                         prop = m_Component.GetProperty("Origin_Z");
                                         if (prop != null)
-                                            prop.Value = System.Xml.XmlConvert.ToDouble(xmlElement4.InnerText);
+                                            prop.Value = System.Xml.XmlConvert.ToDouble(rangeElement.InnerText);
                                         break;
                                     case "A":
                                         prop = m_Component.GetProperty("Origin_A");
                                         if (prop != null)
-                                            prop.Value = System.Xml.XmlConvert.ToDouble(xmlElement4.InnerText);
+                                            prop.Value = System.Xml.XmlConvert.ToDouble(rangeElement.InnerText);
                                         break;
                                     case "B":
                                         prop = m_Component.GetProperty("Origin_B");
                                         if (prop != null)
-                                            prop.Value = System.Xml.XmlConvert.ToDouble(xmlElement4.InnerText);
+                                            prop.Value = System.Xml.XmlConvert.ToDouble(rangeElement.InnerText);
                                         break;
                                     case "C":
                                         prop = m_Component.GetProperty("Origin_C");
                                         if (prop != null)
-                                            prop.Value = System.Xml.XmlConvert.ToDouble(xmlElement4.InnerText);
+                                            prop.Value = System.Xml.XmlConvert.ToDouble(rangeElement.InnerText);
                                         break;
                                     case "X1":
                                         prop = m_Component.GetProperty("XMin");
                                         if (prop != null)
-                                            prop.Value = System.Xml.XmlConvert.ToDouble(xmlElement4.InnerText);
+                                            prop.Value = System.Xml.XmlConvert.ToDouble(rangeElement.InnerText);
                                         break;
                                     case "Y1":
                                         prop = m_Component.GetProperty("YMin");
                                         if (prop != null)
-                                            prop.Value = System.Xml.XmlConvert.ToDouble(xmlElement4.InnerText);
+                                            prop.Value = System.Xml.XmlConvert.ToDouble(rangeElement.InnerText);
                                         break;
                                     case "Z1":
                                         prop = m_Component.GetProperty("ZMin");
                                         if (prop != null)
-                                            prop.Value = System.Xml.XmlConvert.ToDouble(xmlElement4.InnerText);
+                                            prop.Value = System.Xml.XmlConvert.ToDouble(rangeElement.InnerText);
                                         break;
                                     case "X2":
                                         prop = m_Component.GetProperty("XMax");
                                         if (prop != null)
-                                            prop.Value = System.Xml.XmlConvert.ToDouble(xmlElement4.InnerText);
+                                            prop.Value = System.Xml.XmlConvert.ToDouble(rangeElement.InnerText);
                                         break;
                                     case "Y2":
                                         prop = m_Component.GetProperty("YMax");
                                         if (prop != null)
-                                            prop.Value = System.Xml.XmlConvert.ToDouble(xmlElement4.InnerText);
+                                            prop.Value = System.Xml.XmlConvert.ToDouble(rangeElement.InnerText);
                                         break;
                                     case "Z2":
                                         prop = m_Component.GetProperty("ZMax");
                                         if (prop != null)
-                                            prop.Value = System.Xml.XmlConvert.ToDouble(xmlElement4.InnerText);
+                                            prop.Value = System.Xml.XmlConvert.ToDouble(rangeElement.InnerText);
                                         break;
                                 }
                             }
