@@ -51,7 +51,7 @@ namespace NordaVio.Applications.ViewModels
         {
           this.m_Robot.PropertyChanged -= new PropertyChangedEventHandler(this.m_Robot_PropertyChanged);
           if (this.m_Robot.ControllerViewModel == this)
-            this.m_Robot.ControllerViewModel = (ControllerViewModel) null;
+            this.m_Robot.ControllerViewModel = null;
         }
         this.m_Robot = value;
         if (this.m_Robot != null)
@@ -131,7 +131,7 @@ namespace NordaVio.Applications.ViewModels
     {
       if (this.Children != null)
       {
-        foreach (KinematicComponentViewModel child in (Collection<KinematicComponentViewModel>) this.Children)
+        foreach (KinematicComponentViewModel child in this.Children)
           child.Dispose();
       }
       this.Children = new ObservableCollection<KinematicComponentViewModel>();
@@ -165,29 +165,29 @@ namespace NordaVio.Applications.ViewModels
       {
         comp1 = comp1.RootNode.Parent.Component;
         if (comp1 == null || comp1.RootNode.Parent == this.m_Robot.JobMaps.LANDALIASim.World.WorldRoot)
-          return (KinematicComponentViewModel) null;
+          return null;
         if (coupledComponents.ContainsKey(comp1))
           return coupledComponents[comp1];
       }
-      return (KinematicComponentViewModel) null;
+      return null;
     }
 
     public KinematicComponentViewModel FindParent(KinematicComponentViewModel child)
     {
-      foreach (KinematicComponentViewModel child1 in (Collection<KinematicComponentViewModel>) this.Children)
+      foreach (KinematicComponentViewModel child1 in this.Children)
       {
         if (child1 == child)
-          return (KinematicComponentViewModel) null;
+          return null;
         KinematicComponentViewModel parent = child1.FindParent(child);
         if (parent != null)
           return parent;
       }
-      return (KinematicComponentViewModel) null;
+      return null;
     }
 
     internal KinematicComponentViewModel Find(ISimComponent ek)
     {
-      foreach (KinematicComponentViewModel child in (Collection<KinematicComponentViewModel>) this.Children)
+      foreach (KinematicComponentViewModel child in this.Children)
       {
         if (child.Component == ek)
           return child;
@@ -195,7 +195,7 @@ namespace NordaVio.Applications.ViewModels
         if (componentViewModel != null)
           return componentViewModel;
       }
-      return (KinematicComponentViewModel) null;
+      return null;
     }
 
     public ContextMenu GetContextMenu()
@@ -219,28 +219,28 @@ namespace NordaVio.Applications.ViewModels
 
     public ICommand getCopyConfigDatToClipboardCommand()
     {
-      return (ICommand) new RelayCommand(param => this.CopyConfigDatToClipboard());
+      return new RelayCommand(param => this.CopyConfigDatToClipboard());
     }
 
 
     public ICommand getCopyMadaToClipboardCommand()
     {
-      return (ICommand) new RelayCommand(param => this.CopyMadaToClipboard());
+      return new RelayCommand(param => this.CopyMadaToClipboard());
     }
 
     public ICommand getLoadMadaCommand()
     {
-      return (ICommand) new RelayCommand(param => this.LoadConfigAndMachineData());
+      return new RelayCommand(param => this.LoadConfigAndMachineData());
     }
 
     public ICommand getEditVariablesCommand()
     {
-      return (ICommand) new RelayCommand(param => this.Robot.EditVariables());
+      return new RelayCommand(param => this.Robot.EditVariables());
     }
 
     public ICommand getEnvironmentCalibrationCommand()
     {
-      return (ICommand) new RelayCommand(param => this.StartEnvironmentCalibration());
+      return new RelayCommand(param => this.StartEnvironmentCalibration());
     }
 
     public void CopyConfigDatToClipboard()
@@ -260,10 +260,10 @@ namespace NordaVio.Applications.ViewModels
     public void LoadConfigAndMachineData()
     {
       string machineDatFile = this.Robot.getMachineDatFile();
-      foreach (KinematicComponentViewModel child in (Collection<KinematicComponentViewModel>) this.Children)
+      foreach (KinematicComponentViewModel child in this.Children)
         child.ReadMadaFromFile(machineDatFile);
       string configDatFileName = this.Robot.getConfigDatFileName();
-      foreach (KinematicComponentViewModel child in (Collection<KinematicComponentViewModel>) this.Children)
+      foreach (KinematicComponentViewModel child in this.Children)
         child.ReadConfigDatFromFile(configDatFileName);
     }
 
@@ -281,7 +281,7 @@ namespace NordaVio.Applications.ViewModels
     public string generateConfigDat()
     {
       string str = "";
-      foreach (KinematicComponentViewModel child in (Collection<KinematicComponentViewModel>) this.Children)
+      foreach (KinematicComponentViewModel child in this.Children)
         str = str + Environment.NewLine + child.GenerateConfigDat();
       return str;
     }
@@ -290,20 +290,20 @@ namespace NordaVio.Applications.ViewModels
     {
       string str1 = "";
       string str2 = "INT $EX_AX_NUM=__EX_AX_NUM__ ;ANZAHL EXTERNER ACHSEN (0-6)";
-      string str3 = str2.Replace("__EX_AX_NUM__", ((IServoController) this.Robot.Controller).ExternalJoints.Count.ToString((IFormatProvider) CultureInfo.InvariantCulture));
+      string str3 = str2.Replace("__EX_AX_NUM__", this.Robot.Controller.ExternalJoints.Count.ToString(CultureInfo.InvariantCulture));
       string str4 = str1 + str3 + Environment.NewLine;
       string str5 = "DECL EX_KIN $EX_KIN={ET1 __ET1__,ET2 __ET2__,ET3 __ET3__,ET4 __ET4__,ET5 __ET5__,ET6 __ET6__} ;EXTERNE KINEMATIKEN #NONE,#EASYS,#EBSYS,#ECSYS,#EDSYS,#EESYS,#EFSYS,#ERSYS";
       for (int index = 1; index <= 6; ++index)
-        str5 = str5.Replace("__ET" + index.ToString((IFormatProvider) CultureInfo.InvariantCulture) + "__", this.getEKType("ET" + index.ToString((IFormatProvider) CultureInfo.InvariantCulture)));
+        str5 = str5.Replace("__ET" + index.ToString(CultureInfo.InvariantCulture) + "__", this.getEKType("ET" + index.ToString(CultureInfo.InvariantCulture)));
       string str6 = str4 + str5 + Environment.NewLine;
-      foreach (KinematicComponentViewModel child in (Collection<KinematicComponentViewModel>) this.Children)
+      foreach (KinematicComponentViewModel child in this.Children)
         str6 = str6 + Environment.NewLine + child.GenerateMada();
       return str6;
     }
 
     private string getEKType(string et)
     {
-      foreach (KinematicComponentViewModel child in (Collection<KinematicComponentViewModel>) this.Children)
+      foreach (KinematicComponentViewModel child in this.Children)
       {
         string ektype = child.getEKType(et);
         if (!string.IsNullOrWhiteSpace(ektype))
@@ -325,15 +325,15 @@ namespace NordaVio.Applications.ViewModels
     {
       if (this.Children != null)
       {
-        foreach (KinematicComponentViewModel child in (Collection<KinematicComponentViewModel>) this.Children)
+        foreach (KinematicComponentViewModel child in this.Children)
           child.Dispose();
-        this.Children = (ObservableCollection<KinematicComponentViewModel>) null;
+        this.Children = null;
       }
       if (this.Robot == null)
         return;
       this.Robot.PropertyChanged -= new PropertyChangedEventHandler(this.m_Robot_PropertyChanged);
       this.Robot.Dispose();
-      this.Robot = (CmoRobotViewModel) null;
+      this.Robot = null;
     }
 
     #endregion
@@ -352,11 +352,11 @@ namespace NordaVio.Applications.ViewModels
       return -1;
     }
 
-    public int RobotJointCount => ((IServoController) this.m_Robot.Controller).Joints.Count;
+    public int RobotJointCount => this.m_Robot.Controller.Joints.Count;
 
     public int ExternalJointCount
     {
-      get => ((IServoController) this.m_Robot.Controller).ExternalJoints.Count;
+      get => this.m_Robot.Controller.ExternalJoints.Count;
     }
   }
 }
