@@ -884,7 +884,7 @@ namespace NordaVio.Applications.JobMap.JobMapCommands
                 IoC.Get<IMessageService>().AppendMessage(
                     "Failed to add a robot target",
                     MessageLevel.Warning);
-                executor.NotifyStatementExecutedEx(Statement);
+                Statement.ControlExecutedExEvent = false;
                 executor.Continue();
                 return;
             }
