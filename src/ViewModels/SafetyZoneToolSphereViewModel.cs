@@ -218,7 +218,8 @@ namespace NordaVio.Applications.ViewModels
             catch (Exception ex)
             {
                 int i = 1;
-                while (true)
+                // name#1 .. name#n, n the number of components: one of them is free unless the name is refused for another reason
+                while (i <= IoC.Get<IApplication>().World.Components.Count)
                 {
                     try
                     {

@@ -758,7 +758,8 @@ namespace NordaVio.Applications.ViewModels
             catch (Exception)
             {
             }
-            for (int i = 1; ; i++)
+            // name#1 .. name#n, n the number of components: one of them is free unless the name is refused for another reason
+            for (int i = 1; i <= IoC.Get<IApplication>().World.Components.Count; i++)
             {
                 try
                 {
