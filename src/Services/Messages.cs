@@ -107,15 +107,15 @@ namespace NordaVio.Applications.Services
         /// </summary>
         private void LogInit()
         {
-            // check directory
-            if (!Directory.Exists(Path.GetDirectoryName(LogFileName)))
-            {
-                // directory does not exist, try to create it.
-                Directory.CreateDirectory(Path.GetDirectoryName(LogFileName));
-            }
-
             try
             {
+                // check directory
+                if (!Directory.Exists(Path.GetDirectoryName(LogFileName)))
+                {
+                    // directory does not exist, try to create it.
+                    Directory.CreateDirectory(Path.GetDirectoryName(LogFileName));
+                }
+
                 // write first lines to file
                 string Txt = sTime() + "\t" + CMSG + "\t----------------------------------------------------------------------" + "\r\n" +
                  sTime() + "\t" + CMSG + "\t" + "Log file for " + "\r\n" +
