@@ -863,14 +863,18 @@ namespace NordaVio.Applications.ViewModels
                         if (!foundGlobalSection)
                         {
                             // Every line up to and including the USER GLOBALS fold marker is
-                            // skipped. From then on, each line is tried as BOOL, then INT, then
-                            // REAL, and the first type that matches wins.
+                            // skipped. From then on, up to its end marker, each line is tried as
+                            // BOOL, then INT, then REAL, and the first type that matches wins.
                             if (CultureInfo.InvariantCulture.CompareInfo.IndexOf(newLine, ";FOLD USER GLOBALS", CompareOptions.IgnoreCase) >= 0)
                             {
                                 foundGlobalSection = true;
                             }
                             continue;
                         }// search for the global section first
+                        if (CultureInfo.InvariantCulture.CompareInfo.IndexOf(newLine, ";ENDFOLD (USER GLOBALS)", CompareOptions.IgnoreCase) >= 0)
+                        {
+                            break;
+                        }
 
                         //first try bool
                         MatchCollection matches = rxBLN.Matches(newLine);
@@ -906,8 +910,8 @@ namespace NordaVio.Applications.ViewModels
 
                         //then real
                         matches = rxREAL.Matches(newLine);
-                        // Lines that match none of the three types, such as the end fold marker,
-                        // are passed over.
+                        // Lines that match none of the three types, such as comments, are
+                        // passed over.
                         if (matches.Count == 1 && matches[0].Groups[2].Success)
                         {
                             CreateVariable("*GLOBAL*", ProgramVariableType.real, matches[0].Groups[1].Value, matches[0].Groups[2].Value);
