@@ -411,6 +411,7 @@ namespace NordaVio.Applications.ViewModels
         {
             get
             {
+                List<string> ChoicesList = new List<string>();
                 try
                 {
                     // System Folder
@@ -418,7 +419,7 @@ namespace NordaVio.Applications.ViewModels
                     // Path.GetFileName on a directory path returns its last segment, so only
                     // folder names are offered as choices.
                     for (int i = 0; i < dirs.Length; i++) dirs[i] = System.IO.Path.GetFileName(dirs[i]);
-                    List<string> ChoicesList = new List<string>(dirs);
+                    ChoicesList.AddRange(dirs);
 
                     // User Folder
                     dirs = System.IO.Directory.GetDirectories(GenKrl.TemplatesDirUser);
@@ -434,7 +435,7 @@ namespace NordaVio.Applications.ViewModels
                 }
                 catch (Exception) { }
 
-                return new List<string>();
+                return ChoicesList;
             }
         }
 
@@ -547,18 +548,19 @@ namespace NordaVio.Applications.ViewModels
 
         /// <summary>
         /// Same folder merge as CodeGenTemplatesChoices, over the HTML template system and user
-        /// directories. Any I/O error returns an empty list.
+        /// directories. An I/O error returns the folders read before it.
         /// </summary>
         public List<string> HtmlTemplatesChoices
         {
             get
             {
+                List<string> ChoicesList = new List<string>();
                 try
                 {
                     // System Folder
                     string[] dirs = System.IO.Directory.GetDirectories(GenHtml.HtmTemplatesDirSystem);
                     for (int i = 0; i < dirs.Length; i++) dirs[i] = System.IO.Path.GetFileName(dirs[i]);
-                    List<string> ChoicesList = new List<string>(dirs);
+                    ChoicesList.AddRange(dirs);
 
                     // User Folder
                     dirs = System.IO.Directory.GetDirectories(GenHtml.HtmTemplatesDirUser);
@@ -572,7 +574,7 @@ namespace NordaVio.Applications.ViewModels
                 }
                 catch (Exception) { }
 
-                return new List<string>();
+                return ChoicesList;
             }
         }
 
