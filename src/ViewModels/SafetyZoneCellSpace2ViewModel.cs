@@ -323,6 +323,11 @@ namespace NordaVio.Applications.ViewModels
 					p_prev = p;
 				}
 			}
+			// Closing edge from the last point back to the first
+			if (coordinates.Count > 0)
+			{
+				a += (p_prev.X * coordinates[0].Y - coordinates[0].X * p_prev.Y) * 0.5;
+			}
 
 			// Do we need to swap all points?
 			if (a < 0)
@@ -739,6 +744,17 @@ namespace NordaVio.Applications.ViewModels
 					{
 						prop.PropertyChanged -= CornerEnabled_PropertyChanged;
 					}
+				}
+
+				IProperty zmin = m_Component.GetProperty("Z_Min");
+				if (zmin != null)
+				{
+					zmin.PropertyChanged -= CornerCoordinate_PropertyChanged;
+				}
+				IProperty zmax = m_Component.GetProperty("Z_Max");
+				if (zmax != null)
+				{
+					zmax.PropertyChanged -= CornerCoordinate_PropertyChanged;
 				}
 			}
 		}
