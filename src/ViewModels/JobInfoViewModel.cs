@@ -130,7 +130,7 @@ namespace NordaVio.Applications.ViewModels
                 m_UpdatingProperties = true;
                 if (m_JobInfo.ProjectsDir.CompareTo(value) != 0)
                 {
-                    var oldJobInfo = m_JobInfo;
+                    var oldJobInfo = m_JobInfo.Clone();
                     this.m_JobInfo.ProjectsDir = value;
                     if(JobInfoChangedEvent != null)
                     {
@@ -163,7 +163,7 @@ namespace NordaVio.Applications.ViewModels
                 m_UpdatingProperties = true;
                 if (m_JobInfo.ProjectName.CompareTo(value) != 0)
                 {
-                    var oldJobInfo = m_JobInfo;
+                    var oldJobInfo = m_JobInfo.Clone();
                     this.m_JobInfo.ProjectName = value;
                     if(JobInfoChangedEvent != null)
                     {
@@ -197,7 +197,7 @@ namespace NordaVio.Applications.ViewModels
                 var path = Path.Combine(this.m_JobInfo.ProjectsDir, this.m_JobInfo.ProjectName);
                 if (path.CompareTo(value) != 0)
                 {
-                    rJobInfoSettings oldJobInfo = this.m_JobInfo;
+                    rJobInfoSettings oldJobInfo = this.m_JobInfo.Clone();
                     path = value;
                     var directoryName = Path.GetDirectoryName(path);
                     var file = Path.GetFileName(path);
@@ -240,7 +240,7 @@ namespace NordaVio.Applications.ViewModels
                 string str = Strings.KUKAProgName(value);
                 if (m_JobInfo.JobName.CompareTo(str) != 0)
                 {
-                    var oldJobInfo = m_JobInfo;
+                    var oldJobInfo = m_JobInfo.Clone();
                     this.m_JobInfo.JobName = str;
                     if(JobInfoChangedEvent != null)
                     {
@@ -272,7 +272,7 @@ namespace NordaVio.Applications.ViewModels
                 m_UpdatingProperties = true;
                 if (m_JobInfo.Author.CompareTo(value) != 0)
                 {
-                    var oldJobInfo = m_JobInfo;
+                    var oldJobInfo = m_JobInfo.Clone();
                     this.m_JobInfo.Author = value;
                     if(JobInfoChangedEvent != null)
                     {
@@ -304,7 +304,7 @@ namespace NordaVio.Applications.ViewModels
                 m_UpdatingProperties = true;
                 if (m_JobInfo.Company.CompareTo(value) != 0)
                 {
-                    var oldJobInfo = m_JobInfo;
+                    var oldJobInfo = m_JobInfo.Clone();
                     this.m_JobInfo.Company = value;
                     if(JobInfoChangedEvent != null)
                     {
@@ -336,7 +336,7 @@ namespace NordaVio.Applications.ViewModels
                 m_UpdatingProperties = true;
                 if (m_JobInfo.Division.CompareTo(value) != 0)
                 {
-                    var oldJobInfo = m_JobInfo;
+                    var oldJobInfo = m_JobInfo.Clone();
                     m_JobInfo.Division = value;
                     if (JobInfoChangedEvent != null)
                     {
@@ -368,7 +368,7 @@ namespace NordaVio.Applications.ViewModels
                 m_UpdatingProperties = true;
                 if (m_JobInfo.Comment.CompareTo(value) != 0)
                 {
-                    var oldJobInfo = m_JobInfo;
+                    var oldJobInfo = m_JobInfo.Clone();
                     m_JobInfo.Comment = value;
                     if (JobInfoChangedEvent != null)
                     {
@@ -638,7 +638,7 @@ namespace NordaVio.Applications.ViewModels
 
         public void Reset()
         {
-            m_JobInfo = m_DefaultJobInfo.Clone();
+            JobInfoStruct = m_DefaultJobInfo;
         }
 
         [Serializable]
